@@ -2,6 +2,7 @@ namespace ValreFen;
 
 using System;
 using UnityEngine;
+using BepInEx.Configuration;
 using UnityEngine.UI;
 
 /// <summary>

@@ -1,0 +1,29 @@
+// Stand-in for the characters and world of Valheim (Character, Player, spawns, map): type skeleton, filled in by the files beside it.
+
+public partial class Character : UnityEngine.MonoBehaviour { }
+public partial class Humanoid : Character { }
+public partial class Player : Humanoid { }
+public partial class HitData { }
+public partial class Attack { }
+public partial class StatusEffect : UnityEngine.ScriptableObject { }
+public partial class SE_Demister : StatusEffect { }
+public partial class Heightmap : UnityEngine.MonoBehaviour { }
+public partial class EnvMan : UnityEngine.MonoBehaviour { }
+public partial class Minimap : UnityEngine.MonoBehaviour { }
+public partial class SpawnSystem : UnityEngine.MonoBehaviour { }
+public partial class CreatureSpawner : UnityEngine.MonoBehaviour { }
+public partial class SpawnArea : UnityEngine.MonoBehaviour { }
+public partial class RandEventSystem : UnityEngine.MonoBehaviour { }
+public partial class RandomEvent { }
+public partial class TriggerSpawner : UnityEngine.MonoBehaviour { }
+public partial class BaseAI : UnityEngine.MonoBehaviour { }
+public partial class MonsterAI : BaseAI { }
+public partial class LevelEffects : UnityEngine.MonoBehaviour { }
+public partial class CharacterDrop : UnityEngine.MonoBehaviour { }
+public partial class DungeonGenerator : UnityEngine.MonoBehaviour { }
+public partial class Projectile : UnityEngine.MonoBehaviour { }
+public partial class Aoe : UnityEngine.MonoBehaviour { }
+public partial class TerrainOp : UnityEngine.MonoBehaviour { }
+public partial class EnemyHud : UnityEngine.MonoBehaviour { }
+public partial class TeleportWorld : UnityEngine.MonoBehaviour { }
+public partial interface IDoodadController { }
