@@ -620,7 +620,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
         var source = inventory.GetItemAt(from.x, from.y);
         var rearrangement = VaultStackTransfer.PlanRearrangement(
             inventory, source, to, amount, out int transferred);
-        if (rearrangement == VaultStackTransfer.Rearrangement.None) return false;
+        if (rearrangement == VaultStackTransfer.Rearrangement.Blocked) return false;
 
         var target = inventory.GetItemAt(to.x, to.y);
         int sourceBefore = source.m_stack;
@@ -782,7 +782,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
 
     private static ItemDrop.ItemData DecodeTransferredItem(ZPackage package)
     {
-        var (itemId, item) = ItemDrop.ItemData.Load(package);
+        var (itemId, item) = ItemDrop.ItemData.Load(package, Version.m_itemDataVersion);
         var prefab = ObjectDB.instance.GetItemPrefab(itemId);
         var drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
         if (!drop || drop.m_itemData.m_shared.m_questItem || item.m_equipped ||

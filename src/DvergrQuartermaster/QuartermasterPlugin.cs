@@ -256,7 +256,7 @@ internal static class WorkshopExchange
         {
             Debug.LogWarning("[Dvergr Banker] Could not save the Dvergr purchase: " + error.Message);
         }
-        if (save != SharedVaultLink.ReceiptSave.Done)
+        if (save != SharedVaultLink.ReceiptSave.Saved)
         {
             Tell(player, save == SharedVaultLink.ReceiptSave.NoRoom
                 ? $"You need {Price} Coins to upgrade."
@@ -433,7 +433,7 @@ internal static class WorkshopExchange
                 byte[] refund = DvergrBuildInvestment.Refund(zdo,
                     prefab.GetComponent<Piece>(), previous, existing ? state.PlacementCoins : Array.Empty<byte>());
                 result = new WorkshopLedger.Result(request.Id,
-                    WorkshopLedger.Outcome.Refunded, refund);
+                    WorkshopLedger.Outcome.Removed, refund);
                 investment = new WorkshopLedger.Investment(true,
                     DvergrBuildInvestment.NoPayment, null, placement);
             }
@@ -481,7 +481,7 @@ internal static class WorkshopExchange
                 player.m_customData[Settled(world)] = result.Id.ToString("N");
                 player.m_customData.Remove(Pending(world));
             }, false);
-        if (save != SharedVaultLink.ReceiptSave.Done)
+        if (save != SharedVaultLink.ReceiptSave.Saved)
         {
             PendingNotice(player, save == SharedVaultLink.ReceiptSave.NoRoom
                 ? "Make room to collect your Dvergr Coins."

@@ -47,6 +47,25 @@ namespace DvergrQuartermaster
         }
 
         /// <summary>
+        /// The inverse of ToString. The digest must be a hash, or with allowMissing also the missing
+        /// marker "-"; a chain, when present, must be a hash.
+        /// </summary>
+        internal static bool TryParse(string text, bool allowMissing, out SaveRevision revision)
+        {
+            revision = default;
+            string[] parts = text?.Split(' ');
+            if (parts == null || parts.Length < 2 || parts.Length > 3 ||
+                !long.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out long number) ||
+                !(IsHash(parts[1]) || allowMissing && parts[1] == "-") ||
+                parts.Length == 3 && !IsHash(parts[2]))
+            {
+                return false;
+            }
+            revision = new SaveRevision(number, parts[1], parts.Length == 3 ? parts[2] : null);
+            return true;
+        }
+
+        /// <summary>
         /// The format "number digest [chain]" is both a checkpoint line and the RPC text, so it
         /// must stay in step with TryParse.
         /// </summary>
@@ -358,7 +377,7 @@ namespace DvergrQuartermaster
         /// A missing destination is a plain move. Otherwise Replace is tried up to three times, 10
         /// ms apart, while both files exist. The third failure propagates.
         /// </summary>
-        internal static void Replace(string source, string destination, string backup)
+        internal static void Replace(string source, string destination, string backup = null)
         {
             if (!File.Exists(destination))
             {

@@ -1589,7 +1589,7 @@ namespace DvergrQuartermaster
                 record();
                 durable = localOnly
                     ? CharacterSaveCheckpoint.SaveLocalAndVerify(player)
-                    : CharacterSaveCheckpoint.SaveAndVerify(player);
+                    : CharacterSaveCheckpoint.SaveAndVerify(player, false);
                 return durable ? ReceiptSave.Saved : ReceiptSave.Pending;
             }
             finally
@@ -1909,7 +1909,7 @@ namespace DvergrQuartermaster
                 if (VaultStackTransfer.PlanRearrangement(
                         Snapshot!, item, target, amount,
                         out int amountAccepted) ==
-                    VaultRearrangementPlan.Outcome.Rejected)
+                    VaultStackTransfer.Rearrangement.Blocked)
                 {
                     TellDeposit(player, "Choose a slot with room, or pick up the whole stack to swap.");
                     return;

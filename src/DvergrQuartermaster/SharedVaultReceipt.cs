@@ -7,6 +7,12 @@ using System.Security.Cryptography;
 namespace DvergrQuartermaster
 {
     /// <summary>
+    /// What the server did with a shared deposit. It travels as a byte in the journal and the RPCs;
+    /// only Accepted and Returned are settled.
+    /// </summary>
+    internal enum VaultTransferOutcome : byte { Retry, Accepted, Returned }
+
+    /// <summary>
     /// Pending withdrawal receipt: the nonce, the serialized item bytes, and whether those bytes
     /// are a batch payload rather than a single item.
     /// </summary>

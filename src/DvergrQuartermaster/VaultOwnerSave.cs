@@ -27,7 +27,7 @@ namespace DvergrQuartermaster
         /// </summary>
         internal static string Key(long world, string marker)
         {
-            return $"sampledev.dvergrquartermaster.vault/{world}/{marker}";
+            return $"solrenia.dvergrquartermaster.vault/{world}/{marker}";
         }
 
         /// <summary>
