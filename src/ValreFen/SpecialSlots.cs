@@ -168,7 +168,7 @@ static class SpecialSlots
 
     // Free-space queries on the local player's inventory ignore items held in the dedicated rows.
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.GetEmptySlots))]
-    static class EmptySlotsPatch
+    internal static class EmptySlotsPatch
     {
         static void Postfix(Inventory __instance, ref int __result)
         {
@@ -177,7 +177,7 @@ static class SpecialSlots
     }
 
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.HaveEmptySlot))]
-    static class HasSpacePatch
+    internal static class HasSpacePatch
     {
         static void Postfix(Inventory __instance, ref bool __result)
         {
@@ -186,7 +186,7 @@ static class SpecialSlots
     }
 
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.SlotsUsedPercentage))]
-    static class FillPercentagePatch
+    internal static class FillPercentagePatch
     {
         static void Postfix(Inventory __instance, ref float __result)
         {
@@ -197,7 +197,7 @@ static class SpecialSlots
     }
 
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.CanAddItem), typeof(ItemDrop.ItemData), typeof(int))]
-    static class CanAddPatch
+    internal static class CanAddPatch
     {
         static void Postfix(Inventory __instance, ItemDrop.ItemData item, int stack, ref bool __result)
         {
@@ -211,7 +211,7 @@ static class SpecialSlots
     }
 
     [HarmonyPatch(typeof(Player), "Update")]
-    static class MigrationPatch
+    internal static class MigrationPatch
     {
         static void Postfix(Player __instance)
         {
@@ -254,7 +254,7 @@ static class SpecialSlots
 
     // Remembers which humanoid is currently validating its inventory.
     [HarmonyPatch(typeof(Humanoid), "DropInvalidItems")]
-    static class ValidatePositionsPatch
+    internal static class ValidatePositionsPatch
     {
         static void Prefix(Humanoid __instance, out Humanoid __state)
         {
@@ -269,7 +269,7 @@ static class SpecialSlots
 
     // During that validation, a player's items in the dedicated rows are not dropped.
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.DropItem), typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int))]
-    static class KeepValidatedSlotsPatch
+    internal static class KeepValidatedSlotsPatch
     {
         /// <summary>
         /// Returning false skips the drop.
@@ -280,7 +280,7 @@ static class SpecialSlots
 
     // Equipped gear of the local player moves into the equipment row.
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.EquipItem))]
-    static class EquipPatch
+    internal static class EquipPatch
     {
         static void Postfix(Humanoid __instance, ItemDrop.ItemData item, bool __result)
         {
@@ -291,7 +291,7 @@ static class SpecialSlots
 
     // Items from the dedicated rows get real cells in new rows of the grave inventory.
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveInventoryToGrave))]
-    static class GravePatch
+    internal static class GravePatch
     {
         static void Postfix(Inventory __instance, Inventory original)
         {
@@ -313,7 +313,7 @@ static class SpecialSlots
     // Dropping an item from a dedicated row onto an occupied grid cell: a full quick-slot stack
     // swaps within the same inventory; other such drops are refused.
     [HarmonyPatch(typeof(InventoryGrid), "DropItem")]
-    static class SafeSwapPatch
+    internal static class SafeSwapPatch
     {
         static bool Prefix(InventoryGrid __instance, Inventory fromInventory, ItemDrop.ItemData item,
                            int amount, Vector2i pos, ref bool __result)

@@ -291,3 +291,18 @@ internal static class CaveEncounters
         }
     }
 }
+
+internal static class CaveObjects
+{
+    internal static string GetPrefabName(this GameObject gameObject) => Utils.GetPrefabName(gameObject);
+
+    /// <summary>
+    /// Whether the object and each parent up to the root are active, whatever the root's own state.
+    /// </summary>
+    internal static bool IsEnabledInheirarcy(this GameObject gameObject, GameObject root)
+    {
+        for (Transform node = gameObject.transform; node != null && node.gameObject != root; node = node.parent)
+            if (!node.gameObject.activeSelf) return false;
+        return true;
+    }
+}

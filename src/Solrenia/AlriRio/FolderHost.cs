@@ -7,6 +7,18 @@ using UnityEngine;
 
 namespace Solrenia.AlriRio;
 
+/// <summary>
+/// What the building code needs from the plug-in that hosts it: its log, its asset files and the
+/// scene's prefab list.
+/// </summary>
+internal interface IModHost
+{
+    ManualLogSource Log { get; }
+    byte[] ReadAsset(string path);
+    bool HasAsset(string path);
+    void AddPrefabs(ZNetScene scene, IEnumerable<GameObject> prefabs);
+}
+
 internal sealed class FolderHost : IModHost
 {
     private readonly ManualLogSource log;

@@ -2,6 +2,18 @@ using UnityEngine;
 
 namespace Solrenia.AlriRio
 {
+    /// <summary>
+    /// What a furnace mounted on a vehicle reads from the vehicle's engine.
+    /// </summary>
+    internal interface IFurnacePower
+    {
+        bool IsBurning { get; }
+        bool Occupied { get; }
+        bool HasFuel { get; }
+        bool Marine { get; }
+        float EngineLoad { get; }
+    }
+
     // A seated operator can drive or refuel a small craft; never both at once.
     public sealed class Gyrocopter : MonoBehaviour, IFurnacePower
     {

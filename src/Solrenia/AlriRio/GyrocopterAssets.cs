@@ -59,7 +59,7 @@ internal static class GyrocopterAssets
         // Both adds check first, so repeated Register calls never duplicate the piece or the scene
         // prefab.
         if (!pieces.Contains(prefab)) pieces.Add(prefab);
-        if (scene.GetPrefab(prefab.name) != prefab) host.AddPrefabs(scene, prefab);
+        if (scene.GetPrefab(prefab.name) != prefab) host.AddPrefabs(scene, new[] { prefab });
     }
     private static GameObject Build(ObjectDB db, GameObject stock, Smelter kiln, CraftingStation forge)
     {
@@ -114,7 +114,7 @@ internal static class GyrocopterAssets
         if (sampleContainer != null)
         { hopper.m_bkg = sampleContainer.m_bkg; hopper.m_openEffects = sampleContainer.m_openEffects; hopper.m_closeEffects = sampleContainer.m_closeEffects; hopper.m_destroyedLootPrefab = sampleContainer.m_destroyedLootPrefab; }
         GyrocopterArt.Build(db, built.transform, host, hopper, flight, out Transform rotor, out GameObject flame);
-        flight.Configure(pilot, rider, hopper, rotor, flame, marine: false);
+        flight.Configure(pilot, rider, hopper, rotor, flame, onWater: false);
         return built;
     }
     private static void AddChassisCollider(Transform root, string name, Vector3 position, Vector3 size)
