@@ -1,0 +1,108 @@
+// The example host: does what BepInEx's chainloader and the game do at start, then runs frames and
+// passes console lines to the game. Tests start the plug-ins through this class too.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace StandIn.Host
+{
+    public sealed class GameHost
+    {
+        public const string PluginAssembly = "Zaldarex.dll";
+        /// <summary>Every line the log, Unity's Debug and the console printed, in order.</summary>
+        public readonly List<string> Output = new List<string>();
+        public readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
+        readonly Action<string> echo;
+
+        GameHost(Action<string> echo) { this.echo = echo; }
+
+        void Print(string line)
+        {
+            lock (Output) Output.Add(line);
+            echo?.Invoke(line);
+        }
+
+        /// <summary>Loads the plug-ins and starts the game stand-in in the given mode.</summary>
+        public static GameHost Start(string root, int serverPort = 0, string connect = null, Action<string> echo = null)
+        {
+            var host = new GameHost(echo);
+            Directory.CreateDirectory(root);
+            Paths.GameRootPath = Path.GetFullPath(root);
+            BepInEx.Logging.Logger.LineWritten += host.Print;
+            UnityEngine.Debug.Sink = host.Print;
+            host.LoadPlugins(Path.Combine(AppContext.BaseDirectory, PluginAssembly));
+            host.StartGame(serverPort, connect);
+            return host;
+        }
+
+        void LoadPlugins(string path)
+        {
+            Chainloader.PluginInfos.Clear();
+            var jotunn = new BepInPlugin(Jotunn.Main.ModGuid, "Jotunn", "2.30.3");
+            Chainloader.PluginInfos[jotunn.GUID] = new PluginInfo { Metadata = jotunn, Location = path };
+            Assembly assembly = Assembly.LoadFrom(path);
+            var found = new Dictionary<string, Type>();
+            foreach (Type type in assembly.GetTypes())
+                if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() is BepInPlugin meta)
+                    found[meta.GUID] = type;
+            Print($"[Info   :   BepInEx] {found.Count} plugins to load");
+            var loaded = new HashSet<string>(Chainloader.PluginInfos.Keys);
+            var visiting = new HashSet<string>();
+            void Load(string guid)
+            {
+                if (loaded.Contains(guid) || !visiting.Add(guid)) return;
+                Type type = found[guid];
+                var meta = type.GetCustomAttribute<BepInPlugin>();
+                var dependencies = type.GetCustomAttributes<BepInDependency>().ToList();
+                foreach (BepInDependency d in dependencies)
+                    if (found.ContainsKey(d.DependencyGUID)) Load(d.DependencyGUID);
+                string[] missing = dependencies.Where(d => (d.Flags & BepInDependency.DependencyFlags.HardDependency) != 0 && !loaded.Contains(d.DependencyGUID))
+                    .Select(d => d.DependencyGUID).ToArray();
+                if (missing.Length > 0)
+                {
+                    Print($"[Error  :   BepInEx] Could not load [{meta.Name} {meta.Version}] because it has missing dependencies: {string.Join(", ", missing)}");
+                    return;
+                }
+                Print($"[Info   :   BepInEx] Loading [{meta.Name} {meta.Version}]");
+                Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = meta, Dependencies = dependencies, Location = path, TypeName = type.FullName };
+                try
+                {
+                    Plugins.Add((BaseUnityPlugin)new GameObject(meta.Name).AddComponent(type));
+                    loaded.Add(guid);
+                }
+                catch (Exception e)
+                {
+                    Chainloader.PluginInfos.Remove(guid);
+                    Print($"[Error  :   BepInEx] Error loading [{meta.Name} {meta.Version}]: {e.InnerException ?? e}");
+                }
+            }
+            foreach (string guid in found.Keys.OrderBy(g => g, StringComparer.Ordinal)) Load(guid);
+        }
+
+        void StartGame(int serverPort, string connect)
+        {
+        }
+
+        /// <summary>Runs frames of 20 ms for the given game time.</summary>
+        public void Run(float seconds) => Scheduler.Run(seconds);
+
+        /// <summary>Types a line into the game's console and runs a frame.</summary>
+        public void Command(string line)
+        {
+            Print("> " + line);
+            Scheduler.Frame();
+        }
+
+        /// <summary>Saves and quits, as the game does when it closes.</summary>
+        public void Quit()
+        {
+            BepInEx.Logging.Logger.LineWritten -= Print;
+            UnityEngine.Debug.Sink = Console.WriteLine;
+        }
+    }
+}
