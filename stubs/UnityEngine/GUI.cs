@@ -17,8 +17,10 @@ namespace UnityEngine
         internal static bool Take(string label)
         {
             if (label != null) Drawn.Add(label);
-            return label != null && pressing.Remove(label);
+            // A press on a disabled control is used up without effect, as a click on it would be.
+            return label != null && pressing.Remove(label) && GUI.enabled;
         }
+        internal static void Show(string text) { if (text != null) Drawn.Add(text); }
         internal static void Draw(List<MonoBehaviour> behaviours)
         {
             pressing = new HashSet<string>(pressed);
@@ -27,5 +29,48 @@ namespace UnityEngine
             foreach (MonoBehaviour b in behaviours) if (b.isActiveAndEnabled) b.Send("OnGUI");
             foreach (string left in pressing) pressed.Add(left);
         }
+    }
+
+    public class GUIStyle { }
+    public class GUISkin { public GUIStyle box { get; } = new GUIStyle(); }
+    public sealed class GUILayoutOption { }
+
+    public static class GUI
+    {
+        public delegate void WindowFunction(int id);
+        public static bool enabled { get; set; } = true;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static GUISkin skin { get; } = new GUISkin();
+        public static void Box(Rect position, string text) => GUIStandIn.Show(text);
+        /// <summary>Shows the window's title and runs its contents at once.</summary>
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
+        {
+            GUIStandIn.Show(text);
+            func(id);
+            return clientRect;
+        }
+    }
+
+    public static class GUILayout
+    {
+        static readonly GUILayoutOption option = new GUILayoutOption();
+        public static GUILayoutOption Width(float width) => option;
+        public static GUILayoutOption Height(float height) => option;
+        public static GUILayoutOption ExpandWidth(bool expand) => option;
+        public static GUILayoutOption ExpandHeight(bool expand) => option;
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginVertical(params GUILayoutOption[] options) { }
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
+        public static void EndVertical() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
+        public static void EndScrollView() { }
+        public static void Space(float pixels) { }
+        public static void Label(string text, params GUILayoutOption[] options) => GUIStandIn.Show(text);
+        public static bool Button(string text, params GUILayoutOption[] options) => GUIStandIn.Take(text);
+        /// <summary>Flips the value when the toggle with this label is pressed.</summary>
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUIStandIn.Take(text) ? !value : value;
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
     }
 }

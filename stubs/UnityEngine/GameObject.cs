@@ -83,7 +83,7 @@ namespace UnityEngine
                 ReplaceTransform(t);
                 return t;
             }
-            foreach (RequireComponent r in type.GetCustomAttributes<RequireComponent>(true)) { }
+            foreach (RequireComponent r in type.GetCustomAttributes<RequireComponent>(true)) if (GetComponent(r.required) == null) AddComponent(r.required);
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             if (c is Behaviour b && activeInHierarchy) b.Wake(true);
@@ -168,13 +168,17 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            Vector3 size = type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(1, 2, 1)
+                : type == PrimitiveType.Plane ? new Vector3(10, 0, 10) : type == PrimitiveType.Quad ? new Vector3(1, 1, 0) : Vector3.one;
+            Mesh mesh = Mesh.Box(type.ToString(), size);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>();
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<BoxCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
             }
             return go;
         }
