@@ -38,6 +38,12 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must match the texture size.");
             Array.Copy(colors, pixels, colors.Length);
         }
+        public Color GetPixel(int x, int y)
+        {
+            Color32 c = pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+            return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        }
+        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
         internal void MarkNonReadable() => isReadable = false;
     }
