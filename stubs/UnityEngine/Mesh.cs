@@ -12,7 +12,7 @@ namespace UnityEngine
         [SerializeField] int[][] subMeshes = { new int[0] };
         [SerializeField] Bounds meshBounds;
 
-        public Rendering.IndexFormat indexFormat { get; set; }
+        [field: SerializeField] public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get => meshBounds; set => meshBounds = value; }
         public Vector3[] vertices { get => (Vector3[])vertexArray.Clone(); set { vertexArray = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector2[] uv { get => (Vector2[])uvArray.Clone(); set => uvArray = (Vector2[])value.Clone(); }
