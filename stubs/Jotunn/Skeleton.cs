@@ -1,8 +1,5 @@
 // Stand-in for Jotunn, the Valheim modding library: type skeleton, filled in by the files beside it.
 namespace Jotunn { public static partial class Main { public const string ModGuid = "com.jotunn.jotunn"; } }
-namespace Jotunn.Managers { public partial class PrefabManager { } }
-namespace Jotunn.Entities { public partial class CustomPiece { } }
-namespace Jotunn.Configs { public partial class PieceConfig { } }
 namespace Jotunn.Utils
 {
     public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod, OnlySyncWhenInstalled }
@@ -16,4 +13,3 @@ namespace Jotunn.Utils
     }
 }
 namespace Jotunn.Extensions { static class Placeholder { } }
-namespace SoftReferenceableAssets { static class Placeholder { } }
