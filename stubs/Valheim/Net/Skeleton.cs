@@ -6,18 +6,16 @@ public partial class ZNetPeer { }
 public partial class ZDO { }
 public partial struct ZDOID { }
 public partial class ZDOMan { }
+public partial class World { }
 public partial class ZRpc { }
 public partial class ZRoutedRpc { }
 public partial class ZNetView : UnityEngine.MonoBehaviour { }
 public partial class ZoneSystem : UnityEngine.MonoBehaviour { }
 public partial class PlayerProfile { }
 public static partial class SaveSystem { }
-public enum SaveDataType { }
 public static partial class FileHelpers { }
-public enum GlobalKeys { }
 public partial class Game : UnityEngine.MonoBehaviour { }
 public partial struct Vector2i { }
 public static partial class Utils { }
 public partial class Localization { }
-namespace Splatform { static class Placeholder { } }
-namespace GUIFramework { public partial class GuiInputField : TMPro.TMP_Text { } }
+namespace GUIFramework { public partial class GuiInputField : TMPro.TMP_InputField { } }
