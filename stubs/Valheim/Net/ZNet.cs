@@ -66,7 +66,7 @@ public partial class ZNet : MonoBehaviour
     World m_world;
     readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     TcpListener m_listener;
-    double m_netTime = 2040.0;
+    double m_netTime;
     float m_netTimeSent;
     ZDOID m_characterID = ZDOID.None;
     internal byte[] m_zoneData;
