@@ -211,6 +211,7 @@ public partial class Inventory
         item.m_crafterID = crafterID;
         item.m_crafterName = crafterName;
         item.m_pickedUp = pickedUp;
+        item.m_durability = item.GetMaxDurability(quality);
         item.m_worldLevel = (byte)Game.m_worldLevel;
         ItemDrop.ItemData last = null;
         while (stack > 0)

@@ -193,9 +193,41 @@ public partial class InventoryGui : MonoBehaviour
         if (group) group.SetActive(true);
     }
 
-    /// <summary>Crafts the recipe at the player's station when the player has its requirements.</summary>
+    /// <summary>The recipe picked in the crafting list.</summary>
+    public Recipe m_selectedRecipe;
+
+    public void OnCraftPressed()
+    {
+        if (Player.m_localPlayer && m_selectedRecipe) DoCrafting(Player.m_localPlayer);
+    }
+
+    /// <summary>Crafts the selected recipe: needs its station (at its level) and its resources, which it takes from the bag.</summary>
     void DoCrafting(Player player)
     {
+        Recipe recipe = m_selectedRecipe;
+        Inventory inventory = player.GetInventory();
+        CraftingStation needed = recipe.GetRequiredStation(1);
+        CraftingStation current = player.GetCurrentCraftingStation();
+        if (needed && (!current || current.m_name != needed.m_name || current.GetLevel() < recipe.GetRequiredStationLevel(1)))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_missingstation");
+            return;
+        }
+        foreach (Piece.Requirement requirement in recipe.m_resources)
+            if (requirement.m_resItem && inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) < requirement.GetAmount(1))
+            {
+                player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+                return;
+            }
+        if (!inventory.CanAddItem(recipe.m_item.gameObject, recipe.m_amount))
+        {
+            player.Message(MessageHud.MessageType.Center, "$inventory_full");
+            return;
+        }
+        foreach (Piece.Requirement requirement in recipe.m_resources)
+            if (requirement.m_resItem) inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(1));
+        inventory.AddItem(recipe.m_item.gameObject.name, recipe.m_amount, 1, 0, player.GetPlayerID(), player.GetPlayerName());
+        if (current) current.m_craftItemDoneEffects.Create(current.transform.position, Quaternion.identity);
     }
 }
 

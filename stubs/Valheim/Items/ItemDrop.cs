@@ -13,9 +13,8 @@ public partial class ItemDrop : MonoBehaviour
     void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject.name)) : null;
-        if (!m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = prefab;
-        if (prefab && prefab != gameObject && prefab.TryGetComponent(out ItemDrop source)) m_itemData.m_shared = source.m_itemData.m_shared;
+        if (!m_itemData.m_dropPrefab && ObjectDB.instance)
+            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject.name));
         if (m_nview && m_nview.IsValid() && m_nview.GetZDO().GetInt("stack") > 0) LoadFromZDO(m_itemData, m_nview.GetZDO());
     }
 
