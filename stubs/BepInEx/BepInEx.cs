@@ -97,7 +97,7 @@ namespace BepInEx.Logging
         internal static void Write(LogLevel level, string source, object data)
         {
             string line = $"[{level,-7}:{source,10}] {data}";
-            if (LineWritten != null) LineWritten(line); else Console.WriteLine(line);
+            if (LineWritten != null) LineWritten(line); else System.Console.WriteLine(line);
         }
     }
 }

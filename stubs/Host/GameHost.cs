@@ -102,7 +102,7 @@ namespace StandIn.Host
         public void Quit()
         {
             BepInEx.Logging.Logger.LineWritten -= Print;
-            UnityEngine.Debug.Sink = Console.WriteLine;
+            UnityEngine.Debug.Sink = System.Console.WriteLine;
         }
     }
 }

@@ -6,7 +6,7 @@ namespace UnityEngine
     public static class Debug
     {
         /// <summary>Where Unity's log lines go; the host prints them.</summary>
-        public static Action<string> Sink = Console.WriteLine;
+        public static Action<string> Sink = System.Console.WriteLine;
         public static void Log(object message) => Sink("[Info   : Unity Log] " + message);
         public static void LogWarning(object message) => Sink("[Warning: Unity Log] " + message);
         public static void LogError(object message) => Sink("[Error  : Unity Log] " + message);

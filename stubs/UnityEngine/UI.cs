@@ -102,6 +102,8 @@ namespace UnityEngine.UI
         public Selectable selectOnRight { get; set; }
     }
 
+    public class Scrollbar : Selectable { [field: SerializeField] public float value { get; set; } }
+
     public class Selectable : EventSystems.UIBehaviour
     {
         [field: SerializeField] public bool interactable { get; set; } = true;
@@ -160,6 +162,8 @@ namespace TMPro
         [field: UnityEngine.SerializeField] public bool enableAutoSizing { get; set; }
         public float alpha { get => color.a; set { UnityEngine.Color c = color; c.a = value; color = c; } }
     }
+
+    public class TextMeshProUGUI : TMP_Text { }
 
     public class TMP_InputField : UnityEngine.UI.Selectable
     {

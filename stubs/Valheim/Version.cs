@@ -11,10 +11,7 @@ public struct GameVersion : System.IEquatable<GameVersion>
     public override string ToString() => $"{m_major}.{m_minor}.{m_patch}";
 }
 
-public static class Version
+public static partial class Version
 {
-    /// <summary>Versions of the item data layout that Inventory.Save writes.</summary>
-    public enum Item { Current = 108 }
-    public static readonly Item m_itemDataVersion = Item.Current;
     public static GameVersion CurrentVersion { get; } = new GameVersion(1, 0, 31);
 }

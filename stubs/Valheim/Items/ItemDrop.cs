@@ -251,7 +251,7 @@ public partial class ItemDrop : MonoBehaviour
     }
 }
 
-public partial class Version
+public static partial class Version
 {
     public enum Item { Initial = 100, CraftingInfo = 104, WorldLevel = 106, PickedUp = 108, Current = 110 }
     public static Item m_itemDataVersion = Item.Current;

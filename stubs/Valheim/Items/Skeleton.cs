@@ -48,4 +48,3 @@ public partial class Chat : Terminal { }
 public partial class Menu : UnityEngine.MonoBehaviour { }
 public partial class BuildUi : UnityEngine.MonoBehaviour { }
 public partial class TextInput : UnityEngine.MonoBehaviour { }
-public partial class Version { }
