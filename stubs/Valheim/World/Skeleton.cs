@@ -27,3 +27,20 @@ public partial class TerrainOp : UnityEngine.MonoBehaviour { }
 public partial class EnemyHud : UnityEngine.MonoBehaviour { }
 public partial class TeleportWorld : UnityEngine.MonoBehaviour { }
 public partial interface IDoodadController { }
+public partial class SEMan { }
+public partial class Skills : UnityEngine.MonoBehaviour { }
+public partial class Demister : UnityEngine.MonoBehaviour { }
+public partial class AnimalAI : BaseAI { }
+public partial class Tameable : UnityEngine.MonoBehaviour { }
+public partial class Room : UnityEngine.MonoBehaviour { }
+public partial class Location : UnityEngine.MonoBehaviour { }
+public partial class Teleport : UnityEngine.MonoBehaviour { }
+public partial class RandomSpawn : UnityEngine.MonoBehaviour { }
+public partial class Ship : UnityEngine.MonoBehaviour { }
+public partial class WorldGenerator { }
+public partial class EnvSetup { }
+public partial class SpawnSystemList : UnityEngine.MonoBehaviour { }
+public partial class SpawnPrefab : UnityEngine.MonoBehaviour { }
+public partial class SpawnOnDamaged : UnityEngine.MonoBehaviour { }
+public partial class PersistentEventSystem : UnityEngine.MonoBehaviour { }
+public partial class ZSyncAnimation : UnityEngine.MonoBehaviour { }

@@ -1,0 +1,105 @@
+// Stand-in for Valheim's world layout and environment (Heightmap biomes, WorldGenerator, EnvMan day/night and weather).
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Heightmap
+{
+    [System.Flags]
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+    [System.Flags]
+    public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
+
+    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point);
+    public Biome GetBiome(Vector3 point) => FindBiome(point);
+}
+
+/// <summary>The world's biomes lie in rings around the centre: Meadows within 1 km, then Black Forest, Swamp,
+/// Mountain, Plains and Mistlands a kilometre each, Ocean to 7 km, then Ash Lands in the south and the Deep North.</summary>
+public partial class WorldGenerator
+{
+    public static WorldGenerator instance { get; } = new WorldGenerator();
+
+    static readonly Heightmap.Biome[] rings = { Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain, Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.Ocean };
+
+    public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
+    public Heightmap.Biome GetBiome(float x, float z)
+    {
+        int ring = (int)(Mathf.Sqrt(x * x + z * z) / 1000f);
+        if (ring < rings.Length) return rings[ring];
+        return z < 0f ? Heightmap.Biome.AshLands : Heightmap.Biome.DeepNorth;
+    }
+
+    /// <summary>Lower is denser forest, from 0 to 2.</summary>
+    public static float GetForestFactor(Vector3 point) => Mathf.PerlinNoise(point.x * 0.004f, point.z * 0.004f) * 2f;
+    public static bool InForest(Vector3 point) => GetForestFactor(point) < 1.15f;
+}
+
+public partial class EnvSetup
+{
+    public string m_name = "";
+    public bool m_isWet;
+    public bool m_alwaysDark;
+    public GameObject[] m_psystems = new GameObject[0];
+}
+
+/// <summary>Time of day and day count from the network time; the weather is a named environment.</summary>
+public partial class EnvMan
+{
+    public static EnvMan instance;
+    public long m_dayLengthSec = 1800;
+    public Light m_dirLight;
+    public List<EnvSetup> m_environments = new List<EnvSetup>();
+    EnvSetup m_currentEnv;
+    string m_forceEnv = "";
+
+    void Awake()
+    {
+        instance = this;
+        if (!m_dirLight)
+        {
+            var sun = new GameObject("Directional Light");
+            sun.transform.SetParent(transform, false);
+            m_dirLight = sun.AddComponent<Light>();
+        }
+        if (m_environments.Count == 0)
+        {
+            m_environments.Add(new EnvSetup { m_name = "Clear" });
+            m_environments.Add(new EnvSetup { m_name = "Rain", m_isWet = true });
+            m_environments.Add(new EnvSetup { m_name = "ThunderStorm", m_isWet = true });
+            m_environments.Add(new EnvSetup { m_name = "Misty", m_psystems = new[] { new GameObject("Mist") } });
+            m_environments.Add(new EnvSetup { m_name = "SnowStorm", m_psystems = new[] { new GameObject("SnowStorm") } });
+        }
+        m_currentEnv = m_environments[0];
+    }
+
+    void OnDestroy() { if (instance == this) instance = null; }
+
+    void Update()
+    {
+        m_currentEnv = m_environments.Find(env => env.m_name == m_forceEnv) ?? m_environments[0];
+        float day = GetDayFraction();
+        float sun = Mathf.Clamp01(Mathf.Sin((day - 0.25f) * Mathf.PI * 2f) + 0.5f);
+        m_dirLight.color = Color.white;
+        m_dirLight.intensity = m_currentEnv.m_alwaysDark ? 0.1f : Mathf.Lerp(0.15f, 1.2f, sun);
+    }
+
+    static double Now => ZNet.instance ? ZNet.instance.GetTimeSeconds() : Time.timeAsDouble;
+
+    /// <summary>The fraction of the current day passed, 0 at midnight.</summary>
+    public float GetDayFraction() => (float)(Now % m_dayLengthSec / m_dayLengthSec);
+    public int GetDay() => GetDay(Now);
+    public int GetDay(double time) => (int)(time / m_dayLengthSec);
+    public double GetMorningStartSec(int day) => day * (double)m_dayLengthSec + m_dayLengthSec * 0.25;
+    public bool IsDay() => !IsNightTime();
+    bool IsNightTime() { float f = GetDayFraction(); return f < 0.25f || f >= 0.75f; }
+    public static bool IsNight() => instance && instance.IsNightTime();
+    public static bool IsDaylight() => instance && !instance.IsNightTime() && !instance.GetCurrentEnvironment().m_alwaysDark;
+    public static bool IsWet() => instance && instance.GetCurrentEnvironment().m_isWet;
+
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+    public void SetForceEnvironment(string env)
+    {
+        m_forceEnv = env ?? "";
+        m_currentEnv = m_environments.Find(e => e.m_name == m_forceEnv) ?? m_environments[0];
+    }
+}
