@@ -136,13 +136,7 @@ public partial class Aoe : MonoBehaviour
     {
         if (m_useAttackSettings && m_hitData != null) return m_hitData.m_damage;
         HitData.DamageTypes damage = m_damage;
-        if (itemQuality > 1)
-        {
-            HitData.DamageTypes extra = m_damagePerLevel;
-            extra.Modify(itemQuality - 1);
-            damage.m_damage += extra.m_damage; damage.m_blunt += extra.m_blunt; damage.m_slash += extra.m_slash; damage.m_pierce += extra.m_pierce;
-            damage.m_fire += extra.m_fire; damage.m_frost += extra.m_frost; damage.m_lightning += extra.m_lightning; damage.m_poison += extra.m_poison; damage.m_spirit += extra.m_spirit;
-        }
+        if (itemQuality > 1) damage.Add(m_damagePerLevel, itemQuality - 1);
         return damage;
     }
 

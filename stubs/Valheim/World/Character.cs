@@ -72,6 +72,9 @@ public partial class Character
     protected bool ViewValid() => m_nview && m_nview.IsValid();
     public ZNetView GetZNetView() => m_nview;
     public ZDOID GetZDOID() => ViewValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public long GetOwner() => ViewValid() ? m_nview.GetZDO().GetOwner() : 0L;
+    public bool InCutscene() => false;
+    public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
     public bool IsOwner() => !m_nview || !m_nview.IsValid() || m_nview.IsOwner();
 
     public virtual bool IsPlayer() => false;

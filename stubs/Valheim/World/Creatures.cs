@@ -11,6 +11,7 @@ public partial class BaseAI
 {
     public float m_viewRange = 30f;
     public float m_moveSpeed = 3f;
+    public EffectList m_idleSound = new EffectList();
     protected ZNetView m_nview;
     protected Character m_character;
     protected Character m_targetCreature;

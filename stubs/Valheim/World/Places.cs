@@ -113,8 +113,10 @@ public partial class TerrainOp : MonoBehaviour
     public Settings m_settings = new Settings();
     public GameObject m_spawnOnPlaced;
 
+    /// <summary>Paints the ground it was placed on; there is no terrain mesh to level or raise.</summary>
     void Start()
     {
+        if (m_settings.m_paintCleared) Heightmap.PaintCleared(transform.position, m_settings.m_paintRadius, m_settings.m_square);
         if (m_spawnOnPlaced) Instantiate(m_spawnOnPlaced, transform.position, Quaternion.identity);
     }
 }

@@ -43,6 +43,9 @@ public partial class Player
     protected bool m_teleporting;
     protected bool m_debugFly;
     protected int m_inventoryHeight;
+    protected CraftingStation m_currentStation;
+    protected bool m_noPlacementCost;
+    protected readonly HashSet<string> m_knownMaterial = new HashSet<string>();
 
     protected override void Awake()
     {
@@ -88,7 +91,17 @@ public partial class Player
     public override bool InDodge() => m_dodgeTimer > 0f;
     public bool IsCrouching() => m_crouching;
     public override bool IsEncumbered() => m_inventory.GetTotalWeight() > GetMaxCarryWeight();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxCarryWeight() => 300f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetJogSpeedFactor() => 1f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetRunSpeedFactor() => 1f;
+
+    public bool NoCostCheat() => m_noPlacementCost;
+    public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
+    public bool IsMaterialKnown(string sharedName) => m_knownMaterial.Contains(sharedName);
+    public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
     public override bool IsDead() => ViewValid() ? m_nview.GetZDO().GetBool(ZDOVars.s_dead) : m_dead;
     protected override void OnDeath()
     {
@@ -146,6 +159,7 @@ public partial class Player
             if (takeInput && ZInput.GetButtonDown("Use") && m_hovering) Interact(m_hovering, false, false);
             if (m_doodadController != null && !m_doodadController.IsValid()) StopDoodadControl();
         }
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);
         AutoPickup(dt);
         UpdateBiome(dt);
         UpdateDodge(dt);
@@ -158,7 +172,7 @@ public partial class Player
         if (IsDead() || m_attached || IsSwimming() || m_moveDir.sqrMagnitude <= 0f) return;
         float dt = Time.fixedDeltaTime;
         m_running = CheckRun(m_moveDir, dt);
-        m_currentSpeed = m_running ? m_runSpeed : m_crouching ? m_walkSpeed : (m_walkSpeed + m_runSpeed) * 0.5f;
+        m_currentSpeed = m_running ? m_runSpeed * GetRunSpeedFactor() : m_crouching ? m_walkSpeed : (m_walkSpeed + m_runSpeed) * 0.5f * GetJogSpeedFactor();
         transform.position += m_moveDir.normalized * (m_currentSpeed * dt);
     }
 
@@ -252,6 +266,7 @@ public partial class Player
         ItemDrop drop = go ? go.GetComponent<ItemDrop>() : null;
         if (!drop || !m_inventory.CanAddItem(drop.m_itemData)) return false;
         if (!m_inventory.AddItem(drop.m_itemData)) return false;
+        AddKnownItem(drop.m_itemData);
         if (ZNetScene.instance && go.GetComponent<ZNetView>()) ZNetScene.instance.Destroy(go);
         else Object.Destroy(go);
         return true;
@@ -356,7 +371,7 @@ public partial class Player
         if (m_selectedPiece && !m_buildPieces.m_pieces.Contains(m_selectedPiece.gameObject)) m_selectedPiece = null;
         if (!takeInput || !ZInput.GetButtonDown("Attack") || !m_selectedPiece) return;
         if (m_selectedPiece.m_repairPiece) { Repair(tool, m_selectedPiece); return; }
-        if (TryPlacePiece(m_selectedPiece)) UseStamina(tool.m_shared.m_attack != null ? tool.m_shared.m_attack.m_attackStamina : 0f);
+        if (TryPlacePiece(m_selectedPiece) && !NoCostCheat()) UseStamina(tool.m_shared.m_attack != null ? tool.m_shared.m_attack.m_attackStamina : 0f);
     }
 
     public Vector3 GetPlacementPoint()
@@ -371,7 +386,7 @@ public partial class Player
     public bool TryPlacePiece(Piece piece)
     {
         if (!piece) return false;
-        if (!HaveRequirements(piece))
+        if (!NoCostCheat() && !HaveRequirements(piece))
         {
             Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
             return false;
@@ -379,7 +394,7 @@ public partial class Player
         GameObject placed = Object.Instantiate(piece.gameObject, GetPlacementPoint(), transform.rotation);
         Piece placedPiece = placed.GetComponent<Piece>();
         if (placedPiece) placedPiece.SetCreator(GetPlayerID());
-        ConsumeResources(piece.m_resources, 0, -1, 1);
+        if (!NoCostCheat()) ConsumeResources(piece.m_resources, 0, -1, 1);
         return true;
     }
 
@@ -417,6 +432,9 @@ public partial class Player
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckCanRemovePiece(Piece piece) => piece && piece.m_canBeRemoved;
 
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => false;
 
     // Save data
@@ -432,6 +450,8 @@ public partial class Player
         pkg.Write(m_customData.Count);
         foreach (KeyValuePair<string, string> pair in m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
         m_skills.Save(pkg);
+        pkg.Write(m_knownMaterial.Count);
+        foreach (string material in m_knownMaterial) pkg.Write(material);
     }
 
     public void Load(ZPackage pkg)
@@ -446,6 +466,8 @@ public partial class Player
         m_customData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
         m_skills.Load(pkg);
+        m_knownMaterial.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--) m_knownMaterial.Add(pkg.ReadString());
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray()) if (item.m_equipped) { item.m_equipped = false; EquipItem(item, false); }
     }
 }

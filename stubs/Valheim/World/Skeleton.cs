@@ -44,3 +44,5 @@ public partial class SpawnPrefab : UnityEngine.MonoBehaviour { }
 public partial class SpawnOnDamaged : UnityEngine.MonoBehaviour { }
 public partial class PersistentEventSystem : UnityEngine.MonoBehaviour { }
 public partial class ZSyncAnimation : UnityEngine.MonoBehaviour { }
+public partial class ZSyncTransform : UnityEngine.MonoBehaviour { public bool m_syncPosition = true, m_syncRotation = true, m_syncBodyVelocity; }
+public partial class Fish : UnityEngine.MonoBehaviour { }

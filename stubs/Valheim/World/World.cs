@@ -9,8 +9,39 @@ public partial class Heightmap
     [System.Flags]
     public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
 
+    public const float ZoneSize = 64f;
+    static readonly Dictionary<(int, int), Heightmap> s_heightmaps = new Dictionary<(int, int), Heightmap>();
+    readonly List<(Vector3 center, float radius, bool square)> m_cleared = new List<(Vector3, float, bool)>();
+
     public static Biome FindBiome(Vector3 point) => WorldGenerator.instance.GetBiome(point);
     public Biome GetBiome(Vector3 point) => FindBiome(point);
+
+    static (int, int) Zone(Vector3 point) => (Mathf.FloorToInt(point.x / ZoneSize + 0.5f), Mathf.FloorToInt(point.z / ZoneSize + 0.5f));
+
+    /// <summary>The terrain of the zone holding the point; made when first asked for.</summary>
+    public static Heightmap FindHeightmap(Vector3 point)
+    {
+        (int, int) zone = Zone(point);
+        if (s_heightmaps.TryGetValue(zone, out Heightmap found) && found) return found;
+        var go = new GameObject($"Heightmap {zone.Item1},{zone.Item2}");
+        go.transform.position = new Vector3(zone.Item1 * ZoneSize, 0f, zone.Item2 * ZoneSize);
+        return s_heightmaps[zone] = go.AddComponent<Heightmap>();
+    }
+
+    /// <summary>Marks ground as cleared (a path or road), in a circle or a square.</summary>
+    public static void PaintCleared(Vector3 center, float radius, bool square)
+    {
+        for (float x = -radius; x <= radius + ZoneSize; x += ZoneSize)
+            for (float z = -radius; z <= radius + ZoneSize; z += ZoneSize)
+            {
+                Heightmap map = FindHeightmap(center + new Vector3(Mathf.Min(x, radius), 0f, Mathf.Min(z, radius)));
+                if (!map.m_cleared.Contains((center, radius, square))) map.m_cleared.Add((center, radius, square));
+            }
+    }
+
+    public bool IsCleared(Vector3 point) => m_cleared.Exists(c => c.square
+        ? Mathf.Abs(point.x - c.center.x) <= c.radius && Mathf.Abs(point.z - c.center.z) <= c.radius
+        : Utils.DistanceXZ(point, c.center) <= c.radius);
 }
 
 /// <summary>The world's biomes lie in rings around the centre: Meadows within 1 km, then Black Forest, Swamp,
