@@ -167,11 +167,15 @@ public partial class Character
         else Destroy(gameObject);
     }
 
+    /// <summary>Swimming: below the water surface by the swim depth with no ground underfoot.</summary>
     void UpdateWater()
     {
-        m_waterLevel = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
-        m_swimming = m_tolerateWater && transform.position.y < m_waterLevel - m_swimDepth;
+        m_waterLevel = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : -10000f;
+        float y = transform.position.y;
+        m_swimming = m_tolerateWater && y < m_waterLevel - m_swimDepth && GroundHeight() < y - 0.05f;
     }
+
+    float GroundHeight() => ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(transform.position) : 0f;
 
     public bool IsOnGround() => m_groundContact;
     public bool IsSwimming() => m_swimming;
@@ -184,15 +188,14 @@ public partial class Character
     public void UpdateGroundContact(float dt)
     {
         float y = transform.position.y;
-        float ground = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(transform.position) : 0f;
-        m_groundContact = y <= ground + 0.05f || IsSwimming();
+        m_groundContact = y <= GroundHeight() + 0.05f || IsSwimming();
         if (!m_groundContact)
         {
             m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, y);
             return;
         }
         float fall = Mathf.Max(0f, m_maxAirAltitude - y);
-        float damage = fall > 4f ? Mathf.Clamp01((fall - 4f) / 16f) * 100f : 0f;
+        float damage = !(fall > 4f) ? 0f : Mathf.Clamp01((fall - 4f) / 16f) * 100f;
         m_maxAirAltitude = y;
         m_lastGroundTouch = 0f;
         if (damage <= 0f || IsSwimming() || !IsOwner()) return;
