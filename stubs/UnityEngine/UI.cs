@@ -193,6 +193,7 @@ namespace TMPro
             set { string next = Limit(value); if (next == this.value) return; this.value = next; onValueChanged.Invoke(next); }
         }
         public void SetTextWithoutNotify(string input) => value = Limit(input);
+        public void ActivateInputField() => focused = true;
         public void DeactivateInputField()
         {
             if (!focused) return;

@@ -52,6 +52,14 @@ public static class ZDOVars
     public static readonly int s_permitted = "permitted".GetStableHashCode();
     public static readonly int s_plantTime = "plantTime".GetStableHashCode();
     public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_text = "text".GetStableHashCode();
+    public static readonly int s_state = "state".GetStableHashCode();
+    public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
+    public static readonly int s_queued = "queued".GetStableHashCode();
+    public static readonly int s_accTime = "accTime".GetStableHashCode();
+    public static readonly int s_ammo = "ammo".GetStableHashCode();
+    public static readonly int s_ammoType = "ammoType".GetStableHashCode();
 }
 
 public static class ZDOExtraData

@@ -59,6 +59,7 @@ public partial class ZNetView : MonoBehaviour
     }
 
     public ZDO GetZDO() => m_zdo;
+    public void Destroy() => ZNetScene.instance.Destroy(gameObject);
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public void ResetZDO() { if (m_zdo != null) views.Remove(m_zdo.m_uid); m_zdo = null; }
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();

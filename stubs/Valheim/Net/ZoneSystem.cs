@@ -24,6 +24,8 @@ public partial class ZoneSystem : MonoBehaviour
         public string m_prefabName = "";
         public SoftReferenceableAssets.SoftReference<GameObject> m_prefab;
         public Heightmap.Biome m_biome;
+        public Heightmap.BiomeArea m_biomeArea = Heightmap.BiomeArea.Everything;
+        public bool m_inForest;
         public int m_quantity;
         public bool m_prioritized;
         public bool m_unique;
