@@ -102,6 +102,8 @@ namespace Jotunn.Managers
             return clone;
         }
 
+        public void AddPrefab(GameObject prefab) => AddPrefab(new CustomPrefab(prefab, false));
+
         public void AddPrefab(CustomPrefab customPrefab)
         {
             GameObject prefab = customPrefab?.Prefab;

@@ -14,6 +14,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public bool m_autoDestroyEmpty;
     public ZNetView m_rootObjectOverride;
     public Vagon m_wagon;
+    public float m_hoverOffset;
     public GameObject m_destroyedLootPrefab;
     public GameObject m_open;
     public GameObject m_closed;

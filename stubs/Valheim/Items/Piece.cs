@@ -156,9 +156,9 @@ public partial class WearNTear : MonoBehaviour
     public GameObject m_worn;
     public GameObject m_broken;
     public GameObject m_wet;
-    public GameObject m_snow;
-    public GameObject m_snowWorn;
-    public GameObject m_snowBroken;
+    public Renderer m_snow;
+    public Renderer m_snowWorn;
+    public Renderer m_snowBroken;
     public GameObject[] m_fragmentRoots = new GameObject[0];
     public Vector3 m_comOffset;
     public Action m_onDestroyed;

@@ -6,6 +6,8 @@ using UnityEngine;
 
 public static class StringExtensionMethods
 {
+    public static string RemoveRichTextTags(this string text) => System.Text.RegularExpressions.Regex.Replace(text, "<[^>]*>", "");
+
     /// <summary>FNV-1a over the UTF-16 code units: the same value in every process and session.</summary>
     public static int GetStableHashCode(this string str)
     {

@@ -75,6 +75,11 @@ public partial class ZPackage
         if (length < 0 || length > stream.Length - stream.Position) throw new EndOfStreamException("Byte array length " + length + " exceeds the package.");
         return reader.ReadBytes(length);
     }
+    public byte[] ReadByteArray(int num)
+    {
+        if (num < 0 || num > stream.Length - stream.Position) throw new EndOfStreamException("Byte array length " + num + " exceeds the package.");
+        return reader.ReadBytes(num);
+    }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public void ReadPackage(ref ZPackage pkg) => pkg = ReadPackage();
     public ZDOID ReadZDOID() => new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
