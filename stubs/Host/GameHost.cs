@@ -86,6 +86,34 @@ namespace StandIn.Host
 
         void StartGame(int serverPort, string connect)
         {
+            Terminal.Printed = Print;
+            var main = new GameObject("_GameMain");
+            main.AddComponent<ObjectDB>();
+            main.AddComponent<ZNetScene>();
+            Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
+            foreach (Type ui in new[] { typeof(GameCamera), typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(StoreGui),
+                typeof(Console), typeof(Chat), typeof(Menu), typeof(TextInput), typeof(Minimap), typeof(EnemyHud) })
+                new GameObject(ui.Name).AddComponent(ui);
+            Game.SetProfile("player", FileHelpers.FileSource.Local);
+            main.AddComponent<Game>();
+            if (connect != null)
+            {
+                string[] address = connect.Split(':');
+                ZNet.Connect(address[0], int.Parse(address[1]));
+            }
+            else if (serverPort > 0) ZNet.StartServer(serverPort, "world");
+            else ZNet.StartSinglePlayer("world");
+            main.AddComponent<ZNet>();
+            main.AddComponent<ZoneSystem>();
+            main.AddComponent<EnvMan>();
+            main.AddComponent<RandEventSystem>();
+            Jotunn.Managers.ZoneManager.RaiseVanillaLocationsAvailable();
+            Player player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, 31f, 0f), Quaternion.identity).GetComponent<Player>();
+            PlayerProfile profile = Game.instance.GetPlayerProfile();
+            player.SetPlayerID(profile.GetPlayerID(), profile.GetName());
+            player.SetLocalPlayer();
+            profile.LoadPlayerData(player);
+            Scheduler.Frame();
         }
 
         /// <summary>Runs frames of 20 ms for the given game time.</summary>
@@ -95,12 +123,14 @@ namespace StandIn.Host
         public void Command(string line)
         {
             Print("> " + line);
+            global::Console.instance.TryRunCommand(line);
             Scheduler.Frame();
         }
 
         /// <summary>Saves and quits, as the game does when it closes.</summary>
         public void Quit()
         {
+            if (ZNet.instance) ZNet.instance.Save(true);
             BepInEx.Logging.Logger.LineWritten -= Print;
             UnityEngine.Debug.Sink = System.Console.WriteLine;
         }

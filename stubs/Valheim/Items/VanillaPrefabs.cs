@@ -322,6 +322,10 @@ static class VanillaPrefabs
         TerrainPiece("path", hoe, level: false, smooth: true, raise: false);
         TerrainPiece("cultivate", cultivator, level: false, smooth: false, raise: false);
 
+        GameObject player = Net("Player");
+        player.layer = LayerMask.NameToLayer("character");
+        player.AddComponent<Player>();
+
         foreach (string name in Creatures)
         {
             GameObject creature = Net(name);
