@@ -1,17 +1,55 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using StandIn.Host;
 using Xunit;
 
 namespace Zaldarex.Tests
 {
-    /// <summary>Starts the plug-ins through the example host in a fresh root folder.</summary>
+    /// <summary>
+    /// The plug-ins keep static state, as under BepInEx, so one test process starts them once: every
+    /// in-process test shares that host. A test that needs another start (other config, a second
+    /// peer) runs the example host as a process of its own.
+    /// </summary>
     internal static class Fixture
     {
-        internal static GameHost Start()
+        static GameHost shared;
+
+        internal static GameHost Start() => shared ??= GameHost.Start(NewRoot());
+
+        internal static string NewRoot() => Path.Combine(Path.GetTempPath(), "zaldarex-tests", Guid.NewGuid().ToString("N"));
+
+        /// <summary>Writes a plug-in's config file before a start: (section, key, value) lines.</summary>
+        internal static void WriteConfig(string root, string guid, params (string Section, string Key, string Value)[] entries)
         {
-            string root = Path.Combine(Path.GetTempPath(), "zaldarex-tests", Guid.NewGuid().ToString("N"));
-            return GameHost.Start(root);
+            string dir = Path.Combine(root, "BepInEx", "config");
+            Directory.CreateDirectory(dir);
+            var lines = new List<string>();
+            foreach (var (section, key, value) in entries) { lines.Add($"[{section}]"); lines.Add($"{key} = {value}"); }
+            File.AppendAllLines(Path.Combine(dir, guid + ".cfg"), lines);
+        }
+
+        /// <summary>Starts the example host as a process; returns it with standard input open.</summary>
+        internal static Process Launch(string root, params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+            info.ArgumentList.Add("--root");
+            info.ArgumentList.Add(root);
+            foreach (string arg in args) info.ArgumentList.Add(arg);
+            return Process.Start(info);
+        }
+
+        /// <summary>Runs the example host to the end of the given input and returns what it printed.</summary>
+        internal static string Run(string root, string[] input, params string[] args)
+        {
+            using Process host = Launch(root, args);
+            foreach (string line in input) host.StandardInput.WriteLine(line);
+            host.StandardInput.Close();
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+            return output;
         }
     }
 

@@ -1,6 +1,4 @@
-using System.IO;
 using System.Linq;
-using StandIn.Host;
 using Xunit;
 
 namespace Zaldarex.Tests
@@ -18,8 +16,21 @@ namespace Zaldarex.Tests
             Assert.Contains("ZALDAREX Tweaks (Jalmefen QoL) 0.9.4", loading[1]);
             Assert.Contains("Dvergr Banker", loading[2]);
             Assert.DoesNotContain(host.Output, l => l.Contains("could not be enabled") || l.StartsWith("[Error"));
-            foreach (string module in new[] { "Roads", "RoadCarry", "SafeStamina", "SprintStamina", "FallDamage", "WildDifficulty", "DedicatedInventory", "StationFill" })
+            foreach (string module in new[] { "Roads", "RoadCarry", "SafeStamina", "SprintStamina", "FallDamage", "WildDifficulty",
+                "WildDifficultyState", "Exploration", "ReplacementSync", "SharedMap", "Swimming", "QuickSlots", "EquipmentSlots",
+                "EquipmentPanel", "DedicatedInventory", "StationFill", "StorageGridLayout", "Wisp", "Farming", "MagnetTrinket",
+                "StorageRune", "RaidRune" })
                 Assert.Contains(host.Output, l => l.EndsWith("] " + module + " ready."));
+        }
+
+        [Fact]
+        public void AModuleTurnedOffInConfigStandsDownAtStart()
+        {
+            string root = Fixture.NewRoot();
+            Fixture.WriteConfig(root, "com.quabebex.valrefen", ("FallDamage", "Enabled", "false"));
+            string output = Fixture.Run(root, new string[0]);
+            Assert.Contains("FallDamage disabled in config.", output);
+            Assert.Contains("Roads ready.", output);
         }
     }
 }

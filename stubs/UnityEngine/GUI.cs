@@ -26,7 +26,7 @@ namespace UnityEngine
             pressing = new HashSet<string>(pressed);
             pressed.Clear();
             Drawn.Clear();
-            foreach (MonoBehaviour b in behaviours) if (b.isActiveAndEnabled) b.Send("OnGUI");
+            foreach (MonoBehaviour b in behaviours) if (b.isActiveAndEnabled) b.StandInSend("OnGUI");
             foreach (string left in pressing) pressed.Add(left);
         }
     }

@@ -25,7 +25,7 @@ namespace UnityEngine
         {
             this.name = name;
             ownTransform = new Transform();
-            ownTransform.Attach(this);
+            ownTransform.StandInAttach(this);
             Live.Add(this);
         }
 
@@ -46,7 +46,7 @@ namespace UnityEngine
             selfActive = value;
             if (!was && activeInHierarchy) Woken(false);
             else if (was && !activeInHierarchy)
-                foreach (MonoBehaviour b in GetComponentsInChildren<MonoBehaviour>(true)) b.Send("OnDisable");
+                foreach (MonoBehaviour b in GetComponentsInChildren<MonoBehaviour>(true)) b.StandInSend("OnDisable");
         }
 
         // Awake (once) and OnEnable for every behaviour that is now active in the tree.
@@ -54,7 +54,7 @@ namespace UnityEngine
         {
             if (!activeInHierarchy) return;
             foreach (Component c in components.ToList())
-                if (c is Behaviour b && !b.destroyed) b.Wake(fresh);
+                if (c is Behaviour b && !b.destroyed) b.StandInWake(fresh);
             foreach (Transform child in ownTransform.children.ToList())
                 if (child.gameObject.selfActive) child.gameObject.Woken(fresh);
         }
@@ -85,14 +85,14 @@ namespace UnityEngine
             }
             foreach (RequireComponent r in type.GetCustomAttributes<RequireComponent>(true)) if (GetComponent(r.required) == null) AddComponent(r.required);
             var c = (Component)Activator.CreateInstance(type, true);
-            c.Attach(this);
-            if (c is Behaviour b && activeInHierarchy) b.Wake(true);
+            c.StandInAttach(this);
+            if (c is Behaviour b && activeInHierarchy) b.StandInWake(true);
             return c;
         }
 
         internal void RemoveComponent(Component c)
         {
-            if (c is MonoBehaviour b) { if (b.isActiveAndEnabled) b.Send("OnDisable"); b.Send("OnDestroy"); }
+            if (c is MonoBehaviour b) { if (b.isActiveAndEnabled) b.StandInSend("OnDisable"); b.StandInSend("OnDestroy"); }
             c.destroyed = true;
             components.Remove(c);
         }
@@ -157,11 +157,11 @@ namespace UnityEngine
 
         public void SendMessage(string method, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
-            foreach (MonoBehaviour b in GetComponents<MonoBehaviour>()) b.Send(method);
+            foreach (MonoBehaviour b in GetComponents<MonoBehaviour>()) b.StandInSend(method);
         }
         public void SendMessage(string method, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
-            foreach (MonoBehaviour b in GetComponents<MonoBehaviour>()) b.Send(method, value);
+            foreach (MonoBehaviour b in GetComponents<MonoBehaviour>()) b.StandInSend(method, value);
         }
 
         public static GameObject Find(string name) => Live.FirstOrDefault(g => g && g.name == name && g.activeInHierarchy);
@@ -196,13 +196,13 @@ namespace UnityEngine
         public string tag { get => owner.tag; set => owner.tag = value; }
         public bool CompareTag(string t) => owner.CompareTag(t);
 
-        internal void Attach(GameObject go)
+        internal void StandInAttach(GameObject go)
         {
             owner = go;
             if (!go.components.Contains(this)) go.components.Add(this);
         }
         // Copies the state a stand-in component keeps outside serialized fields.
-        internal virtual void CopyState(Component to, Dictionary<object, object> map) { }
+        internal virtual void StandInCopyState(Component to, Dictionary<object, object> map) { }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
@@ -233,22 +233,22 @@ namespace UnityEngine
                 if (isEnabled == value) return;
                 isEnabled = value;
                 if (!(this is MonoBehaviour b) || !awoken || owner == null || !owner.activeInHierarchy) return;
-                b.Send(value ? "OnEnable" : "OnDisable");
+                b.StandInSend(value ? "OnEnable" : "OnDisable");
             }
         }
         public bool isActiveAndEnabled => isEnabled && owner != null && owner.activeInHierarchy && !destroyed;
-        internal void Wake(bool fresh)
+        internal void StandInWake(bool fresh)
         {
             if (!(this is MonoBehaviour b)) { awoken = true; return; }
-            if (!awoken) { awoken = true; b.Send("Awake"); }
-            if (isEnabled && !destroyed && owner.activeInHierarchy) b.Send("OnEnable");
+            if (!awoken) { awoken = true; b.StandInSend("Awake"); }
+            if (isEnabled && !destroyed && owner.activeInHierarchy) b.StandInSend("OnEnable");
         }
     }
 
     public class MonoBehaviour : Behaviour
     {
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
-        internal static MethodInfo Find(Type type, string name)
+        internal static MethodInfo StandInFind(Type type, string name)
         {
             if (methods.TryGetValue((type, name), out MethodInfo m)) return m;
             for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -256,10 +256,10 @@ namespace UnityEngine
                     .FirstOrDefault(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethod);
             return methods[(type, name)] = m;
         }
-        internal bool Has(string name) => Find(GetType(), name) != null;
-        internal object Send(string name, object arg = null)
+        internal bool StandInHas(string name) => StandInFind(GetType(), name) != null;
+        internal object StandInSend(string name, object arg = null)
         {
-            MethodInfo m = Find(GetType(), name);
+            MethodInfo m = StandInFind(GetType(), name);
             if (m == null) return null;
             try
             {
@@ -276,11 +276,11 @@ namespace UnityEngine
 
         public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine) => Scheduler.Start(this, routine);
-        public Coroutine StartCoroutine(string method) => StartCoroutine((IEnumerator)Send(method));
+        public Coroutine StartCoroutine(string method) => StartCoroutine((IEnumerator)StandInSend(method));
         public void StopCoroutine(Coroutine routine) => Scheduler.Stop(routine);
         public void StopCoroutine(IEnumerator routine) => Scheduler.Stop(this, routine);
         public void StopAllCoroutines() => Scheduler.StopAll(this);
-        public void Invoke(string method, float delay) => Scheduler.Later(delay, () => { if (this) Send(method); }, this, method);
+        public void Invoke(string method, float delay) => Scheduler.Later(delay, () => { if (this) StandInSend(method); }, this, method);
         public void InvokeRepeating(string method, float delay, float rate) => Scheduler.Repeat(this, method, delay, rate);
         public void CancelInvoke() => Scheduler.Cancel(this, null);
         public void CancelInvoke(string method) => Scheduler.Cancel(this, method);

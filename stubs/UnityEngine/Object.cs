@@ -127,7 +127,7 @@ namespace UnityEngine
             {
                 if (c is Transform) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType(), true);
-                copy.Attach(clone);
+                copy.StandInAttach(clone);
                 map[c] = copy;
             }
             foreach (Transform child in source.transform.children.ToList())
@@ -158,7 +158,7 @@ namespace UnityEngine
         {
             foreach (FieldInfo f in Serialized(from.GetType())) f.SetValue(to, Copy(f.GetValue(from), map));
             if (from is Behaviour b) ((Behaviour)to).enabled = b.enabled;
-            if (from is Component fc && to is Component tc) fc.CopyState(tc, map);
+            if (from is Component fc && to is Component tc) fc.StandInCopyState(tc, map);
         }
 
         internal static object Copy(object value, Dictionary<object, object> map)

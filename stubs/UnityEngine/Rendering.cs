@@ -253,7 +253,7 @@ namespace UnityEngine
         [SerializeField] LOD[] lods = new LOD[0];
         public LOD[] GetLODs() => lods.Select(l => new LOD(l.screenRelativeTransitionHeight, (Renderer[])l.renderers?.Clone())).ToArray();
         public void SetLODs(LOD[] levels) => lods = levels.ToArray();
-        internal override void CopyState(Component to, Dictionary<object, object> map) =>
+        internal override void StandInCopyState(Component to, Dictionary<object, object> map) =>
             ((LODGroup)to).lods = lods.Select(l => new LOD(l.screenRelativeTransitionHeight,
                 l.renderers?.Select(r => r is object && map.TryGetValue(r, out object c) ? (Renderer)c : r).ToArray())).ToArray();
     }

@@ -98,7 +98,7 @@ namespace UnityEngine
         internal static void Later(float delay, Action action, MonoBehaviour owner = null, string method = null) =>
             calls.Add(new Call { at = Time.time + delay, action = action, owner = owner, method = method });
         internal static void Repeat(MonoBehaviour owner, string method, float delay, float rate) =>
-            calls.Add(new Call { at = Time.time + delay, action = () => { if (owner) owner.Send(method); }, owner = owner, method = method, rate = Math.Max(rate, 0.001f) });
+            calls.Add(new Call { at = Time.time + delay, action = () => { if (owner) owner.StandInSend(method); }, owner = owner, method = method, rate = Math.Max(rate, 0.001f) });
         internal static void Cancel(MonoBehaviour owner, string method) => calls.RemoveAll(c => ReferenceEquals(c.owner, owner) && (method == null || c.method == method));
         internal static bool IsInvoking(MonoBehaviour owner, string method) => calls.Any(c => ReferenceEquals(c.owner, owner) && c.method == method);
 
@@ -113,10 +113,10 @@ namespace UnityEngine
             Time.time += delta;
             Time.frameCount++;
             foreach (MonoBehaviour b in Active().ToList())
-                if (!b.started && b.isActiveAndEnabled) { b.started = true; b.Send("Start"); }
+                if (!b.started && b.isActiveAndEnabled) { b.started = true; b.StandInSend("Start"); }
             foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" })
                 foreach (MonoBehaviour b in Active().ToList())
-                    if (b.isActiveAndEnabled && b.started) b.Send(message);
+                    if (b.isActiveAndEnabled && b.started) b.StandInSend(message);
             foreach (Call call in calls.ToList())
             {
                 if (call.at > Time.time || !calls.Contains(call)) continue;
@@ -128,7 +128,7 @@ namespace UnityEngine
                 if (c.finished || !c.owner || !c.owner.gameObject.activeInHierarchy) { routines.Remove(c); c.finished = true; continue; }
                 if (Ready(c) && !Step(c)) routines.Remove(c);
             }
-            GUIStandIn.Draw(Active().Where(b => b.Has("OnGUI")).ToList());
+            GUIStandIn.Draw(Active().Where(b => b.StandInHas("OnGUI")).ToList());
         }
 
         /// <summary>Runs frames until <paramref name="seconds"/> of game time have passed.</summary>

@@ -164,7 +164,7 @@ namespace UnityEngine
             corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
         }
         public void ForceUpdateRectTransforms() { }
-        internal override void CopyState(Component to, Dictionary<object, object> map)
+        internal override void StandInCopyState(Component to, Dictionary<object, object> map)
         {
             var t = (RectTransform)to;
             t.anchorMin = anchorMin; t.anchorMax = anchorMax; t.pivot = pivot; t.sizeDelta = sizeDelta;

@@ -119,7 +119,7 @@ namespace UnityEngine.UI
         [field: SerializeField] public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
         // A copied button keeps the click handlers set up on its original, as a prefab's do.
-        internal override void CopyState(Component to, Dictionary<object, object> map) => ((Button)to).onClick.listeners.AddRange(onClick.listeners);
+        internal override void StandInCopyState(Component to, Dictionary<object, object> map) => ((Button)to).onClick.listeners.AddRange(onClick.listeners);
     }
 
     public class ScrollRect : EventSystems.UIBehaviour
