@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-static class VanillaPrefabs
+static partial class VanillaPrefabs
 {
     static Transform root;
     static readonly Dictionary<string, GameObject> items = new Dictionary<string, GameObject>();
@@ -337,7 +337,27 @@ static class VanillaPrefabs
 
         foreach (var gear in Gear)
             if (gear.Cost.Length > 0) Recipe(gear.Name, gear.Station == "" ? null : stations[gear.Station], gear.Cost);
+        BuildSpawning();
+        BuildMap();
+        BuildSlots();
+        BuildStations();
+        BuildRunes();
+        BuildBuilding();
+        BuildCarts();
+        BuildBanker();
+        BuildMovement();
     }
+
+    // Further vanilla content, one part per group of jobs (VanillaPrefabs.<Part>.cs).
+    static partial void BuildSpawning();
+    static partial void BuildMap();
+    static partial void BuildSlots();
+    static partial void BuildStations();
+    static partial void BuildRunes();
+    static partial void BuildBuilding();
+    static partial void BuildCarts();
+    static partial void BuildBanker();
+    static partial void BuildMovement();
 
     static GameObject Child(GameObject parent, string name)
     {
