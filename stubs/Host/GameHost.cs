@@ -108,7 +108,7 @@ namespace StandIn.Host
             main.AddComponent<EnvMan>();
             main.AddComponent<RandEventSystem>();
             Jotunn.Managers.ZoneManager.RaiseVanillaLocationsAvailable();
-            Player player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, 31f, 0f), Quaternion.identity).GetComponent<Player>();
+            Player player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f), Quaternion.identity).GetComponent<Player>();
             PlayerProfile profile = Game.instance.GetPlayerProfile();
             player.SetPlayerID(profile.GetPlayerID(), profile.GetName());
             player.SetLocalPlayer();

@@ -125,8 +125,8 @@ public partial class ZoneSystem : MonoBehaviour
             height = hit.point.y;
             return true;
         }
-        height = 0f;
-        return false;
+        height = WorldGenerator.instance.GetHeight(p.x, p.z);
+        return true;
     }
 
     public float GetGroundHeight(Vector3 p) => FindFloor(p, out float height) ? height : 0f;

@@ -120,6 +120,7 @@ public partial class Player
 
     public override float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
+    public void AddStamina(float v) => m_stamina = Mathf.Min(m_maxStamina, m_stamina + v);
     public float GetStaminaPercentage() => m_maxStamina > 0f ? m_stamina / m_maxStamina : 0f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

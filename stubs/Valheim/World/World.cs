@@ -60,6 +60,9 @@ public partial class WorldGenerator
         return z < 0f ? Heightmap.Biome.AshLands : Heightmap.Biome.DeepNorth;
     }
 
+    /// <summary>The bare land is flat, 2 m above the water; the ocean floor lies 20 m below it.</summary>
+    public float GetHeight(float x, float z) => GetBiome(x, z) == Heightmap.Biome.Ocean ? 10f : 32f;
+
     /// <summary>Lower is denser forest, from 0 to 2.</summary>
     public static float GetForestFactor(Vector3 point) => Mathf.PerlinNoise(point.x * 0.004f, point.z * 0.004f) * 2f;
     public static bool InForest(Vector3 point) => GetForestFactor(point) < 1.15f;
