@@ -96,6 +96,15 @@ namespace StandIn.Host
                 new GameObject(ui.Name).AddComponent(ui);
             Game.SetProfile("player", FileHelpers.FileSource.Local);
             main.AddComponent<Game>();
+            StartSession(serverPort, connect);
+            Print("[Message:   BepInEx] Chainloader startup complete");
+        }
+
+        GameObject session;
+
+        /// <summary>Starts a world session as the game's menu does: single player, a server, or a client of 127.0.0.1:PORT.</summary>
+        void StartSession(int serverPort, string connect)
+        {
             if (connect != null)
             {
                 string[] address = connect.Split(':');
@@ -103,10 +112,11 @@ namespace StandIn.Host
             }
             else if (serverPort > 0) ZNet.StartServer(serverPort, "world");
             else ZNet.StartSinglePlayer("world");
-            main.AddComponent<ZNet>();
-            main.AddComponent<ZoneSystem>();
-            main.AddComponent<EnvMan>();
-            main.AddComponent<RandEventSystem>();
+            session = new GameObject("_Session");
+            session.AddComponent<ZNet>();
+            session.AddComponent<ZoneSystem>();
+            session.AddComponent<EnvMan>();
+            session.AddComponent<RandEventSystem>();
             Jotunn.Managers.ZoneManager.RaiseVanillaLocationsAvailable();
             Player player = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f), Quaternion.identity).GetComponent<Player>();
             PlayerProfile profile = Game.instance.GetPlayerProfile();
@@ -115,6 +125,21 @@ namespace StandIn.Host
             profile.LoadPlayerData(player);
             Scheduler.Frame();
         }
+
+        /// <summary>Logs out as the game does: saves, then ends the world session and its objects.</summary>
+        void EndSession()
+        {
+            if (ZNet.instance) ZNet.instance.Save(true);
+            foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>()) UnityEngine.Object.Destroy(view.gameObject);
+            UnityEngine.Object.Destroy(session);
+            Scheduler.Frame();
+        }
+
+        /// <summary>Leaves this world and joins the server at 127.0.0.1:PORT as a client.</summary>
+        public void Join(string address) { EndSession(); StartSession(0, address); }
+
+        /// <summary>Leaves the server and goes back to the single player world.</summary>
+        public void Leave() { EndSession(); StartSession(0, null); }
 
         /// <summary>Runs frames of 20 ms for the given game time.</summary>
         public void Run(float seconds) => Scheduler.Run(seconds);
@@ -130,7 +155,7 @@ namespace StandIn.Host
         /// <summary>Saves and quits, as the game does when it closes.</summary>
         public void Quit()
         {
-            if (ZNet.instance) ZNet.instance.Save(true);
+            EndSession();
             BepInEx.Logging.Logger.LineWritten -= Print;
             UnityEngine.Debug.Sink = System.Console.WriteLine;
         }

@@ -1,5 +1,6 @@
 // The example host's start: dotnet run --project stubs/Host -- [--root DIR] [--server PORT | --connect 127.0.0.1:PORT]
-using System;
+using System.Collections.Concurrent;
+using System.Threading;
 using StandIn.Host;
 
 string root = "run";
@@ -15,9 +16,15 @@ for (int i = 0; i + 1 < args.Length; i += 2)
         default: System.Console.Error.WriteLine("usage: Host [--root DIR] [--server PORT | --connect 127.0.0.1:PORT]"); return 2;
     }
 }
-GameHost host = GameHost.Start(root, server, connect, System.Console.WriteLine);
-host.Run(1f);
-string line;
-while ((line = System.Console.ReadLine()) != null) host.Command(line);
+GameHost host = GameHost.Start(root, server, connect, line => { lock (args) System.Console.WriteLine(line); });
+// Frames run in real time while standard input is read on its own thread; the end of input quits.
+var lines = new BlockingCollection<string>();
+new Thread(() => { string line; while ((line = System.Console.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+while (!lines.IsCompleted)
+{
+    while (lines.TryTake(out string line)) host.Command(line);
+    host.Run(0.02f);
+    Thread.Sleep(20);
+}
 host.Quit();
 return 0;
