@@ -85,6 +85,37 @@ namespace Zaldarex.Tests
         }
 
         [Fact]
+        public void AfterTheBiomeBossFallsAnOrdinaryThreatCostsLess()
+        {
+            Fixture.Start();
+            Stand(Field);
+            GameObject greydwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), Field + new Vector3(8f, 0f, 0f), Quaternion.identity);
+            try
+            {
+                Scheduler.Run(0.5f);
+                Assert.Equal(Me.m_runStaminaDrain, SprintCost(), 3);
+                ZoneSystem.instance.GlobalKeyAdd("defeated_eikthyr");
+                Scheduler.Run(0.5f);
+                Assert.Equal(Me.m_runStaminaDrain * 0.75f, SprintCost(), 3);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.defeated_eikthyr);
+                ZNetScene.instance.Destroy(greydwarf);
+            }
+        }
+
+        [Fact]
+        public void LegacyStaminaSettingsAreTheDefaults()
+        {
+            string root = Fixture.NewRoot();
+            Fixture.WriteConfig(root, "com.sampleauthor.trolltoll", ("1 - General", "Enabled", "false"));
+            string output = Fixture.Run(root, new string[0]);
+            Assert.Contains("SafeStamina disabled in config.", output);
+            Assert.Contains("SprintStamina ready.", output);
+        }
+
+        [Fact]
         public void OnlyTheLocalPlayersSafeFallIsScaled()
         {
             Fixture.Start();
