@@ -47,7 +47,8 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        /// <summary>Null as in batch mode; a caller may report a device, as a game client with a screen has.</summary>
+        public static Rendering.GraphicsDeviceType graphicsDeviceType { get; set; } = Rendering.GraphicsDeviceType.Null;
     }
 
     public static class Application

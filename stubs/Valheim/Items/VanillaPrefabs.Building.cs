@@ -1,4 +1,4 @@
-// Stand-in for Valheim's vanilla building art: the wood pieces' logs, planks, roof, gate door and snap points with their meshes and materials by name, their usage, and the stonecutter's iron cost.
+// Stand-in for Valheim's vanilla building art: the wood pieces' logs, planks, roof, gate door and snap points with their meshes and materials by name, their usage; the bow's arrow and the stonecutter's iron cost.
 using System.Linq;
 using UnityEngine;
 
@@ -90,6 +90,13 @@ static partial class VanillaPrefabs
         leaf.center = new Vector3(-0.8f, 0f, 0f);
         leaf.size = new Vector3(1.6f, 2f, 0.1f);
         Mesh(Child(door, "gate"), "wood_gate").GetComponent<MeshRenderer>().sharedMaterial = Art("fence_gate");
+
+        // The bow shoots an arrow.
+        GameObject arrow = Net("bow_projectile");
+        arrow.AddComponent<Projectile>();
+        Attack shot = Drop("Bow").m_itemData.m_shared.m_attack;
+        shot.m_attackType = Attack.AttackType.Projectile;
+        shot.m_attackProjectile = arrow;
 
         Drop("Iron").GetComponentInChildren<MeshRenderer>(true).sharedMaterial = Art("Iron");
         others["piece_stonecutter"].GetComponent<Piece>().m_resources = new[]

@@ -71,7 +71,9 @@ public partial class Attack
         Transform at = m_character.transform;
         GameObject shot = Object.Instantiate(m_attackProjectile, at.position + Vector3.up * 1.5f + at.forward, at.rotation);
         Projectile projectile = shot.GetComponent<Projectile>();
-        if (projectile) projectile.Setup(m_character, at.forward * m_projectileVel, 0f, null, m_weapon, null);
+        // The shot carries the weapon's damage in its hit data, as the game's attack does.
+        var hit = new HitData { m_damage = m_weapon.GetDamage(m_weapon.m_quality, m_weapon.m_worldLevel), m_skill = m_weapon.m_shared.m_skillType };
+        if (projectile) projectile.Setup(m_character, at.forward * m_projectileVel, 0f, hit, m_weapon, null);
     }
 }
 
