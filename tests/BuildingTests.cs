@@ -307,13 +307,13 @@ namespace Zaldarex.Tests
             // (the crop calendar, which would rule its growth, is off here).
             var seasons = (BepInEx.Configuration.ConfigEntry<bool>)host.Plugins.Single(p => p.Info.Metadata.GUID == "com.quabebex.obdero")
                 .Config[new BepInEx.Configuration.ConfigDefinition("Crop Seasons", "Enabled")];
-            seasons.Value = false;
             Vector3 at = new Vector3(20f, 31f, -20f);
             Plant plant = Place<Plant>("zaldarex_forage_seedling_raspberry", at);
             ZDO zdo = plant.GetComponent<ZNetView>().GetZDO();
             zdo.Set(ZDOVars.s_plantTime, (long)((ZNet.instance.GetTimeSeconds() - 1201.0) * System.TimeSpan.TicksPerSecond));
-            host.Run(0.1f);
-            seasons.Value = true;
+            seasons.Value = false;
+            try { host.Run(0.1f); }
+            finally { seasons.Value = true; }
             Assert.False(plant);
             Pickable patch = Object.FindObjectsOfType<Pickable>().Single(p => p.transform.position == at);
             Assert.StartsWith("zaldarex_forage_harvest_raspberry", patch.name);
