@@ -58,6 +58,7 @@ public partial class Humanoid
             case ItemDrop.ItemData.ItemType.Ammo: UnequipItem(m_ammoItem, false); m_ammoItem = item; break;
         }
         item.m_equipped = true;
+        if (item.m_shared.m_equipStatusEffect) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
         m_hiddenRightItem = m_hiddenLeftItem = null;
         m_inventory.Changed();
         return true;
@@ -83,6 +84,7 @@ public partial class Humanoid
         if (m_trinketItem == item) m_trinketItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
+        if (item.m_shared.m_equipStatusEffect) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect.NameHash());
         m_inventory.Changed();
     }
 
