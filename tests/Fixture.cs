@@ -16,7 +16,18 @@ namespace Zaldarex.Tests
     {
         static GameHost shared;
 
-        internal static GameHost Start() => shared ??= GameHost.Start(NewRoot());
+        internal static GameHost Start() => shared ??= StartShared();
+
+        /// <summary>Hauling is off by default and installs only when on at start: the shared host starts with it on
+        /// so its test can turn it on at runtime, then turns it off as the default has it.</summary>
+        static GameHost StartShared()
+        {
+            string root = NewRoot();
+            WriteConfig(root, "com.quabebex.valrefen", ("Hauling", "Enabled", "true"));
+            GameHost host = GameHost.Start(root);
+            BepInEx.Bootstrap.Chainloader.PluginInfos["com.quabebex.valrefen"].Instance.Config[new BepInEx.Configuration.ConfigDefinition("Hauling", "Enabled")].BoxedValue = false;
+            return host;
+        }
 
         internal static string NewRoot() => Path.Combine(Path.GetTempPath(), "zaldarex-tests", Guid.NewGuid().ToString("N"));
 

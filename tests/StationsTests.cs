@@ -118,5 +118,196 @@ namespace Zaldarex.Tests
             }
             finally { CleanUp(kiln, ward); }
         }
+            /// <summary>A character saved with one Wood on its way into the kiln logs in again (a new player object with
+        /// that saved data); the second of frames that follows; what its bag then holds.</summary>
+        static int Relog(GameObject kiln, long id)
+        {
+            var pending = new Inventory("Station deposit", null, 1, 1);
+            pending.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 1);
+            var saved = new ZPackage();
+            saved.Write(id); saved.Write(kiln.GetComponent<ZNetView>().GetZDO().m_uid); saved.Write(2);
+            pending.Save(saved);
+            Player old = Me;
+            Player again = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Yard, Quaternion.identity).GetComponent<Player>();
+            try
+            {
+                again.SetPlayerID(old.GetPlayerID(), old.GetPlayerName());
+                again.m_customData[DepositKey] = saved.GetBase64();
+                again.SetLocalPlayer();
+                Scheduler.Run(1.5f);
+                Assert.False(again.m_customData.ContainsKey(DepositKey));
+                return again.GetInventory().CountItems("$item_wood");
+            }
+            finally
+            {
+                old.SetLocalPlayer();
+                ZNetScene.instance.Destroy(again.gameObject);
+                Scheduler.Frame();
+            }
+        }
+
+        [Fact]
+        public void ADepositPendingAtLogoutIsNeitherLostNorDoubledByTheStationsReceipt()
+        {
+            Fixture.Start();
+            GameObject kiln = Build("charcoal_kiln");
+            ZDO zdo = kiln.GetComponent<ZNetView>().GetZDO();
+            string receipt = "seldaro.stationfill.receipt." + Me.GetPlayerID();
+            long id = DateTime.UtcNow.Ticks * 2;
+            try
+            {
+                Assert.Equal(0, Relog(kiln, id));
+                Assert.Equal(1, zdo.GetInt(ZDOVars.s_queued));
+                Assert.Equal(id, zdo.GetLong(receipt));
+
+                Assert.Equal(0, Relog(kiln, id));
+                Assert.Equal(1, zdo.GetInt(ZDOVars.s_queued));
+
+                zdo.Set(receipt, -(id + 1));
+                Assert.Equal(1, Relog(kiln, id + 1));
+                Assert.Equal(1, zdo.GetInt(ZDOVars.s_queued));
+            }
+            finally { CleanUp(kiln); }
+        }
+
+        [Fact]
+        public void TheWisplightClearsMistFurtherByTheBonusRadius()
+        {
+            Fixture.Start();
+            ConfigEntryBase bonus = Setting("Wisp", "BonusRadius"), wisp = Setting("Wisp", "Enabled");
+            Give("Demister", 1);
+            ItemDrop.ItemData light = Bag.GetItem("$item_demister");
+            try
+            {
+                Me.EquipItem(light);
+                Scheduler.Run(0.2f);
+                ParticleSystemForceField field = Object.FindObjectsOfType<Demister>().Single().m_forceField;
+                Assert.Equal(6f + 5f, field.endRange);
+                bonus.BoxedValue = 10f;
+                Scheduler.Run(0.2f);
+                Assert.Equal(6f + 10f, field.endRange);
+                wisp.BoxedValue = false;
+                Scheduler.Run(0.2f);
+                Assert.Equal(6f, field.endRange);
+            }
+            finally
+            {
+                bonus.BoxedValue = 5f;
+                wisp.BoxedValue = true;
+                Me.UnequipItem(light);
+                CleanUp();
+            }
+        }
+
+        static double PlantedAgo(Plant plant, double seconds)
+        {
+            double now = ZNet.instance.GetTimeSeconds() - seconds;
+            plant.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_plantTime, (long)(now * TimeSpan.TicksPerSecond));
+            return now;
+        }
+
+        static double GrowthLeft(Plant plant)
+        {
+            var match = System.Text.RegularExpressions.Regex.Match(plant.GetHoverText(), @"Growth time left: (\d+):(\d\d)");
+            Assert.True(match.Success, plant.GetHoverText());
+            return int.Parse(match.Groups[1].Value) * 60 + int.Parse(match.Groups[2].Value);
+        }
+
+        [Fact]
+        public void CropsGrowFasterAndShowTheirTimeLeftUnlessCropSeasonsControlsThem()
+        {
+            Fixture.Start();
+            ConfigEntryBase seasons = Setting("Crop Seasons", "Enabled", "com.quabebex.obdero"), farming = Setting("Farming", "Enabled");
+            GameObject carrot = Build("sapling_carrot");
+            Plant plant = carrot.GetComponent<Plant>();
+            double time = ZNet.instance.GetTimeSeconds();
+            try
+            {
+                farming.BoxedValue = false;
+                float vanilla = plant.GetGrowTime();
+                Assert.DoesNotContain("Growth time left", plant.GetHoverText());
+                farming.BoxedValue = true;
+                Assert.Equal(vanilla, plant.GetGrowTime());
+
+                seasons.BoxedValue = false;
+                Assert.Equal(vanilla / 2.5f, plant.GetGrowTime(), 3);
+                PlantedAgo(plant, 100);
+                Assert.Equal(Math.Ceiling(vanilla / 2.5 - 100), GrowthLeft(plant), 0);
+                PlantedAgo(plant, vanilla);
+                Assert.EndsWith("\nReady to grow", plant.GetHoverText());
+
+                seasons.BoxedValue = true;
+                ZNet.instance.SetNetTime(EnvMan.instance.GetMorningStartSec(29) + 600);
+                PlantedAgo(plant, 10);
+                Assert.EndsWith("\nWon't mature before winter", plant.GetHoverText());
+            }
+            finally
+            {
+                ZNet.instance.SetNetTime(time);
+                farming.BoxedValue = true;
+                seasons.BoxedValue = true;
+                CleanUp(carrot);
+            }
+        }
+
+        [Fact]
+        public void TheScytheHarvestsAWiderCircleOnlyWhenScaled()
+        {
+            Fixture.Start();
+            ConfigEntryBase radius = Setting("Farming", "ScytheRadiusMultiplier");
+            GameObject near = Build("Pickable_Carrot", 1.5f + 2f), far = Build("Pickable_Carrot", 1.5f + 4f);
+            Give("Scythe", 1);
+            ItemDrop.ItemData scythe = Bag.GetItem("$item_scythe");
+            bool Picked(GameObject crop) => crop.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_picked);
+            try
+            {
+                Me.EquipItem(scythe);
+                Assert.True(Me.StartAttack(null, false));
+                Assert.True(Picked(near));
+                Assert.False(Picked(far));
+
+                radius.BoxedValue = 2f;
+                Assert.True(Me.StartAttack(null, false));
+                Assert.True(Picked(far));
+                Assert.Equal(2.5f, scythe.m_shared.m_attack.m_harvestRadius);
+            }
+            finally
+            {
+                radius.BoxedValue = 1f;
+                Me.UnequipItem(scythe);
+                foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>())
+                    if (Utils.DistanceXZ(drop.transform.position, Yard) < 20f) ZNetScene.instance.Destroy(drop.gameObject);
+                CleanUp(near, far);
+            }
+        }
+
+        [Fact]
+        public void WithHaulingOnTheCartCountsAFractionOfItsCargoMass()
+        {
+            Fixture.Start();
+            ConfigEntryBase hauling = Setting("Hauling", "Enabled"), share = Setting("Hauling", "CargoMassMultiplier");
+            GameObject cart = Build("Cart", 4f);
+            Vagon vagon = cart.GetComponent<Vagon>();
+            try
+            {
+                vagon.m_container.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Iron"), 30);
+                Scheduler.Frame();
+                Assert.Equal(20f + 30f, vagon.GetMass());
+
+                hauling.BoxedValue = true;
+                Scheduler.Run(0.5f);
+                Assert.Equal(20f + 30f * 0.6f, vagon.GetMass(), 3);
+                share.BoxedValue = 0.25f;
+                Scheduler.Frame();
+                Assert.Equal(20f + 30f * 0.25f, vagon.GetMass(), 3);
+                Assert.Equal(1f, vagon.m_itemWeightMassFactor);
+            }
+            finally
+            {
+                hauling.BoxedValue = false;
+                share.BoxedValue = 0.6f;
+                CleanUp(cart);
+            }
+        }
     }
 }

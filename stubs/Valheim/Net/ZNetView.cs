@@ -50,7 +50,9 @@ public partial class ZNetView : MonoBehaviour
             m_zdo.SetRotation(transform.rotation);
             if (m_syncInitialScale) m_zdo.Set("scale", transform.localScale);
         }
-        if (m_zdo != null) views[m_zdo.m_uid] = this;
+        if (m_zdo == null) return;
+        views[m_zdo.m_uid] = this;
+        if (ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 
     void OnDestroy()
