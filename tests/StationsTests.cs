@@ -15,7 +15,8 @@ namespace Zaldarex.Tests
         static Player Me => Player.m_localPlayer;
         static Inventory Bag => Me.GetInventory();
 
-        static ConfigEntryBase Setting(string section, string key, string guid = Tweaks) => MovementTests.Setting(guid, section, key);
+        static ConfigEntryBase Setting(string section, string key, string guid = Tweaks) =>
+            BepInEx.Bootstrap.Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
 
         /// <summary>Puts the player in the yard facing +z and a piece 2.5 m in front of them.</summary>
         static GameObject Build(string prefab, float ahead = 2.5f)
@@ -118,7 +119,32 @@ namespace Zaldarex.Tests
             }
             finally { CleanUp(kiln, ward); }
         }
-            /// <summary>A character saved with one Wood on its way into the kiln logs in again (a new player object with
+            [Fact]
+        public void ShiftUseFillsAFireATurretAShieldGeneratorAndACookingStationOverAFire()
+        {
+            Fixture.Start();
+            foreach (var (prefab, item, given, left, stored) in new (string, string, int, int, Func<ZDO, float>)[]
+            {
+                ("fire_pit", "Wood", 10, 3, z => Mathf.CeilToInt(z.GetFloat(ZDOVars.s_fuel))),
+                ("piece_turret", "TurretBolt", 5, 0, z => z.GetInt(ZDOVars.s_ammo)),
+                ("piece_shieldgenerator", "Softtissue", 3, 0, z => z.GetFloat(ZDOVars.s_fuel)),
+                ("piece_cookingstation", "RawMeat", 3, 1, z => (z.GetString("slot0") != "" ? 1 : 0) + (z.GetString("slot1") != "" ? 1 : 0)),
+            })
+            {
+                GameObject station = Build(prefab);
+                GameObject fire = prefab == "piece_cookingstation" ? Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), station.transform.position, Quaternion.identity) : null;
+                try
+                {
+                    Give(item, given);
+                    Use(shift: true);
+                    Assert.Equal(left, Count(item));
+                    Assert.Equal(prefab == "fire_pit" ? 10f : given - left, stored(station.GetComponent<ZNetView>().GetZDO()));
+                }
+                finally { CleanUp(station, fire); }
+            }
+        }
+
+        /// <summary>A character saved with one Wood on its way into the kiln logs in again (a new player object with
         /// that saved data); the second of frames that follows; what its bag then holds.</summary>
         static int Relog(GameObject kiln, long id)
         {

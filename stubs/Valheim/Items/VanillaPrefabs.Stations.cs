@@ -8,7 +8,7 @@ static partial class VanillaPrefabs
         // The use points sit apart on the station's front (local -z), as on the game's models, so a player facing
         // a station hovers the nearest one.
         Place(others["smelter"].GetComponent<Smelter>().m_addOreSwitch, new Vector3(-0.5f, 1.5f, -1f));
-        Place(others["smelter"].GetComponent<Smelter>().m_addWoodSwitch, new Vector3(0.5f, 0.5f, -1f));
+        Place(others["smelter"].GetComponent<Smelter>().m_addWoodSwitch, new Vector3(0.5f, 0.3f, -1f));
         Place(others["charcoal_kiln"].GetComponent<Smelter>().m_addOreSwitch, new Vector3(0f, 1f, -1f));
         Place(others["piece_cookingstation"].GetComponent<CookingStation>().m_addFoodSwitch, new Vector3(0f, 0.8f, -0.5f));
         Place(others["piece_shieldgenerator"].GetComponent<ShieldGenerator>().m_addFuelSwitch, new Vector3(0f, 1f, -1f));
