@@ -50,12 +50,13 @@ public partial class ZNetView : MonoBehaviour
             m_zdo.SetRotation(transform.rotation);
             if (m_syncInitialScale) m_zdo.Set("scale", transform.localScale);
         }
-        if (m_zdo != null) views[m_zdo.m_uid] = this;
+        if (m_zdo != null) { views[m_zdo.m_uid] = this; if (ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this); }
     }
 
     void OnDestroy()
     {
         if (m_zdo != null && views.TryGetValue(m_zdo.m_uid, out ZNetView view) && view == this) views.Remove(m_zdo.m_uid);
+        if (m_zdo != null && ZNetScene.instance && ZNetScene.instance.FindInstance(m_zdo) == this) ZNetScene.instance.RemoveInstance(m_zdo);
     }
 
     public ZDO GetZDO() => m_zdo;

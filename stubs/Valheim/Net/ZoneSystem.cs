@@ -66,6 +66,7 @@ public partial class ZoneSystem : MonoBehaviour
     void Awake()
     {
         instance = this;
+        if (m_locations.Count == 0) m_locations.AddRange(VanillaPrefabs.Locations);
         if (ZRoutedRpc.instance != null)
         {
             ZRoutedRpc.instance.Register<string>("SetGlobalKey", (sender, name) => { if (ZNet.instance.IsServer()) { GlobalKeyAdd(name); keysChanged = true; } });

@@ -44,7 +44,11 @@ public partial class RandEventSystem
     RandomEvent m_activeEvent;
     float m_eventTimer;
 
-    void Awake() => instance = this;
+    void Awake()
+    {
+        instance = this;
+        if (m_events.Count == 0) m_events.AddRange(VanillaPrefabs.Raids);
+    }
     void OnDestroy() { if (instance == this) instance = null; }
 
     void FixedUpdate()

@@ -49,6 +49,7 @@ public partial class DungeonGenerator
             at += Vector3.forward * prefab.m_size.z;
             m_placedRooms.Add(room);
         }
+        ZLog.Log($"Dungeon {Utils.GetPrefabName(gameObject)} generated with {m_placedRooms.Count} rooms");
     }
 }
 

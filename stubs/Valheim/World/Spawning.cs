@@ -154,10 +154,13 @@ public partial class SpawnSystem
         BaseAI ai = spawned.GetComponent<BaseAI>();
         if (ai && critter.m_huntPlayer) ai.SetHuntPlayer(true);
         Character character = spawned.GetComponent<Character>();
-        if (!character) return;
+        ItemDrop fish = spawned.GetComponent<ItemDrop>();
+        if (!character && !fish) return;
         int level = critter.m_minLevel;
         while (level < critter.m_maxLevel && Random.Range(0f, 100f) <= m_levelupChance) level++;
-        if (level > 1) character.SetLevel(level);
+        if (level <= 1) return;
+        if (character) character.SetLevel(level);
+        else fish.SetQuality(level);
     }
 
     /// <summary>Counts living creatures of the prefab within range of the centre.</summary>
