@@ -98,13 +98,14 @@ public partial class ZNetScene : MonoBehaviour
         GameObject prefab = GetPrefab(zdo.GetPrefab());
         if (!prefab) return null;
         ZNetView.m_initZDO = zdo;
+        ZNetView.m_useInitZDO = true;
         try
         {
             GameObject go = Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
             go.SetActive(true);
             return go;
         }
-        finally { ZNetView.m_initZDO = null; }
+        finally { ZNetView.m_initZDO = null; ZNetView.m_useInitZDO = false; }
     }
 
     /// <summary>Destroys a networked object and its ZDO (the owner's call).</summary>
