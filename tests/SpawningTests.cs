@@ -335,6 +335,14 @@ namespace Zaldarex.Tests
         }
 
         [Fact]
+        public void AWorldThatHasItsBearCavesIsNotToppedUpAgain()
+        {
+            string root = Fixture.NewRoot();
+            Assert.Contains("Bear Caves placed in this world: 18 total, 18 added", Fixture.Run(root, new string[0]));
+            Assert.DoesNotContain("Bear Caves placed", Fixture.Run(root, new string[0]));
+        }
+
+        [Fact]
         public void TrollCaveResidentsComeOnePerGroupAtLevelFourButOutsideSpawnersAreLeftAlone()
         {
             var host = Fixture.Start();
