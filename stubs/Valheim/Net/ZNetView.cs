@@ -58,6 +58,7 @@ public partial class ZNetView : MonoBehaviour
     void OnDestroy()
     {
         if (m_zdo != null && views.TryGetValue(m_zdo.m_uid, out ZNetView view) && view == this) views.Remove(m_zdo.m_uid);
+        if (m_zdo != null && ZNetScene.instance && ZNetScene.instance.FindInstance(m_zdo) == this) ZNetScene.instance.RemoveInstance(m_zdo);
     }
 
     public ZDO GetZDO() => m_zdo;
