@@ -110,8 +110,10 @@ public partial class HotkeyBar : MonoBehaviour
         Hud.Part("equiped", m_elementPrefab.transform);
         Hud.Part("queued", m_elementPrefab.transform);
         Hud.Part("selected", m_elementPrefab.transform);
-        m_elementPrefab.transform.SetParent(transform, false);
-        m_elementPrefab.SetActive(false);
+        // An active prefab kept under an inactive holder, so its copies start active as a prefab asset's do.
+        RectTransform prefabs = Hud.Part("prefabs", transform);
+        prefabs.gameObject.SetActive(false);
+        m_elementPrefab.transform.SetParent(prefabs, false);
     }
 
     void Update()

@@ -41,6 +41,28 @@ public partial class InventoryGui : MonoBehaviour
         m_stackAllButton.onClick.AddListener(OnStackAll);
         m_playerGrid = Grid("PlayerGrid", m_player);
         m_containerGrid = Grid("ContainerGrid", m_container);
+        // The inventory sits on a screen-sized canvas. The container panel (580 x 400) shows its grid through a
+        // viewport four rows of 70 high that scrolls, with the title and the two buttons along its top.
+        var canvas = (RectTransform)m_inventoryRoot.transform;
+        canvas.anchorMin = Vector2.zero;
+        canvas.anchorMax = Vector2.one;
+        canvas.sizeDelta = Vector2.zero;
+        m_inventoryRoot.AddComponent<Canvas>();
+        m_container.sizeDelta = new Vector2(580f, 400f);
+        m_container.anchoredPosition = new Vector2(-300f, 80f);
+        m_containerName.rectTransform.anchoredPosition = new Vector2(-150f, 175f);
+        ((RectTransform)m_takeAllButton.transform).anchoredPosition = new Vector2(120f, 175f);
+        ((RectTransform)m_stackAllButton.transform).anchoredPosition = new Vector2(230f, 175f);
+        var gridRect = (RectTransform)m_containerGrid.transform;
+        gridRect.sizeDelta = new Vector2(560f, 290f);
+        gridRect.anchoredPosition = new Vector2(0f, -40f);
+        RectTransform view = Child("Viewport", gridRect);
+        view.sizeDelta = new Vector2(560f, 280f);
+        m_containerGrid.m_gridRoot.SetParent(view, false);
+        var scroll = m_containerGrid.gameObject.AddComponent<ScrollRect>();
+        scroll.viewport = view;
+        scroll.content = m_containerGrid.m_gridRoot;
+        m_containerGrid.m_scrollbar = Child("Scrollbar", m_container).gameObject.AddComponent<Scrollbar>();
         m_container.gameObject.SetActive(false);
     }
 
@@ -111,11 +133,13 @@ public partial class InventoryGui : MonoBehaviour
 
     void UpdateGamepad() { }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     void UpdateInventory(Player player)
     {
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     void UpdateContainer(Player player)
     {
         if (m_currentContainer && m_currentContainer.IsOwner())

@@ -45,6 +45,7 @@ public partial class Player
     protected int m_inventoryHeight;
     protected CraftingStation m_currentStation;
     protected bool m_noPlacementCost;
+    protected bool m_enableAutoPickup = true;
     protected readonly HashSet<string> m_knownMaterial = new HashSet<string>();
 
     protected override void Awake()
@@ -107,6 +108,10 @@ public partial class Player
     {
         if (ViewValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         base.OnDeath();
+        if (this != m_localPlayer || !Game.instance) return;
+        CreateTombStone();
+        Game.instance.GetPlayerProfile().SavePlayerData(this);
+        Game.instance.RequestRespawn(10f, true);
     }
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
@@ -157,6 +162,7 @@ public partial class Player
             UpdateWearNTearHover();
             UpdatePlacement(takeInput, dt);
             if (takeInput && ZInput.GetButtonDown("Use") && m_hovering) Interact(m_hovering, false, false);
+            if (takeInput && ZInput.GetButtonDown("AutoPickup")) m_enableAutoPickup = !m_enableAutoPickup;
             if (m_doodadController != null && !m_doodadController.IsValid()) StopDoodadControl();
         }
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);
@@ -252,7 +258,7 @@ public partial class Player
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AutoPickup(float dt)
     {
-        if (IsTeleporting() || !ViewValid() && this != m_localPlayer) return;
+        if (IsTeleporting() || !m_enableAutoPickup || !ViewValid() && this != m_localPlayer) return;
         foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>())
         {
             if (!drop || !drop.m_autoPickup || Vector3.Distance(drop.transform.position, transform.position + Vector3.up) > m_autoPickupRange) continue;
@@ -463,6 +469,7 @@ public partial class Player
         m_inventoryHeight = pkg.ReadInt();
         if (m_inventoryHeight > 0 && m_inventoryHeight != m_inventory.GetHeight()) m_inventory = new Inventory("Inventory", null, m_inventory.GetWidth(), m_inventoryHeight);
         m_inventory.Load(pkg);
+        DropInvalidItems();
         m_customData.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) m_customData[pkg.ReadString()] = pkg.ReadString();
         m_skills.Load(pkg);
