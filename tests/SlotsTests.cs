@@ -130,5 +130,198 @@ namespace Zaldarex.Tests
             Scheduler.Frame();
             Assert.False(row.gameObject.activeSelf);
         }
+
+        static Transform Panel => InventoryGui.instance.m_player.Find("ZALDAREX Tweaks equipment");
+        static void Click(string cell) => Panel.Find(cell).GetComponent<Button>().onClick.Invoke();
+        static void RightClick(string cell) => Panel.Find(cell).GetComponent<UIInputHandler>().RightClick();
+
+        [Fact]
+        public void EquippedGearIsFiledInTheGearRowAndThePanelMovesEquipsAndUsesItems()
+        {
+            ItemDrop.ItemData helmet = Put("HelmetLeather", 1, 4, 2), chest = Put("ArmorLeatherChest", 1, 5, 2), berries = Put("Raspberry", 5, 6, 2);
+            InventoryGui gui = InventoryGui.instance;
+            gui.Show(null);
+            Scheduler.Frame();
+            gui.m_playerGrid.OnRightClick(new Vector2i(4, 2));
+            Assert.True(Me.IsItemEquiped(helmet));
+            Assert.Equal(new Vector2i(0, GearRow), helmet.m_gridPos);
+            Scheduler.Frame();
+            Transform head = Panel.Find("Head");
+            Assert.True(head.Find("icon").gameObject.activeSelf);
+            Assert.True(head.Find("equiped").gameObject.activeSelf);
+            Assert.Equal("$item_helmetleather", head.GetComponent<UITooltip>().m_topic);
+            Assert.False(Panel.Find("Chest/icon").gameObject.activeSelf);
+
+            RightClick("Head");                                // right-click unequips; the helmet keeps its cell
+            Assert.False(Me.IsItemEquiped(helmet));
+            Assert.Equal(new Vector2i(0, GearRow), helmet.m_gridPos);
+            Click("Head");                                     // picks it up, and a bag cell takes it
+            gui.m_playerGrid.OnLeftClick(new Vector2i(7, 3));
+            Assert.Equal(new Vector2i(7, 3), helmet.m_gridPos);
+
+            gui.m_playerGrid.OnLeftClick(new Vector2i(5, 2));  // dragging the chest piece: the Head cell refuses it
+            Click("Head");
+            Assert.Equal(new Vector2i(5, 2), chest.m_gridPos);
+            Click("Chest");
+            Assert.True(Me.IsItemEquiped(chest));
+            Assert.Equal(new Vector2i(1, GearRow), chest.m_gridPos);
+
+            gui.m_playerGrid.OnLeftClick(new Vector2i(6, 2));  // a shortcut cell takes the berries, right-click eats one
+            Click("Dedicated shortcut 1");
+            Assert.Equal(new Vector2i(0, QuickRow), berries.m_gridPos);
+            RightClick("Dedicated shortcut 1");
+            Assert.Equal(4, berries.m_stack);
+            gui.Hide();
+            RightClick("Chest");                               // the panel does nothing while the inventory is closed
+            Assert.True(Me.IsItemEquiped(chest));
+        }
+
+        [Fact]
+        public void FreeSpaceQueriesAndPickupsIgnoreTheDedicatedRows()
+        {
+            FillBag();
+            Bag.RemoveItem(Bag.GetItemAt(7, 3));
+            ItemDrop.ItemData berries = Put("Raspberry", 5, 0, QuickRow);
+            Put("HelmetLeather", 1, 0, GearRow);
+            Assert.Equal(1, Bag.GetEmptySlots());
+            Assert.True(Bag.HaveEmptySlot());
+            Assert.Equal(31f / 32f * 100f, Bag.SlotsUsedPercentage(), 3);
+
+            GameObject wood = DropNear("Wood");
+            Scheduler.Frame();
+            Assert.False(wood);
+            mine.Add(Bag.GetItemAt(7, 3));
+            Assert.Equal(0, Bag.GetEmptySlots());
+            Assert.True(Bag.CanAddItem(berries, 15));
+            Assert.False(Bag.CanAddItem(berries, 16));
+            GameObject flint = DropNear("Flint");              // a full bag refuses it
+            GameObject more = DropNear("Raspberry");           // but the quick slot's stack takes this
+            Scheduler.Frame();
+            Assert.True(flint);
+            Assert.False(more);
+            Assert.Equal(6, berries.m_stack);
+        }
+
+        [Fact]
+        public void SwapsOutOfDedicatedRowsAreSafe()
+        {
+            ItemDrop.ItemData stone = Put("Stone", 50, 0, 0), flint = Put("Flint", 10, 1, 0);
+            ItemDrop.ItemData berries = Put("Raspberry", 5, 0, QuickRow), helmet = Put("HelmetLeather", 1, 0, GearRow);
+            InventoryGui gui = InventoryGui.instance;
+            gui.Show(null);
+            Scheduler.Frame();
+            Click("Dedicated shortcut 1");                    // a whole quick-slot stack swaps with what the cell holds
+            gui.m_playerGrid.OnLeftClick(new Vector2i(0, 0));
+            Assert.Equal(new Vector2i(0, 0), berries.m_gridPos);
+            Assert.Equal(new Vector2i(0, QuickRow), stone.m_gridPos);
+            Click("Head");                                     // gear onto an occupied cell is refused
+            gui.m_playerGrid.OnLeftClick(new Vector2i(1, 0));
+            Assert.Equal(new Vector2i(0, GearRow), helmet.m_gridPos);
+            Assert.Equal(new Vector2i(1, 0), flint.m_gridPos);
+        }
+
+        [Fact]
+        public void TurningQuickSlotsOffReturnsTheirItemsToTheBagWhichGrowsUpToNineRows()
+        {
+            FillBag();
+            ItemDrop.ItemData berries = Put("Raspberry", 5, 0, QuickRow), torch = Put("Torch", 1, 1, QuickRow);
+            Set("QuickSlots", "Enabled", false);
+            Scheduler.Frame();
+            Assert.Equal(5, Bag.GetHeight());
+            Assert.Equal(new Vector2i(0, 4), berries.m_gridPos);
+            Assert.Equal(new Vector2i(1, 4), torch.m_gridPos);
+            Press(KeyCode.Z);                                  // the keys do nothing while off
+            Assert.Equal(5, berries.m_stack);
+
+            config[0].Entry.BoxedValue = true;                 // at nine full rows an item stays where it is
+            Scheduler.Frame();
+            Bag.SetHeight(9);
+            Me.SetInventorySize(9);
+            FillBag();
+            berries.m_gridPos = new Vector2i(0, QuickRow);
+            Bag.RemoveItem(torch);
+            Put("Stone", 50, 0, 4);
+            Put("Stone", 50, 1, 4);
+            config[0].Entry.BoxedValue = false;
+            Scheduler.Frame();
+            Assert.Equal(9, Bag.GetHeight());
+            Assert.Equal(new Vector2i(0, QuickRow), berries.m_gridPos);
+        }
+
+        [Fact]
+        public void TheGraveGetsDedicatedItemsInRealCellsAndALoadKeepsThem()
+        {
+            Player fallen = Me;
+            ItemDrop.ItemData stone = Put("Stone", 50, 0, 0), berries = Put("Raspberry", 5, 0, QuickRow), helmet = Put("HelmetLeather", 1, 3, 3);
+            Me.EquipItem(helmet);
+            Assert.Equal(new Vector2i(0, GearRow), helmet.m_gridPos);
+            fallen.Damage(new HitData { m_damage = { m_blunt = 10000f } });
+            TombStone grave = UnityEngine.Object.FindObjectsOfType<TombStone>().Single();
+            objects.Add(grave.gameObject);
+            Inventory kept = grave.GetComponent<Container>().GetInventory();
+            Assert.Equal(5, kept.GetHeight());
+            Assert.Same(stone, kept.GetItemAt(0, 0));
+            Assert.Equal(new[] { berries, helmet }.ToHashSet(), new[] { kept.GetItemAt(0, 4), kept.GetItemAt(1, 4) }.ToHashSet());
+            host.Run(10.5f);
+            Assert.True(Me && Me != fallen && !Me.IsDead(), string.Join("\n", host.Output.TakeLast(30)));
+            Assert.Equal(0, Bag.NrOfItems());
+
+            // A saved character: dedicated-row items stay through the load's position check, a stray cell is dropped.
+            ItemDrop.ItemData quick = Put("Raspberry", 5, 1, QuickRow), stray = Put("Flint", 1, 9, 9);
+            Game.instance.SavePlayerProfile(false);
+            Game.instance.RequestRespawn(0f);
+            Scheduler.Frame();
+            Assert.NotNull(Bag.GetItemAt(1, QuickRow));
+            Assert.Null(Bag.GetItemAt(9, 9));
+            Assert.Equal(1, Bag.NrOfItems());
+            mine.Add(Bag.GetItemAt(1, QuickRow));
+        }
+
+        [Fact]
+        public void StorageChestsOpenATallerContainerPanelAndOthersKeepTheGames()
+        {
+            InventoryGui gui = InventoryGui.instance;
+            RectTransform panel = gui.m_container, view = gui.ContainerGrid.GetComponent<ScrollRect>().viewport;
+            Vector2 stockPanel = panel.sizeDelta, stockView = view.sizeDelta;
+            var topLeft = new Vector3[4];
+            panel.GetWorldCorners(topLeft);
+            Vector3 top = topLeft[1];
+
+            Container Chest(string name, int rows)
+            {
+                var go = new GameObject(name);
+                go.SetActive(false);
+                go.transform.position = Me.transform.position + Me.transform.forward;
+                go.AddComponent<ZNetView>();
+                var box = go.AddComponent<Container>();
+                objects.Add(go);
+                box.m_width = 8;
+                box.m_height = rows;
+                go.SetActive(true);
+                return box;
+            }
+            Container storage = Chest("zaldarex_storage_cabinet(Clone)", 9), small = Chest("zaldarex_storage_crate(Clone)", 3);
+            Container other9 = Chest("chest_other(Clone)", 9);   // no storage name: stock even with many rows
+
+            storage.Interact(Me, false, false);
+            Scheduler.Frame();
+            Assert.True(view.rect.height >= 9 * 70f, $"{view.rect.height} {panel.rect.height} {gui.ContainerGrid.GetInventory()?.GetHeight()} {panel.gameObject.activeInHierarchy} {InventoryGui.IsVisible()}");
+            Assert.True(panel.rect.height > stockPanel.y);
+            Assert.False(gui.ContainerGrid.GetComponent<ScrollRect>().vertical);
+            Assert.False(gui.ContainerGrid.m_scrollbar.gameObject.activeSelf);
+            panel.GetWorldCorners(topLeft);
+            Assert.True(Vector3.Distance(top, topLeft[1]) < 0.01f);
+
+            foreach (Container other in new[] { other9, small })
+            {
+                gui.Hide();
+                other.Interact(Me, false, false);
+                Scheduler.Frame();
+                Assert.Same(other.GetInventory(), gui.ContainerGrid.GetInventory());
+                Assert.Equal(stockPanel, panel.sizeDelta);
+                Assert.Equal(stockView, view.sizeDelta);
+                Assert.True(gui.ContainerGrid.GetComponent<ScrollRect>().vertical);
+            }
+        }
     }
 }

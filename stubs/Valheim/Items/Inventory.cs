@@ -67,9 +67,9 @@ public partial class Inventory
     public int CountItems() => m_inventory.Sum(i => i.m_stack);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count(i => InGrid(i.m_gridPos));
+    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public bool HaveEmptySlot() => FindEmptySlot(false).x >= 0;
+    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public float SlotsUsedPercentage() => m_width * m_height == 0 ? 100f : (float)m_inventory.Count / (m_width * m_height) * 100f;
 

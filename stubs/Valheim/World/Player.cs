@@ -464,7 +464,8 @@ public partial class Player
     {
         pkg.ReadInt();
         SetMaxHealth(pkg.ReadSingle());
-        SetHealth(pkg.ReadSingle());
+        float health = pkg.ReadSingle();
+        SetHealth(health > 0f ? health : GetMaxHealth());      // a character saved at its death comes back whole
         m_stamina = pkg.ReadSingle();
         m_inventoryHeight = pkg.ReadInt();
         if (m_inventoryHeight > 0 && m_inventoryHeight != m_inventory.GetHeight()) m_inventory = new Inventory("Inventory", null, m_inventory.GetWidth(), m_inventoryHeight);
