@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.UI;
@@ -263,7 +262,7 @@ namespace Zaldarex.Tests
             Assert.Same(stone, kept.GetItemAt(0, 0));
             Assert.Equal(new[] { berries, helmet }.ToHashSet(), new[] { kept.GetItemAt(0, 4), kept.GetItemAt(1, 4) }.ToHashSet());
             host.Run(10.5f);
-            Assert.True(Me && Me != fallen && !Me.IsDead(), string.Join("\n", host.Output.TakeLast(30)));
+            Assert.True(Me && Me != fallen && !Me.IsDead());
             Assert.Equal(0, Bag.NrOfItems());
 
             // A saved character: dedicated-row items stay through the load's position check, a stray cell is dropped.
@@ -305,7 +304,7 @@ namespace Zaldarex.Tests
 
             storage.Interact(Me, false, false);
             Scheduler.Frame();
-            Assert.True(view.rect.height >= 9 * 70f, $"{view.rect.height} {panel.rect.height} {gui.ContainerGrid.GetInventory()?.GetHeight()} {panel.gameObject.activeInHierarchy} {InventoryGui.IsVisible()}");
+            Assert.True(view.rect.height >= 9 * 70f);
             Assert.True(panel.rect.height > stockPanel.y);
             Assert.False(gui.ContainerGrid.GetComponent<ScrollRect>().vertical);
             Assert.False(gui.ContainerGrid.m_scrollbar.gameObject.activeSelf);
@@ -322,6 +321,18 @@ namespace Zaldarex.Tests
                 Assert.Equal(stockView, view.sizeDelta);
                 Assert.True(gui.ContainerGrid.GetComponent<ScrollRect>().vertical);
             }
+        }
+
+        [Fact]
+        public void WithBothSlotFeaturesOffThePanelStandsDownButTheDedicatedRowsStayGuarded()
+        {
+            string root = Fixture.NewRoot();
+            Fixture.WriteConfig(root, "com.quabebex.valrefen", ("EquipmentPanel", "Enabled", "false"), ("QuickSlots", "Enabled", "false"));
+            string output = Fixture.Run(root, new string[0]);
+            Assert.Contains("EquipmentSlots disabled in config.", output);
+            Assert.Contains("QuickSlots disabled in config.", output);
+            Assert.Contains("EquipmentPanel disabled in config.", output);
+            Assert.Contains("DedicatedInventory ready.", output);
         }
     }
 }
