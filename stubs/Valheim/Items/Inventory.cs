@@ -67,9 +67,9 @@ public partial class Inventory
     public int CountItems() => m_inventory.Sum(i => i.m_stack);
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count(i => InGrid(i.m_gridPos));
+    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public bool HaveEmptySlot() => FindEmptySlot(false).x >= 0;
+    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public float SlotsUsedPercentage() => m_width * m_height == 0 ? 100f : (float)m_inventory.Count / (m_width * m_height) * 100f;
 
@@ -369,7 +369,8 @@ public partial class Inventory
         {
             (int hash, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(pkg, version);
             if (!item.m_dropPrefab) { Debug.LogWarning("Skipping unknown item " + hash); continue; }
-            if (InGrid(item.m_gridPos) && GetItemAt(item.m_gridPos.x, item.m_gridPos.y) == null) m_inventory.Add(item);
+            // Saved cells are kept, even outside the grid: the owner's validation (Humanoid.DropInvalidItems) judges those.
+            if (item.m_gridPos.x >= 0 && item.m_gridPos.y >= 0 && GetItemAt(item.m_gridPos.x, item.m_gridPos.y) == null) m_inventory.Add(item);
             else AddItem(item);
         }
         Changed();
