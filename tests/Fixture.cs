@@ -16,7 +16,24 @@ namespace Zaldarex.Tests
     {
         static GameHost shared;
 
-        internal static GameHost Start() => shared ??= StartShared();
+        /// <summary>The shared host, with its local player alive, rested and standing at the world's centre.</summary>
+        internal static GameHost Start()
+        {
+            shared ??= StartShared();
+            if (!Player.m_localPlayer || Player.m_localPlayer.IsDead())
+            {
+                Game.instance.CancelInvoke();
+                Game.instance.RequestRespawn(0f);
+                UnityEngine.Scheduler.Frame();
+            }
+            Player me = Player.m_localPlayer;
+            me.transform.position = new UnityEngine.Vector3(0f, ZoneSystem.instance.GetGroundHeight(UnityEngine.Vector3.zero), 0f);
+            me.SetHealth(me.GetMaxHealth());
+            me.AddStamina(me.GetMaxStamina());
+            me.SetControls(UnityEngine.Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+            UnityEngine.Scheduler.Frame();
+            return shared;
+        }
 
         /// <summary>Hauling is off by default and installs only when on at start: the shared host starts with it on
         /// so its test can turn it on at runtime, then turns it off as the default has it.</summary>
