@@ -27,6 +27,7 @@ public partial class Minimap
     public float m_pixelSize = 48f;
     public float m_exploreRadius = 100f;
     public float m_exploreInterval = 2f;
+    public float m_removeRadius = 30f;
     public PinType m_selectedType = PinType.Icon0;
 
     BitArray m_explored;
@@ -51,6 +52,7 @@ public partial class Minimap
         m_fogTexture.Apply();
         m_pinRoot = new GameObject("pin_root", typeof(RectTransform)).GetComponent<RectTransform>();
         m_pinRoot.SetParent(transform, false);
+        RegisterConsole();
     }
 
     void OnDestroy() { if (instance == this) instance = null; }

@@ -73,6 +73,7 @@ public partial class EnvSetup
     public string m_name = "";
     public bool m_isWet;
     public bool m_alwaysDark;
+    public float m_fogDensityDay = 0.001f, m_fogDensityNight = 0.002f;
     public GameObject[] m_psystems = new GameObject[0];
 }
 
@@ -98,10 +99,10 @@ public partial class EnvMan
         if (m_environments.Count == 0)
         {
             m_environments.Add(new EnvSetup { m_name = "Clear" });
-            m_environments.Add(new EnvSetup { m_name = "Rain", m_isWet = true });
-            m_environments.Add(new EnvSetup { m_name = "ThunderStorm", m_isWet = true });
-            m_environments.Add(new EnvSetup { m_name = "Misty", m_psystems = new[] { new GameObject("Mist") } });
-            m_environments.Add(new EnvSetup { m_name = "SnowStorm", m_psystems = new[] { new GameObject("SnowStorm") } });
+            m_environments.Add(new EnvSetup { m_name = "Rain", m_isWet = true, m_fogDensityDay = 0.01f, m_fogDensityNight = 0.015f });
+            m_environments.Add(new EnvSetup { m_name = "ThunderStorm", m_isWet = true, m_fogDensityDay = 0.04f, m_fogDensityNight = 0.05f });
+            m_environments.Add(new EnvSetup { m_name = "Misty", m_psystems = new[] { new GameObject("Mist") }, m_fogDensityDay = 0.02f, m_fogDensityNight = 0.03f });
+            m_environments.Add(new EnvSetup { m_name = "SnowStorm", m_psystems = new[] { new GameObject("SnowStorm") }, m_fogDensityDay = 0.03f, m_fogDensityNight = 0.04f });
         }
         m_currentEnv = m_environments[0];
     }
@@ -115,6 +116,7 @@ public partial class EnvMan
         float sun = Mathf.Clamp01(Mathf.Sin((day - 0.25f) * Mathf.PI * 2f) + 0.5f);
         m_dirLight.color = Color.white;
         m_dirLight.intensity = m_currentEnv.m_alwaysDark ? 0.1f : Mathf.Lerp(0.15f, 1.2f, sun);
+        RenderSettings.fogDensity = Mathf.Lerp(m_currentEnv.m_fogDensityNight, m_currentEnv.m_fogDensityDay, sun);
     }
 
     static double Now => ZNet.instance ? ZNet.instance.GetTimeSeconds() : Time.timeAsDouble;
