@@ -74,6 +74,91 @@ namespace Zaldarex.Tests
             Assert.True(forest < day * 0.8f, "forest " + forest);
             Assert.True(Minimap.instance.IsExplored(Open + new Vector3(0f, 0f, 230f)));
         }
+        static float? Shown()
+        {
+            string shown = UnityEngine.GUIStandIn.Drawn.LastOrDefault(t => t.StartsWith("Map reveal"));
+            return shown == null ? null : float.Parse(Regex.Match(shown, @"Map reveal (\d+) m").Groups[1].Value, CultureInfo.InvariantCulture);
+        }
+
+        [Fact]
+        public void WithoutTheVisibilityModelTheOldMultipliersApplyWithinTheLimitsAndATurnedOffModuleLeavesTheGamesRadius()
+        {
+            Fixture.Start();
+            var ship = new GameObject("karve");
+            try
+            {
+                var old = With(() => (Reveal(Open, 0.5f), Reveal(Open, 0f), Reveal(Open, 0.5f, "ThunderStorm")),
+                    ("DisplayCurrentRadius", true), ("UseVisibilityModel", false));
+                Assert.Equal((200f, 160f, 100f), old);
+                Assert.Equal(150f, With(() => Reveal(Open, 0.5f), ("DisplayCurrentRadius", true), ("MaximumRadius", 150f)));
+                ship.transform.position = Open;
+                ship.AddComponent<Ship>();
+                Assert.Equal(300f, With(() => Reveal(Open, 0.5f), ("DisplayCurrentRadius", true), ("UseVisibilityModel", false)));
+                Assert.Equal(500f, With(() => Reveal(Open, 0.5f), ("DisplayCurrentRadius", true), ("UseVisibilityModel", false), ("SeaRadius", 600f), ("MaximumRadius", 500f)));
+                UnityEngine.Object.Destroy(ship);
+
+                // Turned off: no readout, and the game's own 100 m radius reveals the fog.
+                Vector3 fresh = new Vector3(0f, 30f, -2400f);
+                Assert.Null(With(() =>
+                {
+                    Me.transform.position = fresh;
+                    Minimap.instance.UpdateExplore(0.02f, Me);
+                    Scheduler.Frame();
+                    return Shown();
+                }, ("DisplayCurrentRadius", true), ("Enabled", false)));
+                Assert.True(Minimap.instance.IsExplored(fresh + new Vector3(0f, 0f, 96f)));
+                Assert.False(Minimap.instance.IsExplored(fresh + new Vector3(0f, 0f, 192f)));
+            }
+            finally { if (ship) UnityEngine.Object.Destroy(ship); }
+        }
+
+        [Fact]
+        public void TheOldPathfinderSettingsAreTheDefaults()
+        {
+            string root = Fixture.NewRoot();
+            Fixture.WriteConfig(root, "dev.crystal.pathfinder", ("Base", "LandExploreRadius", "350"), ("Miscellaneous", "DisplayCurrentRadiusValue", "true"));
+            Fixture.Run(root, new string[0]);
+            string config = System.IO.File.ReadAllText(System.IO.Path.Combine(root, "BepInEx", "config", Guid + ".cfg"));
+            Assert.Contains("LandRadius = 350", config);
+            Assert.Contains("DisplayCurrentRadius = true", config);
+            Assert.Contains("SeaRadius = 300", config);
+        }
+
+        static string[] Wait(params string[] lines) => lines.Concat(Enumerable.Repeat("", 30)).ToArray();
+
+        [Fact]
+        public void ANamedPortalNearbyAddsAPinThatFollowsItsNameAndAnUnnamedOneAddsNone()
+        {
+            string root = Fixture.NewRoot();
+            Fixture.WriteConfig(root, Guid, ("PortalPins", "Enabled", "true"));
+            string[] input = new[] { "portal 100 100 Home", "portal 300 300", "portal 600 600 Far" }
+                .Concat(Wait("goto 100 104")).Concat(new[] { "pins" })
+                .Concat(Wait("portal 100 100 Away")).Concat(new[] { "pins" })
+                .Concat(Wait("goto 300 303")).Concat(new[] { "pins" })
+                .Concat(Wait("goto 100 104", "portal 100 100 <b></b>")).Concat(new[] { "pins" }).ToArray();
+            string[] lists = Fixture.Run(root, input).Split("> pins").Skip(1)
+                .Select(part => string.Join("|", part.Split('\n').Where(l => l.StartsWith("pin ")))).ToArray();
+            Assert.Equal(new[]
+            {
+                "pin Icon4 \"[Portal] Home\" at 100 100 saved",
+                "pin Icon4 \"[Portal] Away\" at 100 100 saved",
+                "pin Icon4 \"[Portal] Away\" at 100 100 saved",
+                "",
+            }, lists);
+        }
+
+        [Fact]
+        public void InSinglePlayerTheSharedMapDoesNothing()
+        {
+            var host = Fixture.Start();
+            foreach (string command in new[] { "convertpins", "downloadpins", "deletealllocalpins" })
+            {
+                host.Command(command);
+                Assert.Equal("Shared pins are unavailable.", host.Output.Last());
+            }
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "ValreFen")));
+        }
+
         /// <summary>A started example host whose frames the test drives: each line typed (a blank one too)
         /// runs one frame of 20 ms.</summary>
         sealed class Peer : IDisposable
@@ -137,6 +222,8 @@ namespace Zaldarex.Tests
                 foreach (Peer peer in peers) peer.Type("", "");
                 System.Threading.Thread.Sleep(40);
             }
+            // Waits until every peer has run the frames typed so far.
+            foreach (Peer peer in peers) peer.Ask("pos");
         }
 
         static int FreePort()
@@ -152,6 +239,79 @@ namespace Zaldarex.Tests
         {
             Fixture.WriteConfig(root, Guid, new[] { ("SharedMap", "SharePins", "true") }.Concat(more).ToArray());
             return root;
+        }
+
+        const long WorldUid = 0x5eed;
+
+        /// <summary>A shared map file as the module writes it: one explored pixel and the given pins.</summary>
+        static byte[] MapFile(int pixel, params (string Owner, string Name, float X, float Z)[] pins)
+        {
+            var memory = new System.IO.MemoryStream();
+            using (var output = new System.IO.BinaryWriter(memory))
+            {
+                output.Write(0x314D5046);
+                output.Write(WorldUid);
+                output.Write(512);
+                var pixels = new byte[512 * 512 / 8];
+                pixels[pixel / 8] |= (byte)(1 << pixel % 8);
+                output.Write(pixels);
+                output.Write(pins.Length);
+                foreach (var pin in pins)
+                {
+                    output.Write(System.Guid.NewGuid().ToByteArray());
+                    output.Write(pin.Owner);
+                    output.Write(pin.Name);
+                    output.Write(pin.X); output.Write(0f); output.Write(pin.Z);
+                    output.Write((byte)Minimap.PinType.Icon0);
+                    output.Write(false);
+                }
+            }
+            return memory.ToArray();
+        }
+
+        static int Pixel(float x, float z) => (Mathf.RoundToInt(z / 48f) + 256) * 512 + Mathf.RoundToInt(x / 48f) + 256;
+
+        [Fact]
+        public void TheServerFallsBackFromACorruptBoardImportsServerSideMapOnceAndDeletesOthersPinsOnlyWhenAllowed()
+        {
+            string root = Shared(Fixture.NewRoot()), port = FreePort().ToString();
+            string saves = System.IO.Path.Combine(root, "saves"), worlds = System.IO.Path.Combine(saves, "worlds_local");
+            string board = System.IO.Path.Combine(saves, "ValreFen", "SharedMaps", $"{WorldUid:x16}.fqlmap");
+            System.IO.Directory.CreateDirectory(worlds);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(board));
+            using (var meta = new System.IO.BinaryWriter(System.IO.File.Create(System.IO.Path.Combine(worlds, "world.fwl"))))
+            { meta.Write(WorldUid); meta.Write("world"); meta.Write(7); }
+            System.IO.File.WriteAllBytes(board, new byte[] { 1, 2, 3 });
+            System.IO.File.WriteAllBytes(board + ".bak", MapFile(Pixel(-2400f, 0f), ("Steam_1", "Cave", 1200f, 0f)));
+            using (var legacy = new System.IO.BinaryWriter(System.IO.File.Create(System.IO.Path.Combine(worlds, "world.mod.serversidemap.explored"))))
+            {
+                legacy.Write(3); legacy.Write(512);
+                var pixels = new byte[512 * 512];
+                pixels[Pixel(2400f, 0f)] = 1;
+                legacy.Write(pixels);
+                legacy.Write(1);
+                legacy.Write("Old"); legacy.Write(-1200f); legacy.Write(0f); legacy.Write(0f); legacy.Write(0); legacy.Write(false);
+            }
+            string[] input = Wait("pins", "explored 2400 0", "explored -2400 0", "explored 0 2400", "unpin 1200 0");
+
+            string first = Fixture.Run(root, input, "--server", port);
+            Assert.Contains($"Could not read shared map {WorldUid:x16}.fqlmap.", first);
+            Assert.Contains($"Loaded shared map for world {WorldUid:x16} (512×512, 1 pins).", first);
+            Assert.Contains("Imported ServerSideMap exploration and 1 legacy pins from world.mod.serversidemap.explored.", first);
+            Assert.Contains("pin Icon0 \"Cave\" at 1200 0 shared", first);
+            Assert.Contains("pin Icon0 \"Old\" at -1200 0 shared", first);
+            Assert.Contains("map at 2400 0: explored by others", first);
+            Assert.Contains("map at -2400 0: explored by others", first);
+            Assert.Contains("map at 0 2400: unexplored", first);
+
+            // Cave belongs to another player: the host's removal counted only once anyone may delete.
+            string second = Fixture.Run(root, input, "--server", port);
+            Assert.Contains($"Loaded shared map for world {WorldUid:x16} (512×512, 2 pins).", second);
+            Assert.DoesNotContain("Imported ServerSideMap", second);
+            string config = System.IO.Path.Combine(root, "BepInEx", "config", Guid + ".cfg");
+            System.IO.File.WriteAllText(config, System.IO.File.ReadAllText(config).Replace("AllowAnyoneToDeleteSharedPins = false", "AllowAnyoneToDeleteSharedPins = true"));
+            Assert.Contains($"Loaded shared map for world {WorldUid:x16} (512×512, 2 pins).", Fixture.Run(root, input, "--server", port));
+            Assert.Contains($"Loaded shared map for world {WorldUid:x16} (512×512, 1 pins).", Fixture.Run(root, new string[0], "--server", port));
         }
 
         [Fact]

@@ -24,6 +24,10 @@ public partial class Minimap
         {
             if (Player.m_localPlayer) Player.m_localPlayer.transform.position = Ground(args, 1);
         });
+        new Terminal.ConsoleCommand("pos", "pos: prints the player's position", args =>
+        {
+            if (Player.m_localPlayer) args.Context.AddString(FormattableString.Invariant($"Player position (X,Y,Z): {Player.m_localPlayer.transform.position.x:F1}, {Player.m_localPlayer.transform.position.y:F1}, {Player.m_localPlayer.transform.position.z:F1}"));
+        });
         new Terminal.ConsoleCommand("env", "env [name]: forces the weather", args => EnvMan.instance?.SetForceEnvironment(args.Length > 1 ? args[1] : ""));
         new Terminal.ConsoleCommand("tod", "tod fraction: sets the time of day (0.5 is noon)", args =>
         {
