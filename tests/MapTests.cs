@@ -29,9 +29,7 @@ namespace Zaldarex.Tests
             Scheduler.Frame();
             Minimap.instance.UpdateExplore(0.02f, Me);
             Scheduler.Frame();
-            string shown = UnityEngine.GUIStandIn.Drawn.LastOrDefault(t => t.StartsWith("Map reveal"));
-            Assert.NotNull(shown);
-            return float.Parse(Regex.Match(shown, @"Map reveal (\d+) m").Groups[1].Value, CultureInfo.InvariantCulture);
+            return Shown() ?? float.NaN;
         }
 
         /// <summary>The same spot, as seen from the given height above the water.</summary>
@@ -73,7 +71,12 @@ namespace Zaldarex.Tests
             Assert.True(high > day * 1.5f, "altitude " + high);
             Assert.True(forest < day * 0.8f, "forest " + forest);
             Assert.True(Minimap.instance.IsExplored(Open + new Vector3(0f, 0f, 230f)));
+            // The game's own radius is back after each reveal; the factors show when asked for.
+            Assert.Equal(100f, Minimap.instance.m_exploreRadius);
+            var drawn = With(() => { Reveal(Open, 0.5f); return UnityEngine.GUIStandIn.Drawn.ToList(); }, ("DisplayVisibilityFactors", true));
+            Assert.Contains(drawn, t => t.StartsWith($"Map reveal {day:F0} m\nBase 200 m · light +0.2"));
         }
+
         static float? Shown()
         {
             string shown = UnityEngine.GUIStandIn.Drawn.LastOrDefault(t => t.StartsWith("Map reveal"));
