@@ -44,7 +44,11 @@ public partial class RandEventSystem
     RandomEvent m_activeEvent;
     float m_eventTimer;
 
-    void Awake() => instance = this;
+    void Awake()
+    {
+        instance = this;
+        if (m_events.Count == 0) foreach (RandomEvent raid in VanillaPrefabs.Raids) m_events.Add(raid.Clone());
+    }
     void OnDestroy() { if (instance == this) instance = null; }
 
     void FixedUpdate()
