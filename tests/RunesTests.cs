@@ -56,6 +56,29 @@ namespace Zaldarex.Tests
             return item;
         }
 
+        /// <summary>Puts a stack into the bag at a slot, as a pickup or a move there would.</summary>
+        ItemDrop.ItemData Put(string name, int amount, int x, int y)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            item.m_stack = amount;
+            Assert.Null(Me.GetInventory().GetItemAt(x, y));
+            Assert.True(Me.GetInventory().AddItem(item, amount, x, y));
+            ItemDrop.ItemData placed = Me.GetInventory().GetItemAt(x, y);
+            given.Add(placed);
+            return placed;
+        }
+
+        Container Chest(Vector3 at, string item, int amount, long creator = 0)
+        {
+            Container chest = Build("piece_chest_wood", at, creator).GetComponent<Container>();
+            chest.GetInventory().AddItem(item, amount, 1, 0, 0L, "");
+            return chest;
+        }
+
+        static string LastMessage => MessageHud.instance.m_shown.LastOrDefault().Text;
+
         int Count(Inventory inventory, string prefab) =>
             inventory.GetAllItems().Where(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
@@ -101,6 +124,64 @@ namespace Zaldarex.Tests
             host.Run(0.2f);
             Assert.Equal(before + 9, Me.GetInventory().CountItems("$item_resin"));
             Me.GetInventory().RemoveItem("$item_resin", 9);
+        }
+    
+        [Fact]
+        public void StorageRuneMovesBagItemsIntoNearbyChestsThatHoldThem()
+        {
+            Stand(Site);
+            GameObject rune = Build("ValreFen_StorageRune", Site + new Vector3(0f, 0f, 2f));
+            Container wood = Chest(Site + new Vector3(6f, 0f, 0f), "Wood", 45);
+            Container stone = Chest(Site + new Vector3(-6f, 0f, 0f), "Stone", 5);
+            Container far = Chest(Site + new Vector3(0f, 0f, 25f), "Resin", 1);
+            Container other = Chest(Site + new Vector3(0f, 0f, -6f), "Flint", 1, creator: 4242L);
+            other.m_privacy = Container.PrivacySetting.Private;
+            Put("Wood", 30, 0, 1); Put("Stone", 20, 1, 1); Put("Resin", 7, 2, 1); Put("Flint", 4, 3, 1); Put("Coal", 3, 4, 1);
+            ItemDrop.ItemData hotbar = Put("Wood", 10, 5, 0);
+
+            Me.Interact(rune, false, false);
+            host.Run(0.2f);
+
+            // Wood tops up the 45 stack to 50, then fills a new slot; the hotbar row stays.
+            Assert.Equal(new[] { 50, 25 }, wood.GetInventory().GetAllItems().Select(i => i.m_stack));
+            Assert.Equal(25, Count(stone.GetInventory(), "Stone"));
+            Assert.Equal(10, hotbar.m_stack);
+            Assert.True(Me.GetInventory().ContainsItem(hotbar));
+            // No chest in range holds Resin or Coal; the Flint chest is another player's private one.
+            Assert.Equal(1, Count(far.GetInventory(), "Resin"));
+            Assert.Equal(1, Count(other.GetInventory(), "Flint"));
+            Assert.Equal(new[] { 7, 4, 3 }, new[] { "Resin", "Flint", "Coal" }.Select(n => Count(Me.GetInventory(), n)));
+            Assert.Equal("Stored 50 items.", LastMessage);
+        }
+
+        [Fact]
+        public void StorageRuneDoesNothingOutOfReachOrInsideAnotherPlayersWard()
+        {
+            GameObject rune = Build("ValreFen_StorageRune", Site);
+            Container wood = Chest(Site + new Vector3(4f, 0f, 0f), "Wood", 1);
+            Put("Wood", 9, 0, 1);
+
+            // 6.5 m away: the game still lets the player use it, the rune refuses.
+            Stand(Site + new Vector3(-6.5f, 0f, 0f));
+            Me.Interact(rune, false, false);
+            host.Run(0.2f);
+            Assert.Equal("You can't use this Storage Rune.", LastMessage);
+            Assert.Equal(9, Count(Me.GetInventory(), "Wood"));
+
+            // In reach, but inside an enabled ward that another player built.
+            GameObject ward = Build("guard_stone", Site + new Vector3(0f, 0f, 3f), creator: 4242L);
+            ward.GetComponent<PrivateArea>().SetEnabled(true);
+            Stand(Site + new Vector3(0f, 0f, -2f));
+            MessageHud.instance.m_shown.Clear();
+            Me.Interact(rune, false, false);
+            host.Run(0.2f);
+            Assert.Equal("You can't use this Storage Rune.", LastMessage);
+            Assert.Equal(1, Count(wood.GetInventory(), "Wood"));
+
+            ZNetScene.instance.Destroy(ward);
+            Me.Interact(rune, false, false);
+            host.Run(0.2f);
+            Assert.Equal(10, Count(wood.GetInventory(), "Wood"));
         }
     }
 }
