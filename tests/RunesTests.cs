@@ -183,5 +183,68 @@ namespace Zaldarex.Tests
             host.Run(0.2f);
             Assert.Equal(10, Count(wood.GetInventory(), "Wood"));
         }
+    
+        static string Label(ItemDrop.ItemData item) => Localization.instance.Localize(item.m_shared.m_name) + " · Q" + item.m_quality;
+        static bool Shown(string text) => GUIStandIn.Drawn.Contains(text);
+        // The press lands in the next frame; what it changed is drawn in the frame after.
+        void Press(string label) { GUIStandIn.Press(label); host.Run(0.04f); }
+
+        [Fact]
+        public void RecyclerRuneRefundsTheRecipeAndUpgradesOfTheChosenGear()
+        {
+            Stand(Site);
+            GameObject recycler = Build("ValreFen_RecyclerRune", Site + new Vector3(0f, 0f, 2f));
+            GameObject raid = Build("ValreFen_RaidRune", Site + new Vector3(2f, 0f, 0f));
+            ItemDrop.ItemData sword = Put("SwordBronze", 1, 0, 1);
+            sword.m_quality = 2;
+            ItemDrop.ItemData cape = Put("CapeDeerHide", 1, 1, 1);
+            ItemDrop.ItemData spear = Put("SpearBronze", 1, 2, 1);
+            int[] before = new[] { "Wood", "Bronze", "LeatherScraps" }.Select(n => Count(Me.GetInventory(), n)).ToArray();
+
+            // Only one rune window is open at a time: the recycler closes the raid rune's.
+            Me.Interact(raid, false, false);
+            host.Run(0.1f);
+            Assert.True(Shown("Raid Rune"));
+            Me.Interact(recycler, false, false);
+            host.Run(0.02f);
+            Assert.False(Shown("Raid Rune"));
+            Assert.True(Shown("Recycler Rune"));
+            Assert.True(Shown(Label(sword)) && Shown(Label(cape)) && Shown(Label(spear)));
+
+            // Gear with no recipe has nothing to refund, and the recycle button does nothing.
+            Press(Label(spear));
+            Assert.True(Shown("This gear has no crafting recipe with materials to refund."));
+            Press("Recycle selected gear");
+            Assert.True(Me.GetInventory().ContainsItem(spear));
+
+            // Quality 2: the recipe (Wood 2, Bronze 8, LeatherScraps 2) and one upgrade (Bronze 4, LeatherScraps 1).
+            Press(Label(sword));
+            Assert.True(Shown("12 × " + Localization.instance.Localize("$item_bronze")));
+            Press("Recycle selected gear");
+            Assert.False(Me.GetInventory().ContainsItem(sword));
+            Assert.True(Shown("Recycled. Materials returned to your inventory."));
+            Assert.Equal(new[] { 2, 12, 3 }, new[] { "Wood", "Bronze", "LeatherScraps" }.Select((n, i) => Count(Me.GetInventory(), n) - before[i]));
+            Assert.False(Shown(Label(sword)));
+            Assert.True(Me.GetInventory().ContainsItem(cape));
+
+            // With the bag full, the cape's slot takes its DeerHide; its BoneFragments drop at the player's feet.
+            for (int y = 0; y < 4; y++)
+                for (int x = 0; x < Me.GetInventory().GetWidth(); x++)
+                    if (Me.GetInventory().GetItemAt(x, y) == null) Put("Flint", 50, x, y);
+            Press(Label(cape));
+            Press("Recycle selected gear");
+            Assert.True(Shown("Recycled. Overflow materials dropped at your feet."));
+            Assert.Equal(4, Count(Me.GetInventory(), "DeerHide"));
+            ItemDrop bones = Object.FindObjectsOfType<ItemDrop>().Single(d => d.m_itemData.m_dropPrefab.name == "BoneFragments");
+            Assert.Equal(5, bones.m_itemData.m_stack);
+            Assert.True(Vector3.Distance(bones.transform.position, Me.transform.position) < 1f);
+            given.Add(Me.GetInventory().GetItem("$item_deerhide"));
+
+            Press("Close");
+            Assert.False(Shown("Recycler Rune"));
+            Me.GetInventory().RemoveItem("$item_wood", 2);
+            Me.GetInventory().RemoveItem("$item_bronze", 12);
+            Me.GetInventory().RemoveItem("$item_leatherscraps", 3);
+        }
     }
 }
