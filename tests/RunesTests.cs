@@ -26,6 +26,7 @@ namespace Zaldarex.Tests
             Me.UnequipAllItems();
             foreach (ItemDrop.ItemData item in given) Me.GetInventory().RemoveItem(item);
             foreach (GameObject go in made) if (go) ZNetScene.instance.Destroy(go);
+            foreach (Character spawned in Object.FindObjectsOfType<Character>()) if (!spawned.IsPlayer() && Vector3.Distance(spawned.transform.position, Site) < 150f) ZNetScene.instance.Destroy(spawned.gameObject);
             foreach (ItemDrop drop in Object.FindObjectsOfType<ItemDrop>()) if (Vector3.Distance(drop.transform.position, Site) < 40f) ZNetScene.instance.Destroy(drop.gameObject);
             Stand(new Vector3(0f, 31f, 0f));
             host.Run(0.1f);
@@ -245,6 +246,135 @@ namespace Zaldarex.Tests
             Me.GetInventory().RemoveItem("$item_wood", 2);
             Me.GetInventory().RemoveItem("$item_bronze", 12);
             Me.GetInventory().RemoveItem("$item_leatherscraps", 3);
+        }
+    
+        static RandomEvent Raid => RandEventSystem.instance.GetCurrentRandomEvent();
+        static string RaidFile => Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "ValreFen", "RaidRunes", $"{ZNet.instance.GetWorldUID():x16}.raid");
+
+        [Fact]
+        public void RaidRuneStartsAndEndsRaidsAtTheRuneAndKeepsItsSettingsPerWorld()
+        {
+            Stand(Site);
+            GameObject rune = Build("ValreFen_RaidRune", Site + new Vector3(0f, 0f, 2f));
+            host.Run(11f); // the rune recharges 10 s after a raid another test started
+            Me.Interact(rune, false, false);
+            host.Run(0.1f);
+            Assert.True(Shown("Raid Rune") && Shown("Start a raid at this rune") && Shown("$event_eikthyrarmy"));
+
+            // The next raid is a Black Forest one; the rune stands in the Meadows.
+            Press(">");
+            Assert.True(Shown("$event_foresttrolls"));
+            Press("Start selected raid");
+            Assert.True(Shown("This raid requires a rune in BlackForest."));
+            Assert.Null(Raid);
+
+            Press("<");
+            Press("Start selected raid");
+            Assert.True(Shown("Raid started at the rune."));
+            Assert.Equal("army_eikthyr", Raid.m_name);
+            Assert.Equal(rune.transform.position, Raid.m_pos);
+            Press("End active raid");
+            Press("End raid");
+            Assert.True(Shown("Active raid ended."));
+            Assert.Null(Raid);
+
+            // Saved settings scale the next raid from its template: 90 s at 150 %, groups of 2-4 at 200 %.
+            GUIStandIn.Slide("Duration", 150f);
+            GUIStandIn.Slide("Group size", 200f);
+            host.Run(0.04f);
+            Press("Save settings");
+            Assert.True(Shown("Raid settings saved for this world."));
+            Assert.Equal(22, new FileInfo(RaidFile).Length);
+            host.Run(10f);
+            Press("Start selected raid");
+            Assert.Equal(135f, Raid.m_duration);
+            Assert.Equal((4, 8), (Raid.m_spawn[0].m_groupSizeMin, Raid.m_spawn[0].m_groupSizeMax));
+            Press("End active raid");
+            Press("End raid");
+
+            // Automatic raids on a custom schedule: a check every minute that always rolls a raid.
+            Press("Use custom check interval and chance");
+            GUIStandIn.Slide("Check interval", 1f);
+            GUIStandIn.Slide("Chance per check", 100f);
+            host.Run(0.04f);
+            Press("Save settings");
+            Me.transform.position = Site + new Vector3(0f, 0f, 9f); // out of the rune's reach, the window closes
+            host.Run(61f);
+            Assert.False(Shown("Raid Rune"));
+            Assert.Equal("army_eikthyr", Raid.m_name);
+            Assert.Equal(135f, Raid.m_duration);
+            RandEventSystem.instance.ResetRandomEvent();
+
+            // Back to the world's defaults.
+            Stand(Site);
+            Me.Interact(rune, false, false);
+            host.Run(0.1f);
+            GUIStandIn.Slide("Duration", 100f);
+            GUIStandIn.Slide("Group size", 100f);
+            GUIStandIn.Slide("Check interval", 46f);
+            GUIStandIn.Slide("Chance per check", 20f);
+            host.Run(0.04f);
+            Press("Use custom check interval and chance");
+            Press("Save settings");
+            Assert.True(Shown("Raid settings saved for this world."));
+            Press("Close");
+        }
+    
+        /// <summary>An 8 x 8 PNG, as an icon file in the plug-in folder would be.</summary>
+        static byte[] Png()
+        {
+            var raw = new MemoryStream();
+            for (int y = 0; y < 8; y++) { raw.WriteByte(0); raw.Write(Enumerable.Repeat((byte)200, 8 * 4).ToArray()); }
+            var packed = new MemoryStream();
+            using (var z = new System.IO.Compression.ZLibStream(packed, System.IO.Compression.CompressionLevel.Fastest, true)) z.Write(raw.ToArray());
+            var png = new MemoryStream();
+            png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+            void Chunk(string id, byte[] body)
+            {
+                png.Write(BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(body.Length)));
+                png.Write(System.Text.Encoding.ASCII.GetBytes(id)); png.Write(body); png.Write(new byte[4]);
+            }
+            Chunk("IHDR", new byte[] { 0, 0, 0, 8, 0, 0, 0, 8, 8, 6, 0, 0, 0 });
+            Chunk("IDAT", packed.ToArray());
+            Chunk("IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        [Fact]
+        public void QolArtFitsTheLoreStoneToTheRunesAndThePendantToTheMagnet()
+        {
+            foreach (var (id, glyph) in new[] { ("ValreFen_StorageRune", new Color(0.24f, 0.71f, 1f)), ("ValreFen_RecyclerRune", new Color(0.34f, 0.94f, 0.35f)), ("ValreFen_RaidRune", new Color(1f, 0.5f, 0.16f)) })
+            {
+                GameObject prefab = ZNetScene.instance.GetPrefab(id);
+                Transform stone = prefab.transform.Find("Valheim lore stone");
+                // The two full-detail parts, not the lower level of detail; only the glyphs take the rune's colour.
+                Assert.Equal(new[] { "RuneStone", "RuneStone_runes" }, stone.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.name));
+                Material glow = stone.Find("RuneStone_runes").GetComponent<MeshRenderer>().sharedMaterial;
+                Assert.Equal(id + " rune glow", glow.name);
+                Assert.Equal(glyph * 1.8f, glow.GetColor("_EmissionColor"));
+                Assert.Equal("stone_boulder", stone.Find("RuneStone").GetComponent<MeshRenderer>().sharedMaterial.name);
+                Assert.False(prefab.transform.Find("new").GetComponent<MeshRenderer>().enabled);
+                Assert.Equal(0.5f, stone.localScale.y);
+                Assert.Equal(1.5f, prefab.GetComponents<BoxCollider>().Single(c => c.enabled).size.y, 3);
+                Assert.Equal(glyph, prefab.GetComponentInChildren<Light>(true).color);
+                Assert.Contains(host.Output, l => l.EndsWith($"{id} fitted with 2 installed lore-stone meshes and 1 recolored glyph materials."));
+            }
+            Transform attach = ObjectDB.instance.GetItemPrefab("ValreFen_LodestoneMagnet").transform.Find("attach");
+            Assert.False(attach.GetComponent<MeshRenderer>().enabled);
+            Assert.Equal(new[] { "iron", "bronze", "blackmetal" }, attach.Find("Lodestone pendant").Cast<Transform>().Select(t => t.name));
+
+            // No icon file: the piece keeps the ward's icon. With one, the next world load uses it, and fits nothing twice.
+            Piece recycler = ZNetScene.instance.GetPrefab("ValreFen_RecyclerRune").GetComponent<Piece>();
+            Assert.Equal(64, recycler.m_icon.texture.width);
+            string folder = Path.Combine(Path.GetDirectoryName(host.Plugins.First(p => p.Info.Metadata.GUID == "com.quabebex.obdero").Info.Location), "icons");
+            string icon = Path.Combine(folder, "ValreFen_RecyclerRune.png");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(icon, Png());
+            try { typeof(ZoneSystem).GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(ZoneSystem.instance, null); }
+            finally { File.Delete(icon); }
+            Assert.Equal(8, recycler.m_icon.texture.width);
+            Assert.Single(recycler.transform.Cast<Transform>(), t => t.name == "Valheim lore stone");
+            Assert.Single(attach.Cast<Transform>(), t => t.name == "Lodestone pendant");
         }
     }
 }

@@ -20,6 +20,11 @@ namespace UnityEngine
             // A press on a disabled control is used up without effect, as a click on it would be.
             return label != null && pressing.Remove(label) && GUI.enabled;
         }
+        static readonly Dictionary<string, float> slid = new Dictionary<string, float>();
+        /// <summary>Moves the slider drawn right after the label with this text to the value, the next time it is drawn.</summary>
+        public static void Slide(string label, float value) => slid[label] = value;
+        internal static float Slider(float value) =>
+            Drawn.Count > 0 && GUI.enabled && slid.TryGetValue(Drawn[Drawn.Count - 1], out float to) && slid.Remove(Drawn[Drawn.Count - 1]) ? to : value;
         internal static void Show(string text) { if (text != null) Drawn.Add(text); }
         internal static void Draw(List<MonoBehaviour> behaviours)
         {
@@ -71,6 +76,7 @@ namespace UnityEngine
         public static bool Button(string text, params GUILayoutOption[] options) => GUIStandIn.Take(text);
         /// <summary>Flips the value when the toggle with this label is pressed.</summary>
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUIStandIn.Take(text) ? !value : value;
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) =>
+            Mathf.Clamp(GUIStandIn.Slider(value), Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
     }
 }

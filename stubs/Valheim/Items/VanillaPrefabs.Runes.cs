@@ -23,6 +23,9 @@ static partial class VanillaPrefabs
         Mesh(Child(trinket.gameObject, "attach"), "TrinketIronStamina");
         Recipe("TrinketIronStamina", others["forge"].GetComponent<CraftingStation>(), "Iron:4:2,LeatherScraps:4:2");
 
+        // The ward's own stone, which the runes cloned from it hide.
+        if (!others["guard_stone"].transform.Find("new")) Mesh(Child(others["guard_stone"], "new"), "guard_stone");
+
         // Metal looks of the items that the pendant's parts take their materials from.
         if (!items.ContainsKey("SpearBronze"))
             Item("SpearBronze", "$item_spear_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0, 1.5f);

@@ -82,7 +82,7 @@ public partial class RandEventSystem
         if (m_eventTimer < m_eventIntervalMin * 60f) return;
         m_eventTimer = 0f;
         if (m_eventChance <= 0f || Random.Range(0f, 100f) > m_eventChance) return;
-        List<RandomEvent> candidates = m_events.FindAll(ev => ev.m_enabled && ev.m_random);
+        List<RandomEvent> candidates = m_events.FindAll(ev => ev.m_enabled && ev.m_random && FindPosition(ev, out _));
         if (candidates.Count == 0) return;
         RandomEvent pick = candidates[Random.Range(0, candidates.Count)];
         if (FindPosition(pick, out Vector3 at)) SetRandomEvent(pick, at);
