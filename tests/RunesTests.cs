@@ -259,16 +259,16 @@ namespace Zaldarex.Tests
             host.Run(11f); // the rune recharges 10 s after a raid another test started
             Me.Interact(rune, false, false);
             host.Run(0.1f);
-            Assert.True(Shown("Raid Rune") && Shown("Start a raid at this rune") && Shown("$event_eikthyrarmy"));
+            Assert.True(Shown("Raid Rune") && Shown("Start a raid at this rune") && Shown("$enemy_eikthyr_raid"));
 
-            // The next raid is a Black Forest one; the rune stands in the Meadows.
-            Press(">");
+            // Back from the first raid wraps to the last, a Black Forest one; the rune stands in the Meadows.
+            Press("<");
             Assert.True(Shown("$event_foresttrolls"));
             Press("Start selected raid");
             Assert.True(Shown("This raid requires a rune in BlackForest."));
             Assert.Null(Raid);
 
-            Press("<");
+            Press(">");
             Press("Start selected raid");
             Assert.True(Shown("Raid started at the rune."));
             Assert.Equal("army_eikthyr", Raid.m_name);
@@ -278,7 +278,7 @@ namespace Zaldarex.Tests
             Assert.True(Shown("Active raid ended."));
             Assert.Null(Raid);
 
-            // Saved settings scale the next raid from its template: 90 s at 150 %, groups of 2-4 at 200 %.
+            // Saved settings scale the next raid from its template: 120 s at 150 %, groups of 2-4 at 200 %.
             GUIStandIn.Slide("Duration", 150f);
             GUIStandIn.Slide("Group size", 200f);
             host.Run(0.04f);
@@ -287,7 +287,7 @@ namespace Zaldarex.Tests
             Assert.Equal(22, new FileInfo(RaidFile).Length);
             host.Run(10f);
             Press("Start selected raid");
-            Assert.Equal(135f, Raid.m_duration);
+            Assert.Equal(180f, Raid.m_duration);
             Assert.Equal((4, 8), (Raid.m_spawn[0].m_groupSizeMin, Raid.m_spawn[0].m_groupSizeMax));
             Press("End active raid");
             Press("End raid");
@@ -302,7 +302,7 @@ namespace Zaldarex.Tests
             host.Run(61f);
             Assert.False(Shown("Raid Rune"));
             Assert.Equal("army_eikthyr", Raid.m_name);
-            Assert.Equal(135f, Raid.m_duration);
+            Assert.Equal(180f, Raid.m_duration);
             RandEventSystem.instance.ResetRandomEvent();
 
             // Back to the world's defaults.

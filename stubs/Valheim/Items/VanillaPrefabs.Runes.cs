@@ -1,15 +1,10 @@
 // Stand-in for the vanilla content the runes and the magnet use: the iron trinket, metal materials, the lore-stone asset and the raids.
-using System.Collections.Generic;
 using SoftReferenceableAssets;
 using UnityEngine;
 
 static partial class VanillaPrefabs
 {
     internal const string LoreStonePath = "Assets/world/Props/RuneStones/RuneStone_Boars.prefab";
-
-    /// <summary>The game's raids as RandEventSystem holds them: name, biomes, duration, creature, group size.</summary>
-    static readonly List<RandomEvent> RaidEvents = new List<RandomEvent>();
-    internal static IEnumerable<RandomEvent> Raids { get { Build(); return RaidEvents; } }
 
     static partial void BuildRunes()
     {
@@ -51,13 +46,10 @@ static partial class VanillaPrefabs
         stone.AddComponent<BoxCollider>().size = new Vector3(1.4f, 3f, 0.6f);
         Runtime.Register(LoreStonePath, stone);
 
-        RaidEvents.Clear();
-        Raid("army_eikthyr", Heightmap.Biome.Meadows | Heightmap.Biome.BlackForest, "$event_eikthyrarmy", "Boar", 2, 4);
-        Raid("army_theelder", Heightmap.Biome.BlackForest, "$event_theelderarmy", "Greydwarf", 3, 5);
-        Raid("foresttrolls", Heightmap.Biome.BlackForest, "$event_foresttrolls", "Troll", 1, 2);
-        Raid("wolves", Heightmap.Biome.Mountain, "$event_wolves", "Wolf", 2, 3);
-        // A scripted event: neither random nor on its own interval, so it is no raid.
-        Raid("boss_eikthyr", Heightmap.Biome.Meadows, "", "Eikthyr", 1, 1).m_random = false;
+        // A raid of the Black Forest alone, which a rune in the Meadows cannot start.
+        RandomEvent trolls = Raid("foresttrolls", "$event_foresttrolls", ("Troll", 1, 2, 2));
+        trolls.m_biome = Heightmap.Biome.BlackForest;
+        raids.Add(trolls);
     }
 
     static void Look(string item, string texture) => Look(items[item].GetComponentInChildren<MeshRenderer>(true).gameObject, texture);
@@ -79,13 +71,5 @@ static partial class VanillaPrefabs
         MeshRenderer renderer = part.AddComponent<MeshRenderer>();
         renderer.sharedMaterial = material;
         return renderer;
-    }
-
-    static RandomEvent Raid(string name, Heightmap.Biome biome, string message, string creature, int min, int max)
-    {
-        var raid = new RandomEvent { m_name = name, m_biome = biome, m_startMessage = message, m_endMessage = message + "_end", m_duration = 90f };
-        raid.m_spawn.Add(new SpawnSystem.SpawnData { m_name = name + " " + creature, m_prefab = others[creature], m_groupSizeMin = min, m_groupSizeMax = max, m_maxSpawned = max * 2, m_spawnInterval = 20f });
-        RaidEvents.Add(raid);
-        return raid;
     }
 }

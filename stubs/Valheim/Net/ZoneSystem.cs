@@ -66,6 +66,7 @@ public partial class ZoneSystem : MonoBehaviour
     void Awake()
     {
         instance = this;
+        if (m_locations.Count == 0) m_locations.AddRange(VanillaPrefabs.Locations);
         if (ZRoutedRpc.instance != null)
         {
             ZRoutedRpc.instance.Register<string>("SetGlobalKey", (sender, name) => { if (ZNet.instance.IsServer()) { GlobalKeyAdd(name); keysChanged = true; } });
@@ -125,8 +126,8 @@ public partial class ZoneSystem : MonoBehaviour
             height = hit.point.y;
             return true;
         }
-        height = 0f;
-        return false;
+        height = WorldGenerator.instance.GetHeight(p.x, p.z);
+        return true;
     }
 
     public float GetGroundHeight(Vector3 p) => FindFloor(p, out float height) ? height : 0f;

@@ -47,7 +47,7 @@ public partial class RandEventSystem
     void Awake()
     {
         instance = this;
-        if (m_events.Count == 0) foreach (RandomEvent raid in VanillaPrefabs.Raids) m_events.Add(raid.Clone());
+        if (m_events.Count == 0) m_events.AddRange(VanillaPrefabs.Raids);
     }
     void OnDestroy() { if (instance == this) instance = null; }
 
