@@ -301,7 +301,7 @@ namespace Zaldarex.Tests
             Me.transform.position = Site + new Vector3(0f, 0f, 9f); // out of the rune's reach, the window closes
             host.Run(61f);
             Assert.False(Shown("Raid Rune"));
-            Assert.Equal("army_eikthyr", Raid.m_name);
+            Assert.Contains(Raid.m_name, new[] { "army_eikthyr", "army_theelder" }); // the raids of the Meadows
             Assert.Equal(180f, Raid.m_duration);
             RandEventSystem.instance.ResetRandomEvent();
 
