@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics: rigidbodies keep their settings (nothing is simulated); colliders are
+// Stand-in for Unity's physics: rigidbodies keep their settings and move by their velocity each physics step; colliders are
 // boxes in their transform's space, and Physics queries find the enabled colliders of live objects.
 using System;
 using System.Collections.Generic;
@@ -29,6 +29,16 @@ namespace UnityEngine
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
+
+        /// <summary>One physics step: each awake, non-kinematic body moves by its velocity (no forces or collisions).</summary>
+        internal static void Step(float dt)
+        {
+            foreach (GameObject go in GameObject.Live.ToList())
+                if (go && go.activeInHierarchy)
+                    foreach (Component c in go.components.ToList())
+                        if (c is Rigidbody body && !body.isKinematic && body.linearVelocity != Vector3.zero)
+                            body.position += body.linearVelocity * dt;
+        }
     }
 
     public struct RaycastHit

@@ -115,8 +115,11 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Active().ToList())
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; b.StandInSend("Start"); }
             foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" })
+            {
                 foreach (MonoBehaviour b in Active().ToList())
                     if (b.isActiveAndEnabled && b.started) b.StandInSend(message);
+                if (message == "FixedUpdate") Rigidbody.Step(Time.fixedDeltaTime);
+            }
             foreach (Call call in calls.ToList())
             {
                 if (call.at > Time.time || !calls.Contains(call)) continue;

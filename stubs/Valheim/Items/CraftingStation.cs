@@ -178,6 +178,10 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
         if (!m_nview || !m_nview.IsValid()) return;
         UpdateMass();
         if (m_attachedTo && Vector3.Distance(m_attachedTo.transform.position, m_attachPoint.position) > m_detachDistance + 2f) Detach();
+        // Hitched, the cart is pulled along the ground so its attach point stays with the character.
+        Vector3 pull = m_attachedTo ? m_attachedTo.transform.position - m_attachPoint.position : Vector3.zero;
+        pull.y = 0f;
+        if (m_nview.IsOwner() && pull.sqrMagnitude > 0.01f) transform.position += pull;
     }
 
     public float GetHoverOffset() => 0.5f;
@@ -196,12 +200,14 @@ public partial class Vagon : MonoBehaviour, Hoverable, Interactable
     public bool IsAttached(Character character) => m_attachedTo && m_attachedTo == character;
     public bool IsAttached() => m_attachedTo;
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     void AttachTo(GameObject go)
     {
         m_attachedTo = go.GetComponent<Character>();
         if (m_nview && m_nview.IsValid()) m_nview.ClaimOwnership();
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     void Detach() => m_attachedTo = null;
 
     /// <summary>The cart's mass: its own plus the cargo's weight scaled by the item weight factor.</summary>

@@ -129,7 +129,10 @@ public partial class ZoneSystem : MonoBehaviour
         return false;
     }
 
-    public float GetGroundHeight(Vector3 p) => FindFloor(p, out float height) ? height : 0f;
+    /// <summary>The terrain's height at the point's x/z; without terrain there, the floor's.</summary>
+    public float GetGroundHeight(Vector3 p) =>
+        Physics.Raycast(new Vector3(p.x, 2000f, p.z), Vector3.down, out RaycastHit hit, 4000f, LayerMask.GetMask("terrain"), QueryTriggerInteraction.Ignore)
+            ? hit.point.y : FindFloor(p, out float height) ? height : 0f;
 
     // ---- global keys ----
 

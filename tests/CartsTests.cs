@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Zaldarex.Tests
+{
+    /// <summary>Crafting carts (O13), crop seasons (O9) and the gyrocopter (O14), each on its own patch of ground.</summary>
+    [Collection("host")]
+    public class CartsTests
+    {
+        /// <summary>A flat terrain box whose top is at the player's height, the player on it facing +z; undone on Dispose.</summary>
+        sealed class Site : IDisposable
+        {
+            internal readonly StandIn.Host.GameHost Host = Fixture.Start();
+            internal readonly Player Player = Player.m_localPlayer;
+            readonly GameObject ground = new GameObject("test terrain") { layer = LayerMask.NameToLayer("terrain") };
+            readonly Vector3 home;
+            internal readonly List<GameObject> Made = new List<GameObject>();
+
+            internal Site(float x)
+            {
+                home = Player.transform.position;
+                ground.transform.position = new Vector3(x, 30.5f, 0f);
+                ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
+                Player.transform.position = new Vector3(x, 31f, 0f);
+                Player.transform.rotation = Quaternion.identity;
+                Player.GetInventory().RemoveAll();
+            }
+
+            internal void Give(string item, int amount) =>
+                Player.GetInventory().AddItem(item, amount, 1, 0, 0L, "");
+
+            internal int Count(string item) => Player.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+
+            internal static void Press(string button)
+            {
+                ZInput.SetButton(button, true);
+                Scheduler.Frame();
+                ZInput.SetButton(button, false);
+                Scheduler.Frame();
+            }
+
+            /// <summary>Builds the hammer piece 2 m ahead as the player does: hammer in hand, piece selected, attack.</summary>
+            internal GameObject Build(string piece)
+            {
+                if (Player.GetRightItem()?.m_shared.m_name != "$item_hammer")
+                {
+                    Give("Hammer", 1);
+                    Player.EquipItem(Player.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_hammer"));
+                }
+                Scheduler.Frame();
+                var before = UnityEngine.Object.FindObjectsOfType<Piece>().ToList();
+                Player.SetSelectedPiece(Hammer().First(p => p.name == piece).GetComponent<Piece>());
+                Press("Attack");
+                GameObject made = UnityEngine.Object.FindObjectsOfType<Piece>().Except(before).FirstOrDefault(p => p.name.StartsWith(piece))?.gameObject;
+                if (made) Made.Add(made);
+                return made;
+            }
+
+            public void Dispose()
+            {
+                foreach (GameObject go in Made)
+                    if (go && go.GetComponent<ZNetView>() is { } view && view.IsValid()) view.Destroy();
+                    else if (go) UnityEngine.Object.Destroy(go);
+                UnityEngine.Object.Destroy(ground);
+                InventoryGui.instance.Hide();
+                if (Player.GetDoodadController() != null) Player.StopDoodadControl();
+                Player.UnequipAllItems();
+                Player.GetInventory().RemoveAll();
+                Player.transform.position = home;
+                Scheduler.Frame();
+            }
+        }
+
+        static List<GameObject> Hammer() =>
+            ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+
+        static string Cost(GameObject piece) =>
+            string.Join(",", piece.GetComponent<Piece>().m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+
+        static GameObject Part(GameObject root, string name) =>
+            root.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
+
+        static string LastMessage() => MessageHud.instance.m_shown.LastOrDefault().Text;
+
+        // ---- O13 crafting carts ----
+
+        [Fact]
+        public void CraftingCartsAreHammerPiecesThatCraftHitchAndUpgrade()
+        {
+            Fixture.Start();
+            foreach (string id in new[] { "workbench_cart", "forge_cart", "stone_cart", "cauldron_cart", "artisan_cart", "blackforge_cart", "piece_upgradecart" })
+                Assert.Contains(Hammer(), p => p.name == id);
+            Assert.Equal("Wood:10", Cost(Hammer().First(p => p.name == "workbench_cart")));
+            Assert.Equal("Stone:4,Coal:4,Wood:10,Copper:6", Cost(Hammer().First(p => p.name == "forge_cart")));
+
+            using var site = new Site(400f);
+            site.Give("Wood", 20); site.Give("Stone", 4); site.Give("Coal", 4); site.Give("Copper", 6);
+            GameObject bench = site.Build("workbench_cart");
+            Assert.True(bench != null, string.Join("|", MessageHud.instance.m_shown.Select(m => m.Text)) + site.Player.GetRightItem()?.m_shared.m_name + site.Count("Wood"));
+            Assert.Equal(10, site.Count("Wood"));
+            site.Player.transform.position += new Vector3(3f, 0f, 0f);
+            GameObject forge = site.Build("forge_cart");
+            Assert.NotNull(forge);
+            Assert.Equal(0, site.Count("Wood") + site.Count("Copper") + site.Count("Coal") + site.Count("Stone"));
+            site.Player.transform.position -= new Vector3(3f, 0f, 0f);
+
+            // Craft a bow at the workbench cart through its bench.
+            var station = bench.GetComponent<CraftingStation>();
+            site.Player.Interact(Part(bench, "Crafting bench interaction"), false, false);
+            Assert.Same(station, site.Player.GetCurrentCraftingStation());
+            site.Give("Wood", 10); site.Give("LeatherScraps", 8);
+            InventoryGui.instance.m_selectedRecipe = ObjectDB.instance.m_recipes.First(r => r.name == "Recipe_Bow");
+            InventoryGui.instance.OnCraftPressed();
+            Assert.Equal(1, site.Count("Bow"));
+            InventoryGui.instance.Hide();
+
+            // Hitch it by its tow handle; the cart follows.
+            Vector3 start = bench.transform.position;
+            site.Player.Interact(bench.GetComponentInChildren<Solrenia.AlriRio.GroundedHitch>().gameObject, false, false);
+            Assert.True(bench.GetComponent<Vagon>().IsAttached(site.Player));
+            site.Player.transform.position += new Vector3(0f, 0f, 3f);
+            site.Host.Run(0.5f);
+            Assert.True(bench.transform.position.z > start.z + 2.5f);
+            site.Player.Interact(bench.GetComponentInChildren<Solrenia.AlriRio.GroundedHitch>().gameObject, false, false);
+            Assert.False(bench.GetComponent<Vagon>().IsAttached());
+
+            // Upgrade: the first workbench extension's cost, level 2 in the ZDO, station level 2.
+            site.Player.transform.position = bench.transform.position + new Vector3(0f, 0f, -2.5f);
+            site.Player.SetSelectedPiece(Hammer().First(p => p.name == "piece_upgradecart").GetComponent<Piece>());
+            Scheduler.Frame();
+            Assert.Equal(Cost(ZNetScene.instance.GetPrefab("piece_workbench_ext1")), Cost(site.Player.GetSelectedPiece().gameObject));
+            site.Give("Wood", 4); site.Give("Iron", 2);
+            Site.Press("Attack");
+            site.Host.Run(0.1f);
+            Assert.Equal(2, bench.GetComponent<ZNetView>().GetZDO().GetInt("upgradeLevel"));
+            Assert.Equal(2, station.GetLevel());
+            Assert.Equal(0, site.Count("Wood") + site.Count("Iron"));
+            Assert.Contains("upgraded to level 2", LastMessage());
+        }
+
+        [Fact]
+        public void ACartUpgradeIsRefusedWithoutMaterialsAndAtTheTopLevel()
+        {
+            using var site = new Site(450f);
+            site.Player.SetNoPlacementCost(true);
+            GameObject bench = site.Build("workbench_cart");
+            site.Player.SetNoPlacementCost(false);
+            site.Player.transform.position += new Vector3(0f, 0f, -0.5f);
+            site.Player.SetSelectedPiece(Hammer().First(p => p.name == "piece_upgradecart").GetComponent<Piece>());
+            site.Give("Wood", 4);
+            Site.Press("Attack");
+            site.Host.Run(0.1f);
+            Assert.Equal("$msg_missingrequirement", LastMessage());
+            Assert.Equal(1, bench.GetComponent<ZNetView>().GetZDO().GetInt("upgradeLevel", 1));
+            Assert.Equal(4, site.Count("Wood"));
+
+            bench.GetComponent<ZNetView>().GetZDO().Set("upgradeLevel", 5);
+            Site.Press("Attack");
+            Assert.Equal("This cart is fully upgraded.", LastMessage());
+        }
+
+        [Fact]
+        public void OldCartCargoIsRewrittenToTheGridWithOverflowInRecoveryCrates()
+        {
+            using var site = new Site(500f);
+            site.Player.SetNoPlacementCost(true);
+            GameObject cart = site.Build("stone_cart");
+            site.Player.SetNoPlacementCost(false);
+            // An older cart saved 24 stacks on a wider grid: some off this 6x3 grid, two on one cell.
+            var old = new Inventory("old", null, 8, 4);
+            string[] kinds = { "Wood", "Stone", "Flint", "Resin", "Coal", "Copper" };
+            for (int n = 0; n < 24; n++)
+            {
+                var item = ObjectDB.instance.GetItemPrefab(kinds[n % kinds.Length]).GetComponent<ItemDrop>().m_itemData.Clone();
+                item.m_stack = n + 1;
+                item.m_gridPos = new Vector2i(n % 8, n / 8);
+                old.GetAllItems().Add(item);
+            }
+            old.GetAllItems()[1].m_gridPos = new Vector2i(0, 0);
+            var package = new ZPackage();
+            old.Save(package);
+            ZDO zdo = cart.GetComponent<ZNetView>().GetZDO();
+            zdo.Set(ZDOVars.s_items, package.GetArray());
+            zdo.Set("gunnr_cart_stock_cargo", false);
+            int total = old.CountItems();
+
+            var cargo = cart.GetComponent<Vagon>().m_container;
+            cargo.Interact(site.Player, false, false);
+            site.Host.Run(0.1f);
+            Inventory inCart = cargo.GetInventory();
+            Assert.Equal(18, inCart.NrOfItems());
+            Assert.All(inCart.GetAllItems(), i => Assert.True(i.m_gridPos.x < 6 && i.m_gridPos.y < 3));
+            var crates = UnityEngine.Object.FindObjectsOfType<Container>().Where(c => c.name.StartsWith("CargoCrate")).ToList();
+            site.Made.AddRange(crates.Select(c => c.gameObject));
+            Assert.Single(crates);
+            Assert.Equal(6, crates[0].GetInventory().NrOfItems());
+            Assert.Equal(total, inCart.CountItems() + crates[0].GetInventory().CountItems());
+            Assert.True(zdo.GetBool("gunnr_cart_stock_cargo"));
+            Assert.Contains(site.Host.Output, l => l.Contains("Moved 6 excess crafting cart stacks into 1 recovery crates."));
+            InventoryGui.instance.Hide();
+        }
+
+        [Fact]
+        public void ASignOnACartKeepsItsCargoLabelInTheCartsZdo()
+        {
+            using var site = new Site(550f);
+            site.Player.SetNoPlacementCost(true);
+            GameObject cart = site.Build("cauldron_cart");
+            var label = cart.GetComponentInChildren<Sign>();
+            Assert.Equal("Cart cargo label", label.name);
+            label.SetText("Turnips");
+            Assert.Equal("Turnips", cart.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_text));
+            Assert.Equal("Turnips", label.m_textWidget.text);
+        }
+    }
+}
