@@ -23,7 +23,7 @@ namespace Zaldarex.Tests
             {
                 home = Player.transform.position;
                 ground.transform.position = new Vector3(x, 30.5f, 0f);
-                ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 60f);
+                ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
                 Player.transform.position = new Vector3(x, 31f, 0f);
                 Player.transform.rotation = Quaternion.identity;
                 Player.GetInventory().RemoveAll();
@@ -56,6 +56,7 @@ namespace Zaldarex.Tests
                 Press("Attack");
                 GameObject made = UnityEngine.Object.FindObjectsOfType<Piece>().Except(before).FirstOrDefault(p => p.name.StartsWith(piece))?.gameObject;
                 if (made) Made.Add(made);
+                else throw new Exception(piece + " not built: " + LastMessage());
                 return made;
             }
 
@@ -66,8 +67,11 @@ namespace Zaldarex.Tests
                     else if (go) UnityEngine.Object.Destroy(go);
                 UnityEngine.Object.Destroy(ground);
                 InventoryGui.instance.Hide();
+                ZInput.SetButton("Jump", false);
+                Scheduler.Frame();
                 if (Player.GetDoodadController() != null) Player.StopDoodadControl();
                 Player.UnequipAllItems();
+                Player.SetNoPlacementCost(false);
                 Player.GetInventory().RemoveAll();
                 Player.transform.position = home;
                 Scheduler.Frame();
@@ -99,11 +103,9 @@ namespace Zaldarex.Tests
             using var site = new Site(400f);
             site.Give("Wood", 20); site.Give("Stone", 4); site.Give("Coal", 4); site.Give("Copper", 6);
             GameObject bench = site.Build("workbench_cart");
-            Assert.True(bench != null, string.Join("|", MessageHud.instance.m_shown.Select(m => m.Text)) + site.Player.GetRightItem()?.m_shared.m_name + site.Count("Wood"));
             Assert.Equal(10, site.Count("Wood"));
             site.Player.transform.position += new Vector3(3f, 0f, 0f);
             GameObject forge = site.Build("forge_cart");
-            Assert.NotNull(forge);
             Assert.Equal(0, site.Count("Wood") + site.Count("Copper") + site.Count("Coal") + site.Count("Stone"));
             site.Player.transform.position -= new Vector3(3f, 0f, 0f);
 
@@ -214,6 +216,145 @@ namespace Zaldarex.Tests
             label.SetText("Turnips");
             Assert.Equal("Turnips", cart.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_text));
             Assert.Equal("Turnips", label.m_textWidget.text);
+        }
+
+        // ---- O14 gyrocopter ----
+
+        const string Gyro = "solrenia_surtling_gyrocopter";
+
+        static void Seat(Site site, GameObject craft, string seat) => site.Player.Interact(Part(craft, seat), false, false);
+
+        static ZDOID Rider(GameObject craft, int seat) =>
+            craft.GetComponent<ZNetView>().GetZDO().GetZDOID(seat == 0 ? "gunnr.gyro.pilot" : "gunnr.gyro.passenger");
+
+        static GameObject BuildGyro(Site site)
+        {
+            foreach (var (item, amount) in new[] { ("FineWood", 24), ("Bronze", 18), ("BronzeNails", 12), ("SurtlingCore", 6), ("LeatherScraps", 8) })
+                site.Give(item, amount);
+            GameObject craft = site.Build(Gyro);
+            Assert.Equal(0, site.Player.GetInventory().GetAllItems().Count(i => i.m_shared.m_name != "$item_hammer"));
+            site.Player.UnequipAllItems();
+            site.Host.Run(0.2f);
+            return craft;
+        }
+
+        [Fact]
+        public void TheGyrocopterBurnsCoalToClimbUnderItsCeilingAndFliesWithThePilot()
+        {
+            Fixture.Start();
+            GameObject piece = Hammer().First(p => p.name == Gyro);
+            Assert.Equal("FineWood:24,Bronze:18,BronzeNails:12,SurtlingCore:6,LeatherScraps:8", Cost(piece));
+            Assert.Equal("$piece_forge", piece.GetComponent<Piece>().m_craftingStation.m_name);
+            Assert.Equal(650f, piece.GetComponent<WearNTear>().m_health);
+
+            using var site = new Site(600f);
+            GameObject craft = BuildGyro(site);
+            // Coal into the hopper, opened on the ground.
+            Container hopper = Part(craft, "Coal hopper hatch").GetComponent<Container>();
+            hopper.Interact(site.Player, false, false);
+            Scheduler.Frame();
+            hopper.GetInventory().AddItem("Coal", 2, 1, 0, 0L, "");
+            InventoryGui.instance.Hide();
+            Scheduler.Frame();
+
+            site.Player.transform.position = Part(craft, "Pilot controls").transform.position + Vector3.left;
+            Seat(site, craft, "Pilot controls");
+            site.Host.Run(0.1f);
+            Assert.Equal(site.Player.GetZDOID(), Rider(craft, 0));
+            Assert.True(site.Player.IsAttached());
+
+            float ground = craft.transform.position.y;
+            ZInput.SetButton("Jump", true);
+            site.Host.Run(4f);
+            Assert.True(craft.transform.position.y > ground + 10f);
+            Assert.Equal(1, hopper.GetInventory().CountItems("$item_coal"));
+            Assert.True(Part(craft, "Furnace combustion").activeSelf);
+            Assert.True(Part(craft, "Rotor under power").activeSelf);
+            // Exit is refused in the air.
+            Site.Press("Use");
+            Assert.Equal(site.Player.GetZDOID(), Rider(craft, 0));
+
+            site.Host.Run(14f);
+            Assert.InRange(craft.transform.position.y, ground + 57f, ground + 59f);
+            ZInput.SetButton("Jump", false);
+            float z = craft.transform.position.z;
+            ZInput.SetButton("Forward", true);
+            site.Host.Run(2f);
+            ZInput.SetButton("Forward", false);
+            Assert.True(craft.transform.position.z > z + 15f);
+            Assert.True(site.Player.transform.position.z > z + 15f);
+
+            // Down again, landed, the pilot gets out and the seat is free.
+            ZInput.SetButton("Crouch", true);
+            site.Host.Run(17f);
+            ZInput.SetButton("Crouch", false);
+            site.Host.Run(0.5f);
+            Assert.InRange(craft.transform.position.y, ground - 0.01f, ground + 0.3f);
+            Site.Press("Use");
+            site.Host.Run(0.1f);
+            Assert.True(Rider(craft, 0).IsNone());
+            Assert.False(site.Player.IsAttached());
+            Assert.False(site.Player.IsDead());
+        }
+
+        [Fact]
+        public void WithoutCoalTheGyrocopterStaysDownAndTellsThePilot()
+        {
+            using var site = new Site(650f);
+            GameObject craft = BuildGyro(site);
+            site.Player.transform.position = Part(craft, "Pilot controls").transform.position + Vector3.left;
+            Seat(site, craft, "Pilot controls");
+            site.Host.Run(0.1f);
+            float ground = craft.transform.position.y;
+            ZInput.SetButton("Jump", true);
+            site.Host.Run(2f);
+            ZInput.SetButton("Jump", false);
+            Assert.InRange(craft.transform.position.y, ground - 0.5f, ground + 0.1f);
+            Assert.Contains(MessageHud.instance.m_shown, m => m.Text == "Put Coal in the gyrocopter hopper.");
+            Assert.False(Part(craft, "Furnace combustion").activeSelf);
+            // Landed, the pilot can leave; the seat is freed.
+            Site.Press("Use");
+            site.Host.Run(0.1f);
+            Assert.True(Rider(craft, 0).IsNone());
+            Assert.False(site.Player.IsAttached());
+        }
+
+        [Fact]
+        public void GyrocopterSeatsHoldOneRiderEachWhileTheirPulseLasts()
+        {
+            using var site = new Site(700f);
+            GameObject craft = BuildGyro(site);
+            var view = craft.GetComponent<ZNetView>();
+            // A second player's client asks for the rider seat.
+            GameObject other = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Part(craft, "Passenger steps").transform.position + Vector3.left, Quaternion.identity);
+            site.Made.Add(other);
+            Scheduler.Frame();
+            ZDOID second = other.GetComponent<Player>().GetZDOID();
+            view.InvokeRPC("gunnr_gyro_join", 1, second);
+            Scheduler.Frame();
+            Assert.Equal(second, Rider(craft, 1));
+
+            // The rider seat is taken: this player is refused there, and gets the pilot seat.
+            site.Player.transform.position = Part(craft, "Passenger steps").transform.position + Vector3.left * 0.5f;
+            Seat(site, craft, "Passenger steps");
+            site.Host.Run(0.1f);
+            Assert.Equal(second, Rider(craft, 1));
+            Assert.Contains("Stop and close the coal hopper before boarding.", LastMessage());
+            Assert.False(site.Player.IsAttached());
+            site.Player.transform.position = Part(craft, "Pilot controls").transform.position + Vector3.left;
+            Seat(site, craft, "Pilot controls");
+            site.Host.Run(0.1f);
+            Assert.Equal(site.Player.GetZDOID(), Rider(craft, 0));
+
+            // The pilot's own pulse keeps the pilot seat; the rider's lapses after 8 s without one.
+            for (int i = 0; i < 5; i++) { view.InvokeRPC("gunnr_gyro_seat_pulse", 1); site.Host.Run(2f); }
+            Assert.Equal(second, Rider(craft, 1));
+            site.Host.Run(9f);
+            Assert.True(Rider(craft, 1).IsNone());
+            Assert.Equal(site.Player.GetZDOID(), Rider(craft, 0));
+            view.InvokeRPC("gunnr_gyro_leave", 0);
+            Scheduler.Frame();
+            Assert.True(Rider(craft, 0).IsNone());
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's physics: rigidbodies keep their settings and move by their velocity each physics step; colliders are
+// Stand-in for Unity's physics: rigidbodies keep their settings, move by their velocity each physics step and rest on what is below; colliders are
 // boxes in their transform's space, and Physics queries find the enabled colliders of live objects.
 using System;
 using System.Collections.Generic;
@@ -30,14 +30,35 @@ namespace UnityEngine
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
 
-        /// <summary>One physics step: each awake, non-kinematic body moves by its velocity (no forces or collisions).</summary>
+        /// <summary>One physics step: each non-kinematic body moves by its velocity (no forces); moving down,
+        /// it comes to rest on the first solid collider below that is not its own.</summary>
         internal static void Step(float dt)
         {
             foreach (GameObject go in GameObject.Live.ToList())
                 if (go && go.activeInHierarchy)
                     foreach (Component c in go.components.ToList())
                         if (c is Rigidbody body && !body.isKinematic && body.linearVelocity != Vector3.zero)
-                            body.position += body.linearVelocity * dt;
+                            body.Move(body.linearVelocity * dt);
+        }
+
+        void Move(Vector3 step)
+        {
+            if (step.y < 0f)
+            {
+                float drop = -step.y, floor = float.NegativeInfinity;
+                Vector3 from = position + Vector3.up * 0.05f;
+                var hits = new RaycastHit[16];
+                int count = Physics.RaycastNonAlloc(from, Vector3.down, hits, drop + 0.05f, -1, QueryTriggerInteraction.Ignore);
+                for (int i = 0; i < count; i++)
+                    if (!hits[i].collider.transform.IsChildOf(transform)) floor = Mathf.Max(floor, hits[i].point.y);
+                if (floor > float.NegativeInfinity)
+                {
+                    position += new Vector3(step.x, floor - position.y, step.z);
+                    linearVelocity = new Vector3(linearVelocity.x, 0f, linearVelocity.z);
+                    return;
+                }
+            }
+            position += step;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Valheim's vanilla content that the crafting carts and the gyrocopter read: item materials with their named textures.
+// Stand-in for Valheim's vanilla content that the crafting carts and the gyrocopter read: item materials with their named textures, the smelter's body and burn loop, the player's transform sync.
 using UnityEngine;
 
 static partial class VanillaPrefabs
@@ -20,6 +20,17 @@ static partial class VanillaPrefabs
         GameObject arbalest = items["CrossbowArbalest"];
         GameObject unloaded = Mesh(Child(Child(arbalest, "attach"), "Unloaded"), "Arbalest_unloaded");
         unloaded.GetComponent<MeshRenderer>().sharedMaterial = Surface("Arbalest_d");
+
+        // The smelter's stone body (outside its lit part) and the looping burn sound of its lit part, blank.
+        GameObject body = Child(others["smelter"], "smelter_body");
+        body.AddComponent<MeshFilter>().sharedMesh = UnityEngine.Mesh.Box("smelter_body", new Vector3(1.6f, 2.4f, 1.6f));
+        body.AddComponent<MeshRenderer>().sharedMaterial = Surface("smelter_d");
+        AudioSource burn = others["smelter"].GetComponent<Smelter>().m_enabledObject.AddComponent<AudioSource>();
+        burn.clip = AudioClip.Create("sfx_smelter_burn_loop", 22050, 1, 22050, false);
+        burn.loop = true;
+
+        // Players sync their position to their ZDO, as the game's player prefab does.
+        if (!others["Player"].GetComponent<ZSyncTransform>()) others["Player"].AddComponent<ZSyncTransform>();
     }
 
     static Material Surface(string texture)

@@ -147,6 +147,8 @@ public partial class Player
     public void Update()
     {
         if (IsDead()) return;
+        // Attached, the player rides along with the attach point (riding is no fall).
+        if (m_attached && m_attachPoint) { transform.position = m_attachPoint.position; transform.rotation = m_attachPoint.rotation; m_maxAirAltitude = transform.position.y; }
         float dt = Time.deltaTime;
         bool takeInput = TakeInput();
         UpdateStamina(dt);
