@@ -356,5 +356,106 @@ namespace Zaldarex.Tests
             Scheduler.Frame();
             Assert.True(Rider(craft, 0).IsNone());
         }
+
+        // ---- O9 crop seasons ----
+
+        /// <summary>Runs the body at a calendar time (days after the first morning), then puts the clock back.</summary>
+        static void AtDay(double day, Action body)
+        {
+            double before = ZNet.instance.GetTimeSeconds();
+            EnvMan env = EnvMan.instance;
+            ZNet.instance.SetNetTime(env.GetMorningStartSec(1) + day * env.m_dayLengthSec);
+            try { body(); }
+            finally { ZNet.instance.SetNetTime(before); }
+        }
+
+        static void Skip(double seconds) => ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
+
+        static GameObject Plant(Site site, string prefab, float x)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), site.Player.transform.position + new Vector3(x, 0f, 4f), Quaternion.identity);
+            site.Made.Add(go);
+            return go;
+        }
+
+        static int Drops(Site site, string item) => UnityEngine.Object.FindObjectsOfType<ItemDrop>()
+            .Where(d => d.name.StartsWith(item) && Vector3.Distance(d.transform.position, site.Player.transform.position) < 8f)
+            .Sum(d => { site.Made.Add(d.gameObject); return d.m_itemData.m_stack; });
+
+        [Fact]
+        public void CropsFollowTheFortyDayYearAndTheHudShowsTheSeason()
+        {
+            using var site = new Site(750f);
+            AtDay(12.5, () =>
+            {
+                Scheduler.Frame();
+                Assert.Contains(Hud.instance.GetShownStatusEffects(), e => e.Name == "Summer" && e.Text.EndsWith(" 3"));
+            });
+            // Spring growth counts twice: 2600 s after planting a carrot (3000-5000 s to grow) is ripe.
+            AtDay(1.5, () =>
+            {
+                GameObject carrot = Plant(site, "sapling_carrot", 0f);
+                Scheduler.Frame();
+                Skip(2600);
+                site.Host.Run(10.1f);
+                Assert.False(carrot);
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<Pickable>(), p => { site.Made.Add(p.gameObject); return p.name.StartsWith("Pickable_Carrot"); });
+            });
+        }
+
+        [Fact]
+        public void WinterAndALastYearsPlantingKillCropsButNotOtherPlants()
+        {
+            using var site = new Site(800f);
+            AtDay(25, () =>
+            {
+                GameObject old = Plant(site, "sapling_turnip", 0f);
+                Scheduler.Frame();
+                Skip(20 * EnvMan.instance.m_dayLengthSec);
+                site.Host.Run(10.1f);
+                Assert.False(old);
+            });
+            AtDay(31, () =>
+            {
+                GameObject crop = Plant(site, "sapling_onion", 0f), tree = Plant(site, "Beech_Sapling", 2f);
+                site.Host.Run(0.1f);
+                Assert.False(crop);
+                Assert.True(tree);
+                // With the module off in config, winter leaves crops alone.
+                var enabled = (BepInEx.Configuration.ConfigEntry<bool>)site.Host.Plugins.First(p => p.Info.Metadata.GUID == "com.quabebex.obdero")
+                    .Config[new BepInEx.Configuration.ConfigDefinition("Crop Seasons", "Enabled")];
+                enabled.Value = false;
+                try
+                {
+                    GameObject kept = Plant(site, "sapling_onion", 0f);
+                    site.Host.Run(0.1f);
+                    Assert.True(kept);
+                }
+                finally { enabled.Value = true; }
+            });
+        }
+
+        [Fact]
+        public void AFallHarvestYieldsFallHarvestTimesTheCrop()
+        {
+            using var site = new Site(850f);
+            int spring = 0;
+            AtDay(5, () =>
+            {
+                site.Player.Interact(Plant(site, "Pickable_Carrot", 0f), false, false);
+                Scheduler.Frame();
+                spring = Drops(site, "Carrot");
+                Assert.Equal(1, spring);
+            });
+            AtDay(22, () =>
+            {
+                site.Player.Interact(Plant(site, "Pickable_Carrot", 0f), false, false);
+                Scheduler.Frame();
+                Assert.Equal(2, Drops(site, "Carrot") - spring);
+                site.Player.Interact(Plant(site, "RaspberryBush", 0f), false, false);
+                Scheduler.Frame();
+                Assert.Equal(1, Drops(site, "Raspberry"));
+            });
+        }
     }
 }

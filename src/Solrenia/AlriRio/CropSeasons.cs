@@ -94,7 +94,7 @@ namespace Solrenia.AlriRio
                     Patch(estimate, postfix: "StandaloneGrowth");
                     patches.Patch(
                         AccessTools.DeclaredMethod(typeof(Hud), "UpdateStatusEffects"),
-                        postfix: new HarmonyMethod(typeof(CropSeasonHud), "Update"));
+                        prefix: new HarmonyMethod(typeof(CropSeasonHud), "Update"));
                 }
 
                 Available = true;
