@@ -2,7 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using StandIn.Host;
+using UnityEngine;
 using Xunit;
 
 namespace Zaldarex.Tests
@@ -16,22 +21,41 @@ namespace Zaldarex.Tests
     {
         static GameHost shared;
 
-        /// <summary>The shared host, with its local player alive, rested and standing at the world's centre.</summary>
+        static readonly Dictionary<ConfigEntryBase, object> startConfig = new Dictionary<ConfigEntryBase, object>();
+
+        /// <summary>
+        /// The shared host as it was started: each test gets its config back, a world holding only
+        /// the local player, no global keys or raid, and the player alive, rested, with an empty bag,
+        /// standing at the world's centre.
+        /// </summary>
         internal static GameHost Start()
         {
-            shared ??= StartShared();
+            if (shared == null)
+            {
+                shared = StartShared();
+                foreach (PluginInfo info in Chainloader.PluginInfos.Values)
+                    if (info.Instance) foreach (ConfigDefinition key in info.Instance.Config.Keys) startConfig[info.Instance.Config[key]] = info.Instance.Config[key].BoxedValue;
+            }
+            foreach (var entry in startConfig) if (!Equals(entry.Key.BoxedValue, entry.Value)) entry.Key.BoxedValue = entry.Value;
             if (!Player.m_localPlayer || Player.m_localPlayer.IsDead())
             {
                 Game.instance.CancelInvoke();
                 Game.instance.RequestRespawn(0f);
-                UnityEngine.Scheduler.Frame();
+                Scheduler.Frame();
             }
             Player me = Player.m_localPlayer;
-            me.transform.position = new UnityEngine.Vector3(0f, ZoneSystem.instance.GetGroundHeight(UnityEngine.Vector3.zero), 0f);
+            foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
+                if (view.gameObject != me.gameObject) ZNetScene.instance.Destroy(view.gameObject);
+            foreach (string key in ZoneSystem.instance.GetGlobalKeys()) ZoneSystem.instance.RemoveGlobalKey(key);
+            RandEventSystem.instance.ResetRandomEvent();
+            EnvMan.instance.SetForceEnvironment("");
+            foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().ToList()) if (item.m_equipped) me.UnequipItem(item, false);
+            me.GetInventory().RemoveAll();
+            me.transform.position = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
             me.SetHealth(me.GetMaxHealth());
             me.AddStamina(me.GetMaxStamina());
-            me.SetControls(UnityEngine.Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
-            UnityEngine.Scheduler.Frame();
+            me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
+            Scheduler.Frame();
             return shared;
         }
 
@@ -42,7 +66,7 @@ namespace Zaldarex.Tests
             string root = NewRoot();
             WriteConfig(root, "com.quabebex.valrefen", ("Hauling", "Enabled", "true"));
             GameHost host = GameHost.Start(root);
-            BepInEx.Bootstrap.Chainloader.PluginInfos["com.quabebex.valrefen"].Instance.Config[new BepInEx.Configuration.ConfigDefinition("Hauling", "Enabled")].BoxedValue = false;
+            Chainloader.PluginInfos["com.quabebex.valrefen"].Instance.Config[new ConfigDefinition("Hauling", "Enabled")].BoxedValue = false;
             return host;
         }
 
