@@ -10,6 +10,8 @@ using StandIn.Host;
 using UnityEngine;
 using Xunit;
 
+[assembly: Zaldarex.Tests.ResetHost]
+
 namespace Zaldarex.Tests
 {
     /// <summary>
@@ -22,19 +24,24 @@ namespace Zaldarex.Tests
         static GameHost shared;
 
         static readonly Dictionary<ConfigEntryBase, object> startConfig = new Dictionary<ConfigEntryBase, object>();
+        static readonly HashSet<GameObject> startWorld = new HashSet<GameObject>();
+
+        /// <summary>The started host that all in-process tests share.</summary>
+        internal static GameHost Start() => shared ?? Reset();
 
         /// <summary>
-        /// The shared host as it was started: each test gets its config back, a world holding only
-        /// the local player, no global keys or raid, and the player alive, rested, with an empty bag,
-        /// standing at the world's centre.
+        /// Puts the shared host back as it was started: its config, a world holding only what the start
+        /// placed and the local player, no global keys or raid, and the player alive, rested, with an
+        /// empty bag, standing at the world's centre.
         /// </summary>
-        internal static GameHost Start()
+        internal static GameHost Reset()
         {
             if (shared == null)
             {
                 shared = StartShared();
                 foreach (PluginInfo info in Chainloader.PluginInfos.Values)
                     if (info.Instance) foreach (ConfigDefinition key in info.Instance.Config.Keys) startConfig[info.Instance.Config[key]] = info.Instance.Config[key].BoxedValue;
+                foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>()) startWorld.Add(view.gameObject);
             }
             foreach (var entry in startConfig) if (!Equals(entry.Key.BoxedValue, entry.Value)) entry.Key.BoxedValue = entry.Value;
             if (!Player.m_localPlayer || Player.m_localPlayer.IsDead())
@@ -45,7 +52,7 @@ namespace Zaldarex.Tests
             }
             Player me = Player.m_localPlayer;
             foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
-                if (view.gameObject != me.gameObject) ZNetScene.instance.Destroy(view.gameObject);
+                if (view.gameObject != me.gameObject && !startWorld.Contains(view.gameObject)) ZNetScene.instance.Destroy(view.gameObject);
             foreach (string key in ZoneSystem.instance.GetGlobalKeys()) ZoneSystem.instance.RemoveGlobalKey(key);
             RandEventSystem.instance.ResetRandomEvent();
             EnvMan.instance.SetForceEnvironment("");
@@ -103,6 +110,13 @@ namespace Zaldarex.Tests
             host.WaitForExit();
             return output;
         }
+    }
+
+    /// <summary>Before each test the shared host is put back as it was started.</summary>
+    [AttributeUsage(AttributeTargets.Assembly)]
+    public sealed class ResetHostAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+    {
+        public override void Before(System.Reflection.MethodInfo methodUnderTest) => Fixture.Reset();
     }
 
     [CollectionDefinition("host", DisableParallelization = true)]
