@@ -37,6 +37,8 @@ public partial class InventoryGui : MonoBehaviour
         m_containerName = Child("container_name", m_container).gameObject.AddComponent<TextMeshProUGUI>();
         m_takeAllButton = Child("TakeAll", m_container).gameObject.AddComponent<Button>();
         m_stackAllButton = Child("StackAll", m_container).gameObject.AddComponent<Button>();
+        Child("Text", m_takeAllButton.transform).gameObject.AddComponent<TextMeshProUGUI>().text = "$inventory_takeall";
+        Child("Text", m_stackAllButton.transform).gameObject.AddComponent<TextMeshProUGUI>().text = "$inventory_stackall";
         m_takeAllButton.onClick.AddListener(OnTakeAll);
         m_stackAllButton.onClick.AddListener(OnStackAll);
         m_playerGrid = Grid("PlayerGrid", m_player);
