@@ -14,43 +14,112 @@ namespace Zaldarex.Tests
         readonly ITestOutputHelper log;
         public BankerTests(ITestOutputHelper log) { this.log = log; }
 
+        static Player Me => Player.m_localPlayer;
+        static Inventory Bag => Me.GetInventory();
+        static InventoryGui Gui => InventoryGui.instance;
+
+        /// <summary>Puts the player on the ground at (x, z), facing +z (a teleport: no fall).</summary>
+        static void Stand(GameHost host, float x, float z)
+        {
+            Me.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
+            Me.transform.rotation = Quaternion.identity;
+            Me.Jump(true);
+            host.Run(1f);
+        }
+
+        /// <summary>Places a hammer piece in front of the player, as the attack button does.</summary>
         static GameObject Place(string prefab)
         {
-            Player player = Player.m_localPlayer;
-            ItemDrop.ItemData hammer = player.GetInventory().GetItem("$item_hammer") ?? player.GetInventory().AddItem("Hammer", 1, 1, 0, 0, "");
-            if (!player.IsItemEquiped(hammer)) player.EquipItem(hammer);
-            player.SetSelectedPiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>());
+            ItemDrop.ItemData hammer = Bag.GetItem("$item_hammer") ?? Bag.AddItem("Hammer", 1, 1, 0, 0, "");
+            if (!Me.IsItemEquiped(hammer)) Me.EquipItem(hammer);
+            Me.SetSelectedPiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>());
             var before = UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).ToList();
             ZInput.SetButton("Attack", true);
             Scheduler.Frame();
             ZInput.SetButton("Attack", false);
+            Me.UnequipItem(hammer);
             return UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Except(before).Select(p => p.gameObject).FirstOrDefault(g => g.name.StartsWith(prefab));
         }
 
+        static ItemDrop.ItemData Give(string item, int amount) => Bag.AddItem(item, amount, 1, 0, 0, "");
+        static string LastMessage => MessageHud.instance.m_shown.LastOrDefault().Text;
+
+        static void Clean(params GameObject[] placed)
+        {
+            Gui.Hide();
+            while (UnifiedPopup.IsVisible()) UnifiedPopup.Pop();
+            foreach (GameObject go in placed) if (go) ZNetScene.instance.Destroy(go);
+            foreach (ItemDrop.ItemData item in Bag.GetAllItems().Where(i => !i.m_equipped).ToList()) Bag.RemoveItem(item);
+        }
+
         [Fact]
-        public void Explore()
+        public void BankerVaultTakesItemsInAndOutAndSellsTiers()
         {
             GameHost host = Fixture.Start();
-            Player player = Player.m_localPlayer;
-            foreach (string l in host.Output) log.WriteLine(l);
-            var table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-            foreach (var p in table.m_pieces.Where(p => p.name.Contains("Dvergr"))) log.WriteLine(p.name + " " + string.Join(",", p.GetComponent<Piece>().m_resources.Select(r => r.m_resItem?.name + ":" + r.m_amount + ":" + r.m_recover)));
-            player.GetInventory().AddItem("Coins", 999, 1, 0, 0, "");
-            player.transform.position = new Vector3(300f, ZoneSystem.instance.GetGroundHeight(new Vector3(300f, 0f, 300f)), 300f);
-            player.Jump(true);
-            host.Run(1f);
+            Stand(host, 300f, 300f);
+            Give("Coins", 300);
             GameObject banker = Place("Solrenia_DvergrQuartermaster");
-            foreach (var m in MessageHud.instance.m_shown) log.WriteLine("MSG " + m.Text);
-            log.WriteLine("dbg " + player.InPlaceMode() + player.GetSelectedPiece() + InventoryGui.IsVisible() + Minimap.IsOpen() + global::Console.IsVisible() + player.transform.position + player.IsDead());
-            log.WriteLine("placed " + banker + " coins " + player.GetInventory().CountItems("$item_coins"));
-            host.Run(1f);
-            log.WriteLine("inattack " + player.InAttack() + " " + player.InDodge() + " iface " + (banker.GetComponentInParent<Interactable>()?.GetType()));
-            player.Interact(banker, false, false);
-            host.Run(0.1f);
-            foreach (string l in host.Output.Skip(host.Output.Count - 12)) log.WriteLine(l);
-            log.WriteLine("open " + InventoryGui.instance.IsContainerOpen() + banker.transform.position + player.transform.position);
-            foreach (var m in MessageHud.instance.m_shown) log.WriteLine("MSG " + m.Text);
-            foreach (var kv in player.m_customData) log.WriteLine("CD " + kv.Key + "=" + kv.Value);
+            Assert.Equal(50, Bag.CountItems("$item_coins"));
+            host.Run(0.5f);
+            try
+            {
+                Me.Interact(banker, false, false);
+                host.Run(0.1f);
+                Assert.True(Gui.IsContainerOpen());
+                Inventory vault = Gui.ContainerGrid.GetInventory();
+                Assert.Equal((8, 3, 0), (vault.GetWidth(), vault.GetHeight(), vault.NrOfItems()));
+
+                // A drag from the bag onto a vault cell, a shift-click, Stack All.
+                ItemDrop.ItemData wood = Give("Wood", 30), stone = Give("Stone", 20);
+                Gui.m_playerGrid.OnLeftClick(wood.m_gridPos);
+                Gui.ContainerGrid.OnLeftClick(new Vector2i(2, 1));
+                Assert.Equal(30, vault.GetItemAt(2, 1)?.m_stack);
+                Gui.m_playerGrid.OnLeftClick(stone.m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.Equal(20, vault.CountItems("$item_stone"));
+                Give("Wood", 10);
+                Give("Resin", 5);
+                Gui.m_stackAllButton.onClick.Invoke();
+                Assert.Equal(40, vault.GetItemAt(2, 1).m_stack);
+                Assert.Equal((0, 5), (Bag.CountItems("$item_wood"), Bag.CountItems("$item_resin")));
+
+                // Vault items stay in the vault: right-click, ground drop, drop outside the panel.
+                ItemDrop.ItemData stored = vault.GetItemAt(2, 1);
+                Gui.ContainerGrid.OnRightClick(new Vector2i(2, 1));
+                Assert.False(Me.DropItem(vault, stored, 5));
+                Gui.ContainerGrid.OnLeftClick(new Vector2i(2, 1));
+                typeof(InventoryGui).GetMethod("OnDropOutside", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Gui, null);
+                Assert.Equal("Move the item to your inventory first.", LastMessage);
+                Assert.Equal(40, stored.m_stack);
+                Assert.Same(stored, vault.GetItemAt(2, 1));
+
+                host.Run(0.5f);
+                string file = Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "DvergrQuartermaster", ZNet.instance.GetWorldUID() + ".bin");
+                Assert.True(File.Exists(file));
+
+                // Take All empties the vault into the bag.
+                Gui.m_takeAllButton.onClick.Invoke();
+                Assert.Equal(0, vault.NrOfItems());
+                Assert.Equal((40, 20), (Bag.CountItems("$item_wood"), Bag.CountItems("$item_stone")));
+
+                // Coins on the Banker: 50 Coins are refused, 250 buy the next tier of 24 slots.
+                ItemDrop.ItemData coins = Bag.GetItem("$item_coins");
+                Me.UseItem(Bag, coins, false);
+                Assert.Contains("24 stack slots for 250 Coins", ((YesNoPopup)UnifiedPopup.Current).m_text);
+                UnifiedPopup.Answer(true);
+                Assert.Equal("You need 250 coins to upgrade.", LastMessage);
+                Give("Coins", 250);
+                Me.UseItem(Bag, coins, false);
+                UnifiedPopup.Answer(true);
+                Assert.Equal("Storage upgraded.", LastMessage);
+                Assert.Equal(50, Bag.CountItems("$item_coins"));
+                Assert.Equal(6, Gui.ContainerGrid.GetInventory().GetHeight());
+            }
+            finally
+            {
+                foreach (string l in host.Output.Skip(60)) log.WriteLine(l);
+                foreach (var m in MessageHud.instance.m_shown) log.WriteLine("MSG " + m.Text);
+                Clean(banker);
+            }
         }
     }
 }

@@ -180,7 +180,7 @@ public partial class InventoryGui : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (!player || !m_currentContainer) return;
         SetupDragItem(null, null, 1);
-        m_currentContainer.TakeAll(player);
+        player.GetInventory().MoveAll(m_currentContainer.GetInventory());
     }
 
     void OnStackAll()

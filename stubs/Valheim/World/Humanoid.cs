@@ -117,6 +117,8 @@ public partial class Humanoid
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
+        // An item used from the hotbar is offered first to the hovered object (a chest, a station, a trader).
+        if (!fromInventoryGui && this is Player user && user.GetHoverObject() is GameObject hover && hover.GetComponentInParent<Interactable>() is Interactable target && target.UseItem(this, item)) return;
         if (Equipable(item))
         {
             if (IsItemEquiped(item)) UnequipItem(item);
