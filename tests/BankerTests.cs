@@ -46,7 +46,7 @@ namespace Zaldarex.Tests
 
         static void Clean(params GameObject[] placed)
         {
-            Gui.Hide();
+            if (placed.Length > 0) Gui.Hide();
             while (UnifiedPopup.IsVisible()) UnifiedPopup.Pop();
             foreach (GameObject go in placed) if (go) ZNetScene.instance.Destroy(go);
             foreach (ItemDrop.ItemData item in Bag.GetAllItems().Where(i => !i.m_equipped).ToList()) Bag.RemoveItem(item);
@@ -66,8 +66,13 @@ namespace Zaldarex.Tests
                 Me.Interact(banker, false, false);
                 host.Run(0.1f);
                 Assert.True(Gui.IsContainerOpen());
+                Gui.m_takeAllButton.onClick.Invoke();
+                Clean();
+                Give("Coins", 50);
                 Inventory vault = Gui.ContainerGrid.GetInventory();
-                Assert.Equal((8, 3, 0), (vault.GetWidth(), vault.GetHeight(), vault.NrOfItems()));
+                // 8 columns, 3 rows a tier (a new vault has one tier; the world's vault may have more from other tests).
+                int rows = vault.GetHeight();
+                Assert.Equal((8, 0, 0), (vault.GetWidth(), rows % 3, vault.NrOfItems()));
 
                 // A drag from the bag onto a vault cell, a shift-click, Stack All.
                 ItemDrop.ItemData wood = Give("Wood", 30), stone = Give("Stone", 20);
@@ -112,7 +117,99 @@ namespace Zaldarex.Tests
                 UnifiedPopup.Answer(true);
                 Assert.Equal("Storage upgraded.", LastMessage);
                 Assert.Equal(50, Bag.CountItems("$item_coins"));
-                Assert.Equal(6, Gui.ContainerGrid.GetInventory().GetHeight());
+                Assert.Equal(Math.Min(rows + 3, 75), Gui.ContainerGrid.GetInventory().GetHeight());
+            }
+            finally
+            {
+                foreach (var m in MessageHud.instance.m_shown.TakeLast(5)) log.WriteLine("MSG " + m.Text);
+                foreach (string l in host.Output.Skip(60)) log.WriteLine(l);
+                Clean(banker);
+            }
+        }
+    
+        static T Part<T>(string name) where T : Component => Gui.m_container.GetComponentsInChildren<T>(true).First(c => c.name == name);
+        static void Click(string button) => Part<UnityEngine.UI.Button>("Quartermaster " + button).onClick.Invoke();
+        static string Label(string text) => Part<Transform>("Quartermaster " + text).GetComponentInChildren<TMPro.TMP_Text>(true).text;
+
+        [Fact]
+        public void BankPanelSearchFiltersByNameAndCategoryAcrossPages()
+        {
+            GameHost host = Fixture.Start();
+            Stand(host, 320f, 300f);
+            Give("Coins", 250);
+            GameObject banker = Place("Solrenia_DvergrQuartermaster");
+            host.Run(0.5f);
+            try
+            {
+                Me.Interact(banker, false, false);
+                host.Run(0.1f);
+                // Buy tiers until the vault has a second page (25 tiers a page).
+                for (int i = 0; i < 26 && !Part<TMPro.TMP_Text>("Quartermaster Bank Page").gameObject.activeSelf; i++)
+                {
+                    Me.UseItem(Bag, Give("Coins", 250), false);
+                    UnifiedPopup.Answer(true);
+                    host.Run(0.05f);
+                }
+                Assert.Equal("1 / 2", Label("Bank Page"));
+                Inventory first = Gui.ContainerGrid.GetInventory();
+                foreach (ItemDrop.ItemData item in first.GetAllItems().ToList()) Gui.ContainerGrid.OnLeftClick(item.m_gridPos, InventoryGrid.Modifier.Move);
+                foreach (string item in new[] { "Wood", "Stone", "SwordBronze" }) Gui.m_playerGrid.OnLeftClick(Give(item, 1).m_gridPos, InventoryGrid.Modifier.Move);
+                Click("Next");
+                host.Run(0.05f);
+                Assert.Equal("2 / 2", Label("Bank Page"));
+                Inventory second = Gui.ContainerGrid.GetInventory();
+                Assert.NotSame(first, second);
+                foreach (ItemDrop.ItemData item in second.GetAllItems().ToList()) Gui.ContainerGrid.OnLeftClick(item.m_gridPos, InventoryGrid.Modifier.Move);
+                Gui.m_playerGrid.OnLeftClick(Give("FineWood", 1).m_gridPos, InventoryGrid.Modifier.Move);
+                Click("Prev");
+                host.Run(0.05f);
+                Assert.Equal("1 / 2", Label("Bank Page"));
+
+                // The name filter: matches on this page, then the next match on page 2; bulk actions are off.
+                var field = Part<GUIFramework.GuiInputField>("Quartermaster Search");
+                field.text = "wood";
+                host.Run(0.05f);
+                Assert.Equal("1 matching stack", Label("Match Count"));
+                Assert.False(Gui.m_takeAllButton.interactable);
+                Assert.Equal("Next match", Label("Next").Trim());
+                Click("Next");
+                host.Run(0.05f);
+                Assert.Equal(("2 / 2", "1 matching stack"), (Label("Bank Page"), Label("Match Count")));
+                Click("Next");
+                host.Run(0.05f);
+                Assert.Equal("2 / 2", Label("Bank Page"));
+                field.text = "troll";
+                host.Run(0.05f);
+                Assert.Equal("No matches on page", Label("Match Count"));
+
+                // The category button opens the nine categories; Weapons keeps only the sword.
+                Click("Clear");
+                Click("Prev");
+                Click("All items");
+                Assert.Equal(9, Part<Transform>("Quartermaster Categories").childCount);
+                Click("Weapons");
+                host.Run(0.05f);
+                Assert.Equal(("Weapons", "1 matching stack"), (Label("All items"), Label("Match Count")));
+                Click("Clear");
+                host.Run(0.05f);
+                Assert.Equal(("All items", "", true), (Label("All items"), Label("Match Count"), Gui.m_takeAllButton.interactable));
+
+                field.text = "wood";
+                host.Run(0.05f);
+                // The gamepad: moving down past the vault's last row focuses the panel's controls; B lets go.
+                var events = UnityEngine.EventSystems.EventSystem.current;
+                Gui.ContainerGrid.SetGamepadSelection(new Vector2i(0, first.GetHeight() - 1));
+                Gui.ContainerGrid.MoveSelection(0, 1);
+                var filter = Part<UnityEngine.UI.Button>("Quartermaster All items");
+                Assert.Same(filter.gameObject, events.currentSelectedGameObject);
+                Assert.Same(field, filter.navigation.selectOnLeft);
+                Assert.Same(Part<UnityEngine.UI.Button>("Quartermaster Clear"), filter.navigation.selectOnRight);
+                Assert.Same(Part<UnityEngine.UI.Button>("Quartermaster Next"), filter.navigation.selectOnDown);
+                Assert.Null(filter.navigation.selectOnUp);
+                ZInput.SetButton("JoyButtonB", true);
+                host.Run(0.05f);
+                ZInput.SetButton("JoyButtonB", false);
+                Assert.NotSame(filter.gameObject, events.currentSelectedGameObject);
             }
             finally
             {

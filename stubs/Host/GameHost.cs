@@ -92,7 +92,7 @@ namespace StandIn.Host
             main.AddComponent<ZNetScene>();
             Jotunn.Managers.PrefabManager.RaiseVanillaPrefabsAvailable();
             foreach (Type ui in new[] { typeof(GameCamera), typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(StoreGui),
-                typeof(Console), typeof(Chat), typeof(Menu), typeof(TextInput), typeof(Minimap), typeof(EnemyHud) })
+                typeof(Console), typeof(Chat), typeof(Menu), typeof(TextInput), typeof(Minimap), typeof(EnemyHud), typeof(UnityEngine.EventSystems.EventSystem) })
                 new GameObject(ui.Name).AddComponent(ui);
             Game.SetProfile("player", FileHelpers.FileSource.Local);
             main.AddComponent<Game>();
