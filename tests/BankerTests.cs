@@ -218,5 +218,118 @@ namespace Zaldarex.Tests
                 Clean(banker);
             }
         }
+    
+        static StoreGui Store => StoreGui.instance;
+        static string[] Offers => Enumerable.Range(0, Store.m_listRoot.childCount).Select(i => Store.m_listRoot.GetChild(i).name).ToArray();
+        static int Coins => Bag.CountItems("$item_coins");
+
+        static int Sell()
+        {
+            int before = Coins;
+            Store.m_sellButton.onClick.Invoke();
+            return Coins - before;
+        }
+
+        [Fact]
+        public void TrophyMerchantBuysTrophiesAndTreasureAndSellsNothing()
+        {
+            GameHost host = Fixture.Start();
+            Stand(host, 340f, 300f);
+            Give("Coins", 250);
+            GameObject merchant = Place("Solrenia_DvergrTrophyMerchant");
+            host.Run(0.5f);
+            try
+            {
+                Me.Interact(merchant, false, false);
+                Assert.True(StoreGui.IsVisible());
+                Assert.Empty(Offers);
+                Give("TrophyBoar", 3);
+                Give("TrophyEikthyr", 1);
+                Give("Amber", 2);
+                Give("Wood", 5);
+                host.Run(0.05f);
+                Assert.Equal("Sell 3 for 6 Coins", Store.m_sellButton.GetComponent<UITooltip>().m_text);
+                Assert.Equal(new[] { 6, 120, 10, 0 }, new[] { Sell(), Sell(), Sell(), Sell() });
+                Assert.Equal((0, 5), (Bag.CountItems("$item_trophyboar"), Bag.CountItems("$item_wood")));
+                Assert.All(Bag.GetAllItems().Where(i => i.m_shared.m_name == "$item_coins"), c => Assert.Equal(Game.m_worldLevel, c.m_worldLevel));
+                host.Run(0.05f);
+                Assert.Equal("No items this merchant buys.", Store.m_sellButton.GetComponent<UITooltip>().m_text);
+            }
+            finally
+            {
+                Store.Hide();
+                Clean(merchant);
+            }
+        }
+
+        [Fact]
+        public void CropMerchantBuysCropsAndSellsKnownSeeds()
+        {
+            GameHost host = Fixture.Start();
+            Stand(host, 360f, 300f);
+            Give("Coins", 250);
+            GameObject merchant = Place("Solrenia_DvergrCropMerchant");
+            host.Run(0.5f);
+            try
+            {
+                Give("CarrotSeeds", 1);
+                Give("TurnipSeeds", 1);
+                host.Run(0.05f);
+                Bag.RemoveItem("$item_carrotseeds", 1);
+                Bag.RemoveItem("$item_turnipseeds", 1);
+                Me.Interact(merchant, false, false);
+                Assert.Equal(new[] { "$item_carrotseeds", "$item_turnipseeds" }, Offers);
+                Give("Coins", 20);
+                Store.SelectItem(1, false);
+                Store.m_buyButton.onClick.Invoke();
+                Assert.Equal((1, 11), (Bag.CountItems("$item_turnipseeds"), Coins));
+                Give("Carrot", 5);
+                Give("DeerHide", 2);
+                Give("Cloudberry", 1);
+                Give("TrophyBoar", 1);
+                Bag.RemoveItem("$item_turnipseeds", 1);
+                Assert.Equal(new[] { 10, 6, 10, 0 }, new[] { Sell(), Sell(), Sell(), Sell() });
+                Assert.Equal(1, Bag.CountItems("$item_trophyboar"));
+            }
+            finally
+            {
+                Store.Hide();
+                Clean(merchant);
+            }
+        }
+
+        [Fact]
+        public void GoodsMerchantSellsOffersOnceTheirBossIsDefeatedAndBuysNothing()
+        {
+            GameHost host = Fixture.Start();
+            Stand(host, 380f, 300f);
+            Give("Coins", 250);
+            GameObject merchant = Place("Solrenia_DvergrGoodsMerchant");
+            host.Run(0.5f);
+            bool hadKey = ZoneSystem.instance.GetGlobalKey("defeated_eikthyr");
+            try
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                Me.Interact(merchant, false, false);
+                Assert.Equal(new[] { "$item_wood", "$item_stone", "$item_flint" }, Offers);
+                ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                Store.Hide();
+                Me.Interact(merchant, false, false);
+                Assert.Equal(8, Offers.Length);
+                Assert.Contains("$item_bronze", Offers);
+                Give("Coins", 300);
+                Store.SelectItem(Array.IndexOf(Offers, "$item_bronze"), false);
+                Store.m_buyButton.onClick.Invoke();
+                Assert.Equal((1, 0), (Bag.CountItems("$item_bronze"), Coins));
+                Give("Amber", 1);
+                Assert.Equal(0, Sell());
+            }
+            finally
+            {
+                if (!hadKey) ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                Store.Hide();
+                Clean(merchant);
+            }
+        }
     }
 }
