@@ -4,16 +4,12 @@ using System.Linq;
 using StandIn.Host;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Zaldarex.Tests
 {
     [Collection("host")]
     public class BankerTests
     {
-        readonly ITestOutputHelper log;
-        public BankerTests(ITestOutputHelper log) { this.log = log; }
-
         static Player Me => Player.m_localPlayer;
         static Inventory Bag => Me.GetInventory();
         static InventoryGui Gui => InventoryGui.instance;
@@ -121,8 +117,6 @@ namespace Zaldarex.Tests
             }
             finally
             {
-                foreach (var m in MessageHud.instance.m_shown.TakeLast(5)) log.WriteLine("MSG " + m.Text);
-                foreach (string l in host.Output.Skip(60)) log.WriteLine(l);
                 Clean(banker);
             }
         }
@@ -213,8 +207,6 @@ namespace Zaldarex.Tests
             }
             finally
             {
-                foreach (string l in host.Output.Skip(60)) log.WriteLine(l);
-                foreach (var m in MessageHud.instance.m_shown) log.WriteLine("MSG " + m.Text);
                 Clean(banker);
             }
         }
@@ -329,6 +321,42 @@ namespace Zaldarex.Tests
                 if (!hadKey) ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
                 Store.Hide();
                 Clean(merchant);
+            }
+        }
+    
+        [Fact]
+        public void DvergrCrafterUpgradesForCoinsAndRefundsOnRemoval()
+        {
+            GameHost host = Fixture.Start();
+            Stand(host, 400f, 300f);
+            Give("Coins", 250);
+            GameObject crafter = Place("Solrenia_DvergrCrafter");
+            try
+            {
+                Assert.Equal(0, Coins);
+                CraftingStation station = crafter.GetComponent<CraftingStation>();
+                Give("Coins", 1);
+                host.Run(0.5f);
+                Assert.Equal(1, station.GetLevel());
+                Me.UseItem(Bag, Bag.GetItem("$item_coins"), false);
+                Assert.Equal("Raise the crafting level to 2 for 250 Coins?", ((YesNoPopup)UnifiedPopup.Current).m_text);
+                UnifiedPopup.Answer(true);
+                Assert.Equal("You need 250 Coins to upgrade.", LastMessage);
+                Give("Coins", 249);
+                Me.UseItem(Bag, Bag.GetItem("$item_coins"), false);
+                UnifiedPopup.Answer(true);
+                host.Run(0.5f);
+                Assert.Equal((2, 0), (station.GetLevel(), Coins));
+                crafter.GetComponent<WearNTear>().Remove();
+                crafter.GetComponent<WearNTear>()?.Remove();
+                host.Run(0.5f);
+                // Placement 250 plus the upgrade 250, refunded once though the removal was sent twice.
+                Assert.Equal(500, Coins);
+                Assert.True(File.Exists(Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "DvergrQuartermaster", ZNet.instance.GetWorldUID() + ".workshop.bin")));
+            }
+            finally
+            {
+                Clean(crafter);
             }
         }
     }
