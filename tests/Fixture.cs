@@ -44,6 +44,16 @@ namespace Zaldarex.Tests
                 foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>()) startWorld.Add(view.gameObject);
             }
             foreach (var entry in startConfig) if (!Equals(entry.Key.BoxedValue, entry.Value)) entry.Key.BoxedValue = entry.Value;
+            foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
+                if (view.gameObject != Player.m_localPlayer?.gameObject && !startWorld.Contains(view.gameObject)) ZNetScene.instance.Destroy(view.gameObject);
+            foreach (string key in ZoneSystem.instance.GetGlobalKeys()) ZoneSystem.instance.RemoveGlobalKey(key);
+            RandEventSystem.instance.ResetRandomEvent();
+            EnvMan.instance.SetForceEnvironment("");
+            if (Player.m_localPlayer)
+            {
+                Player.m_localPlayer.transform.position = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
+                Scheduler.Frame();
+            }
             if (!Player.m_localPlayer || Player.m_localPlayer.IsDead())
             {
                 Game.instance.CancelInvoke();
@@ -51,14 +61,8 @@ namespace Zaldarex.Tests
                 Scheduler.Frame();
             }
             Player me = Player.m_localPlayer;
-            foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
-                if (view.gameObject != me.gameObject && !startWorld.Contains(view.gameObject)) ZNetScene.instance.Destroy(view.gameObject);
-            foreach (string key in ZoneSystem.instance.GetGlobalKeys()) ZoneSystem.instance.RemoveGlobalKey(key);
-            RandEventSystem.instance.ResetRandomEvent();
-            EnvMan.instance.SetForceEnvironment("");
             foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().ToList()) if (item.m_equipped) me.UnequipItem(item, false);
             me.GetInventory().RemoveAll();
-            me.transform.position = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
             me.SetHealth(me.GetMaxHealth());
             me.AddStamina(me.GetMaxStamina());
             me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);

@@ -121,7 +121,8 @@ public partial class ZoneSystem : MonoBehaviour
     /// <summary>The highest collider below 2000 m at the point's x/z.</summary>
     public bool FindFloor(Vector3 p, out float height)
     {
-        if (Physics.Raycast(new Vector3(p.x, 2000f, p.z), Vector3.down, out RaycastHit hit, 4000f, ~0, QueryTriggerInteraction.Ignore))
+        int solid = ~LayerMask.GetMask("character", "character_net", "character_ghost", "character_noenv", "character_trigger", "hitbox");
+        if (Physics.Raycast(new Vector3(p.x, 2000f, p.z), Vector3.down, out RaycastHit hit, 4000f, solid, QueryTriggerInteraction.Ignore))
         {
             height = hit.point.y;
             return true;
