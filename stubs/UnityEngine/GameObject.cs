@@ -117,7 +117,7 @@ namespace UnityEngine
 
         IEnumerable<GameObject> Tree(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && !selfActive) yield break;
             yield return this;
             foreach (Transform child in ownTransform.children.ToList())
                 foreach (GameObject go in child.gameObject.Tree(includeInactive)) yield return go;

@@ -34,6 +34,7 @@ static partial class VanillaPrefabs
 
         // The lore stone as the game's asset bundle holds it: two full-detail parts and a lower level of detail.
         var stone = new GameObject("RuneStone_Boars");
+        stone.transform.SetParent(root, false);
         Object.DontDestroyOnLoad(stone);
         stone.hideFlags = HideFlags.HideAndDontSave;
         Renderer body = Part(stone, "RuneStone", new Vector3(0f, 1.5f, 0f), new Vector3(1.4f, 3f, 0.6f), Lit("stone_boulder", "stone_boulder_d"));
