@@ -25,14 +25,15 @@ namespace Zaldarex.Tests
 
         static readonly Dictionary<ConfigEntryBase, object> startConfig = new Dictionary<ConfigEntryBase, object>();
         static readonly HashSet<GameObject> startWorld = new HashSet<GameObject>();
+        static List<string> startKeys;
 
         /// <summary>The started host that all in-process tests share.</summary>
         internal static GameHost Start() => shared ?? Reset();
 
         /// <summary>
         /// Puts the shared host back as it was started: its config, a world holding only what the start
-        /// placed and the local player, no global keys or raid, and the player alive, rested, with an
-        /// empty bag, standing at the world's centre.
+        /// placed and the local player, its global keys, no raid, and the player alive, rested, with an
+        /// empty bag and nothing known, standing at the world's centre.
         /// </summary>
         internal static GameHost Reset()
         {
@@ -42,11 +43,13 @@ namespace Zaldarex.Tests
                 foreach (PluginInfo info in Chainloader.PluginInfos.Values)
                     if (info.Instance) foreach (ConfigDefinition key in info.Instance.Config.Keys) startConfig[info.Instance.Config[key]] = info.Instance.Config[key].BoxedValue;
                 foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>()) startWorld.Add(view.gameObject);
+                startKeys = ZoneSystem.instance.GetGlobalKeys();
             }
             foreach (var entry in startConfig) if (!Equals(entry.Key.BoxedValue, entry.Value)) entry.Key.BoxedValue = entry.Value;
             foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
                 if (view.gameObject != Player.m_localPlayer?.gameObject && !startWorld.Contains(view.gameObject)) ZNetScene.instance.Destroy(view.gameObject);
-            foreach (string key in ZoneSystem.instance.GetGlobalKeys()) ZoneSystem.instance.RemoveGlobalKey(key);
+            foreach (string key in ZoneSystem.instance.GetGlobalKeys().Except(startKeys)) ZoneSystem.instance.RemoveGlobalKey(key);
+            foreach (string key in startKeys.Except(ZoneSystem.instance.GetGlobalKeys())) ZoneSystem.instance.GlobalKeyAdd(key);
             RandEventSystem.instance.ResetRandomEvent();
             EnvMan.instance.SetForceEnvironment("");
             if (Player.m_localPlayer)
@@ -63,6 +66,7 @@ namespace Zaldarex.Tests
             Player me = Player.m_localPlayer;
             foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().ToList()) if (item.m_equipped) me.UnequipItem(item, false);
             me.GetInventory().RemoveAll();
+            ((HashSet<string>)HarmonyLib.AccessTools.Field(typeof(Player), "m_knownMaterial").GetValue(me)).Clear();
             me.SetHealth(me.GetMaxHealth());
             me.AddStamina(me.GetMaxStamina());
             me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);

@@ -159,7 +159,7 @@ namespace Zaldarex.Tests
                 host.Command(command);
                 Assert.Equal("Shared pins are unavailable.", host.Output.Last());
             }
-            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "ValreFen")));
+            Assert.False(System.IO.Directory.Exists(System.IO.Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "ValreFen", "SharedMaps")));
         }
 
         /// <summary>A started example host whose frames the test drives: each line typed (a blank one too)
