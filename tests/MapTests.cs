@@ -170,10 +170,12 @@ namespace Zaldarex.Tests
             readonly System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
             internal readonly string Root;
 
-            internal Peer(string root, params string[] args)
+            /// <summary>Starts the host; the first lines are typed at once, so they run before it has joined anything.</summary>
+            internal Peer(string root, string[] first, params string[] args)
             {
                 Root = root;
                 process = Fixture.Launch(root, args);
+                Type(first);
                 process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
                 process.BeginOutputReadLine();
                 Type("");
@@ -322,13 +324,11 @@ namespace Zaldarex.Tests
         {
             string port = FreePort().ToString(), world = Fixture.NewRoot();
             string server;
-            using (var s = new Peer(Shared(world, ("Exploration", "LandRadius", "1000")), "--server", port))
-            using (var a = new Peer(Shared(Fixture.NewRoot(), ("SharedMap.Hotkeys", "UploadPins", "F8")), "--connect", "127.0.0.1:" + port))
-            using (var b = new Peer(Shared(Fixture.NewRoot()), "--connect", "127.0.0.1:" + port))
+            using (var s = new Peer(Shared(world, ("Exploration", "LandRadius", "1000")), new string[0], "--server", port))
+            // Pins made before the board is joined stay personal until uploaded.
+            using (var a = new Peer(Shared(Fixture.NewRoot(), ("SharedMap.Hotkeys", "UploadPins", "F8")), new[] { "pin 500 500 Early" }, "--connect", "127.0.0.1:" + port))
+            using (var b = new Peer(Shared(Fixture.NewRoot()), new[] { "pin -500 -500 Before" }, "--connect", "127.0.0.1:" + port))
             {
-                // Pins made before the board is joined stay personal until uploaded.
-                a.Ask("pin 500 500 Early");
-                b.Ask("pin -500 -500 Before");
                 Play(6f, s, a, b);
                 Assert.Contains("Connected to shared map with All enabled.", a.Output);
                 Assert.Contains("Connected to shared map with All enabled.", b.Output);

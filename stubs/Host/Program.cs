@@ -16,10 +16,11 @@ for (int i = 0; i + 1 < args.Length; i += 2)
         default: System.Console.Error.WriteLine("usage: Host [--root DIR] [--server PORT | --connect 127.0.0.1:PORT]"); return 2;
     }
 }
-GameHost host = GameHost.Start(root, server, connect, line => { lock (args) System.Console.WriteLine(line); });
 // Frames run in real time while standard input is read on its own thread; the end of input quits.
+// Lines typed during the start run before its first frame.
 var lines = new BlockingCollection<string>();
 new Thread(() => { string line; while ((line = System.Console.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+GameHost host = GameHost.Start(root, server, connect, line => { lock (args) System.Console.WriteLine(line); });
 while (!lines.IsCompleted)
 {
     while (lines.TryTake(out string line)) host.Command(line);
