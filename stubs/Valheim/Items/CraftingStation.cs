@@ -71,8 +71,14 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    // No weather or building simulation: a station is sheltered; fire is any burning fireplace within reach.
-    bool HaveRoof() => true;
+    // Sheltered when something solid that is not part of the station is straight above it; fire is any burning fireplace within reach.
+    bool HaveRoof()
+    {
+        var hits = new RaycastHit[16];
+        int count = Physics.RaycastNonAlloc(transform.position + Vector3.up * 0.5f, Vector3.up, hits, 30f, -5, QueryTriggerInteraction.Ignore);
+        for (int i = 0; i < count; i++) if (!hits[i].collider.transform.IsChildOf(transform) && !hits[i].collider.GetComponentInParent<Character>()) return true;
+        return false;
+    }
     bool HaveFire()
     {
         foreach (Fireplace fire in FindObjectsOfType<Fireplace>())

@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.Linq;
+using StandIn.Host;
+using UnityEngine;
+using Xunit;
+
+namespace Zaldarex.Tests
+{
+    [Collection("host")]
+    public class WorkshopTests
+    {
+        static Player Me => Player.m_localPlayer;
+        static Inventory Bag => Me.GetInventory();
+        static int Coins => Bag.CountItems("$item_coins");
+        static string LastMessage => MessageHud.instance.m_shown.LastOrDefault().Text;
+        static ItemDrop.ItemData Give(string item, int amount) => Bag.AddItem(item, amount, 1, 0, 0, "");
+        static string Pending => Me.m_customData.Keys.FirstOrDefault(k => k.StartsWith("solrenia.dvergrquartermaster.workshop/") && k.EndsWith("/pending"));
+
+        /// <summary>Puts the player on the ground at (x, z), facing +z.</summary>
+        static void Stand(GameHost host, float x, float z)
+        {
+            Me.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
+            Me.transform.rotation = Quaternion.identity;
+            Me.Jump(true);
+            host.Run(1f);
+        }
+
+        /// <summary>Places a hammer piece 2 m in front of the player, as the attack button does.</summary>
+        static GameObject Place(string prefab)
+        {
+            ItemDrop.ItemData hammer = Bag.GetItem("$item_hammer") ?? Give("Hammer", 1);
+            if (!Me.IsItemEquiped(hammer)) Me.EquipItem(hammer);
+            Me.SetSelectedPiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>());
+            var before = Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).ToList();
+            ZInput.SetButton("Attack", true);
+            Scheduler.Frame();
+            ZInput.SetButton("Attack", false);
+            Me.UnequipItem(hammer);
+            return Object.FindObjectsByType<Piece>(FindObjectsSortMode.None).Except(before).Select(p => p.gameObject).First(g => g.name.StartsWith(prefab));
+        }
+
+        /// <summary>An object of the world as it loads: a ZDO of the prefab, then its object.</summary>
+        static GameObject Load(string prefab, float x, float z) =>
+            ZNetScene.instance.CreateObject(ZDOMan.instance.CreateNewZDO(new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z), prefab.GetStableHashCode()));
+
+        static void OfferCoins(GameHost host)
+        {
+            Me.UseItem(Bag, Bag.GetItem("$item_coins") ?? Give("Coins", 1), false);
+            if (UnifiedPopup.IsVisible()) UnifiedPopup.Answer(true);
+            host.Run(0.2f);
+        }
+
+        static void Clean(params GameObject[] placed)
+        {
+            InventoryGui.instance.Hide();
+            StoreGui.instance.Hide();
+            while (UnifiedPopup.IsVisible()) UnifiedPopup.Pop();
+            foreach (GameObject go in placed) if (go) ZNetScene.instance.Destroy(go);
+        }
+
+        // Q1: the seven hammer pieces, their Coins, the Dverger's body and voice.
+        [Fact]
+        public void TheSevenDvergrPiecesAreHammerPiecesForCoinsWithTheDvergersLookAndVoice()
+        {
+            GameHost host = Fixture.Start();
+            List<GameObject> hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+            var pieces = new (string Name, int Price, string Source)[]
+            {
+                ("Solrenia_DvergrQuartermaster", 250, "sign"), ("Solrenia_DvergrCropMerchant", 250, "sign"), ("Solrenia_DvergrTrophyMerchant", 250, "sign"),
+                ("Solrenia_DvergrGoodsMerchant", 250, "sign"), ("Solrenia_DvergrCrafter", 250, "piece_workbench"), ("Solrenia_DvergrSmith", 500, "forge"),
+                ("Solrenia_DvergrMasterSmith", 1000, "blackforge"),
+            };
+            foreach (var (name, price, source) in pieces)
+            {
+                GameObject prefab = hammer.Single(p => p.name == name);
+                Piece.Requirement cost = prefab.GetComponent<Piece>().m_resources.Single();
+                Assert.Equal(("Coins", price, false), (cost.m_resItem.name, cost.m_amount, cost.m_recover));
+                Assert.Contains(prefab.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "DvergrBuildInvestment");
+                // The Dverger's body, its behaviours stripped; the source piece's own art hidden.
+                Animator body = prefab.GetComponentInChildren<Animator>(true);
+                Assert.Equal("Dverger", body.GetComponent<MeshFilter>().sharedMesh.name);
+                Assert.Empty(body.GetComponentsInChildren<MonoBehaviour>(true));
+                Assert.All(prefab.GetComponentsInChildren<Renderer>(true), r => Assert.Equal(r.transform.IsChildOf(body.transform), r.enabled));
+                // A headless host renders no icon: the piece keeps its source's.
+                Assert.Same(ZNetScene.instance.GetPrefab(source).GetComponent<Piece>().m_icon, prefab.GetComponent<Piece>().m_icon);
+            }
+            // The Crop Merchant greets the player in the Dverger's voice.
+            Stand(host, 700f, 300f);
+            Give("Coins", 250);
+            GameObject merchant = Place("Solrenia_DvergrCropMerchant");
+            host.Run(0.5f);
+            try
+            {
+                Me.Interact(merchant, false, false);
+                Assert.Contains(Object.FindObjectsByType<ZSFX>(FindObjectsSortMode.None), sfx => sfx.name.StartsWith("sfx_dverger_vo_idle") &&
+                    Vector3.Distance(sfx.transform.position, merchant.transform.position + Vector3.up * 1.1f) < 0.01f);
+            }
+            finally { Clean(merchant); }
+        }
+    }
+}
