@@ -97,5 +97,71 @@ namespace Zaldarex.Tests
             }
             finally { Clean(merchant); }
         }
+
+        // Q7: no roof or fire for the Dvergr stations, the level cap, each kind of upgrade for its own kind of station.
+        [Fact]
+        public void DvergrStationsNeedNoShelterCapTheirLevelAndCountOnlyTheirOwnUpgrades()
+        {
+            GameHost host = Fixture.Start();
+            var placed = new List<GameObject>();
+            try
+            {
+                // In the open, a workbench wants a roof and a forge a fire; their Dvergr do not.
+                Give("Wood", 20);
+                Stand(host, 600f, 300f);
+                placed.Add(Place("piece_workbench"));
+                Me.transform.position += Vector3.forward;
+                Me.Interact(placed[0], false, false);
+                Assert.Equal("$msg_stationneedroof", LastMessage);
+                Stand(host, 606f, 300f);
+                CraftingStation forge = Place("forge").GetComponent<CraftingStation>();
+                placed.Add(forge.gameObject);
+                Me.transform.position += Vector3.forward;
+                Me.Interact(forge.gameObject, false, false);
+                Assert.Equal("$msg_needfire", LastMessage);
+                Assert.Null(Me.GetCurrentCraftingStation());
+                Give("Coins", 750);
+                Stand(host, 612f, 300f);
+                CraftingStation smith = Place("Solrenia_DvergrSmith").GetComponent<CraftingStation>();
+                Stand(host, 620f, 300f);
+                CraftingStation crafter = Place("Solrenia_DvergrCrafter").GetComponent<CraftingStation>();
+                placed.AddRange(new[] { smith.gameObject, crafter.gameObject });
+                host.Run(0.5f);
+                Me.Interact(crafter.gameObject, false, false);
+                Assert.Same(crafter, Me.GetCurrentCraftingStation());
+                InventoryGui.instance.Hide();
+                Stand(host, 612f, 300f);
+                Me.Interact(smith.gameObject, false, false);
+                Assert.Same(smith, Me.GetCurrentCraftingStation());
+                InventoryGui.instance.Hide();
+
+                // A vanilla forge extension and a Dvergr forge upgrade between the forge and the Smith: one each.
+                placed.Add(Load("forge_ext1", 609f, 305f));
+                placed.Add(Load("Solrenia_DvergrUpgrade_forge_ext1", 609f, 304f));
+                Assert.Equal((2, 2), (forge.GetLevel(), smith.GetLevel()));
+
+                // The Crafter (a workbench's four extensions: level 5 at most) with a Dvergr upgrade nearby buys three levels.
+                Stand(host, 620f, 300f);
+                placed.Add(Load("Solrenia_DvergrUpgrade_piece_workbench_ext1", 622f, 303f));
+                Assert.Equal(2, crafter.GetLevel());
+                for (int level = 3; level <= 5; level++)
+                {
+                    Give("Coins", 250);
+                    OfferCoins(host);
+                    Assert.Equal((level, 0), (crafter.GetLevel(), Coins));
+                }
+                Assert.DoesNotContain("Offer", crafter.GetHoverText());
+                OfferCoins(host);
+                Assert.Equal("This Dvergr is fully upgraded.", LastMessage);
+                // A second upgrade piece adds nothing past the maximum.
+                placed.Add(Load("Solrenia_DvergrUpgrade_piece_workbench_ext2", 618f, 303f));
+                Assert.Equal(5, crafter.GetLevel());
+            }
+            finally
+            {
+                Bag.RemoveAll();
+                Clean(placed.ToArray());
+            }
+        }
     }
 }
