@@ -163,5 +163,80 @@ namespace Zaldarex.Tests
                 Clean(placed.ToArray());
             }
         }
+
+        // Q8: a removal takes the piece out of the world at once; its Coins wait in the saved character until there is room.
+        [Fact]
+        public void ARemovedDvergrLeavesTheWorldAndItsCoinsComeOnceFromTheSavedCharacter()
+        {
+            GameHost host = Fixture.Start();
+            Stand(host, 640f, 300f);
+            Give("Coins", 250);
+            GameObject merchant = Place("Solrenia_DvergrTrophyMerchant");
+            ZDO site = merchant.GetComponent<ZNetView>().GetZDO();
+            host.Run(0.5f);
+            try
+            {
+                Assert.Equal((0, null), (Coins, Pending));
+                // A full bag: the refund cannot be paid, so the request stays pending in the saved character.
+                while (Bag.HaveEmptySlot()) Give("Stone", 50);
+                merchant.GetComponent<WearNTear>().Remove();
+                Assert.False(merchant);
+                Assert.False(site.IsValid());
+                Assert.Null(ZDOMan.instance.GetZDO(site.m_uid));
+                Assert.Equal("Make room to collect your Dvergr Coins.", LastMessage);
+                Assert.NotNull(Pending);
+
+                // The character as its save holds it, as after a restart: the pending request is there again.
+                var saved = new PlayerProfile(Game.instance.GetPlayerProfile().GetFilename(), FileHelpers.FileSource.Local);
+                Assert.True(saved.Load());
+                Me.m_customData.Remove(Pending);
+                saved.LoadPlayerData(Me);
+                Assert.NotNull(Pending);
+                host.Run(2.5f);
+                Assert.Equal(0, Coins);
+
+                // Room in the bag: the next retry (every 2 s) collects the 250 Coins, and only once.
+                foreach (ItemDrop.ItemData stone in Bag.GetAllItems().Where(i => i.m_shared.m_name == "$item_stone").ToList()) Bag.RemoveItem(stone);
+                host.Run(2.5f);
+                Assert.Equal((250, null, "Returned 250 Coins."), (Coins, Pending, LastMessage));
+                host.Run(2.5f);
+                Assert.Equal(250, Coins);
+            }
+            finally
+            {
+                Bag.RemoveAll();
+                Clean(merchant);
+            }
+        }
+
+        // Q6: a vanilla trader paying in Coins pays through TradeCoins: coins only where they fit, of the world's level.
+        [Fact]
+        public void HaldorPaysForASaleOnlyWhenItsCoinsFit()
+        {
+            GameHost host = Fixture.Start();
+            Stand(host, 660f, 300f);
+            GameObject haldor = Load("Haldor", 660f, 301.5f);
+            try
+            {
+                Me.Interact(haldor, false, false);
+                Assert.True(StoreGui.IsVisible());
+                Give("Amber", 3);
+                StoreGui.instance.m_sellButton.onClick.Invoke();
+                Assert.Equal((15, 0), (Coins, Bag.CountItems("$item_amber")));
+                Assert.All(Bag.GetAllItems().Where(i => i.m_shared.m_name == "$item_coins"), c => Assert.Equal(Game.m_worldLevel, c.m_worldLevel));
+
+                // No room for the Coins: the ruby is not sold.
+                Bag.RemoveAll();
+                Give("Ruby", 1);
+                while (Bag.HaveEmptySlot()) Give("Stone", 50);
+                StoreGui.instance.m_sellButton.onClick.Invoke();
+                Assert.Equal((0, 1, "$inventory_full"), (Coins, Bag.CountItems("$item_ruby"), LastMessage));
+            }
+            finally
+            {
+                Bag.RemoveAll();
+                Clean(haldor);
+            }
+        }
     }
 }
