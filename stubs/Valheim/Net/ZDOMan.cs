@@ -185,6 +185,8 @@ public partial class ZDOMan
                 view.transform.position = zdo.GetPosition();
                 view.transform.rotation = zdo.GetRotation();
             }
+            // A peer's object this peer has none of yet: the scene creates it, its view taking this ZDO.
+            else if (fresh && ZNetScene.instance && !ZNetScene.instance.HaveInstance(zdo)) ZNetScene.instance.CreateObject(zdo);
         }
     }
 

@@ -48,13 +48,14 @@ public partial class RandEventSystem
     {
         instance = this;
         if (m_events.Count == 0) m_events.AddRange(VanillaPrefabs.Raids);
+        ZRoutedRpc.instance?.Register<string, float, Vector3>("SetEvent", RPC_SetEvent);
     }
     void OnDestroy() { if (instance == this) instance = null; }
 
     void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
-        if (ZNet.instance && ZNet.instance.IsServer()) UpdateRandomEvent(dt);
+        if (ZNet.instance && ZNet.instance.IsServer()) { UpdateRandomEvent(dt); SendCurrentRandomEvent(dt); }
         Player player = Player.m_localPlayer;
         m_activeEvent = m_randomEvent != null && player && Utils.DistanceXZ(player.transform.position, m_randomEvent.m_pos) <= m_randomEvent.m_eventRange ? m_randomEvent : null;
     }
@@ -111,6 +112,26 @@ public partial class RandEventSystem
         m_randomEvent.m_time = 0f;
         if (Player.m_localPlayer && !string.IsNullOrEmpty(m_randomEvent.m_startMessage))
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, m_randomEvent.m_startMessage);
+    }
+
+    string m_sentEvent = "";
+    float m_sendTimer;
+
+    /// <summary>The server tells every peer the running event when it changes, and its time each second.</summary>
+    void SendCurrentRandomEvent(float dt)
+    {
+        string name = m_randomEvent?.m_name ?? "";
+        if ((m_sendTimer += dt) < 1f && name == m_sentEvent) return;
+        m_sendTimer = 0f;
+        m_sentEvent = name;
+        ZRoutedRpc.instance?.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SetEvent", name, m_randomEvent?.m_time ?? 0f, m_randomEvent?.m_pos ?? Vector3.zero);
+    }
+
+    void RPC_SetEvent(long sender, string name, float time, Vector3 pos)
+    {
+        if (ZNet.instance && ZNet.instance.IsServer()) return;
+        if (name != (m_randomEvent?.m_name ?? "")) SetRandomEvent(m_events.Find(e => e.m_name == name), pos);
+        if (m_randomEvent != null) m_randomEvent.m_time = time;
     }
 
     public void SetRandomEventByName(string name, Vector3 pos)
