@@ -152,5 +152,73 @@ namespace Zaldarex.Tests
             }
             finally { Leave(); }
         }
+
+        static bool Shown(string text) => GUIStandIn.Drawn.Contains(text);
+        void Press(string label) { GUIStandIn.Press(label); host.Run(0.04f); }
+        static RandomEvent Raid => RandEventSystem.instance.GetCurrentRandomEvent();
+
+        [Fact]
+        public void RaidRuneRequestsGoToTheServerWhichKeepsAnAdminsSettingsPerWorld()
+        {
+            string root = Fixture.NewRoot();
+            try
+            {
+                // Not on the server's admin list: the server refuses the rune's controls.
+                using (var server = new Server(root))
+                {
+                    Join(server);
+                    GameObject rune = Build("ValreFen_RaidRune");
+                    MessageHud.instance.m_shown.Clear();
+                    Me.Interact(rune, false, false);
+                    Until(() => LastMessage != null);
+                    Assert.Equal("Raid controls require server admin privileges.", LastMessage);
+                    host.Run(0.04f);
+                    Assert.False(Shown("Raid Rune"));
+                    Leave();
+                }
+
+                // Listed as an admin, the client saves settings on the server and starts and ends a raid there.
+                Directory.CreateDirectory(Path.Combine(root, "saves"));
+                File.WriteAllText(Path.Combine(root, "saves", "adminlist.txt"), Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID + "\n");
+                string file;
+                using (var server = new Server(root))
+                {
+                    Join(server);
+                    file = Path.Combine(root, "saves", "ValreFen", "RaidRunes", $"{ZNet.instance.GetWorldUID():x16}.raid");
+                    GameObject rune = Build("ValreFen_RaidRune");
+                    Me.Interact(rune, false, false);
+                    Until(() => Shown("Start a raid at this rune"));
+                    Assert.True(Shown("100%"));
+                    GUIStandIn.Slide("Duration", 150f);
+                    GUIStandIn.Slide("Group size", 200f);
+                    host.Run(0.04f);
+                    Press("Save settings");
+                    Until(() => Shown("Raid settings saved for this world."));
+                    Assert.Equal(22, new FileInfo(file).Length);
+
+                    Press("Start selected raid");
+                    Until(() => Shown("Raid started at the rune.") && Raid != null);
+                    Assert.Equal("army_eikthyr", Raid.m_name);
+                    Assert.Equal(180f, Raid.m_duration);
+                    Press("End active raid");
+                    Press("End raid");
+                    Until(() => Shown("Active raid ended.") && Raid == null);
+                    Leave();
+                }
+
+                // The server's next start loads the saved settings: the panel opens with them.
+                using (var server = new Server(root))
+                {
+                    Join(server);
+                    GameObject rune = Build("ValreFen_RaidRune");
+                    Me.Interact(rune, false, false);
+                    Until(() => Shown("Start a raid at this rune"));
+                    Assert.True(Shown("150%") && Shown("200%"));
+                    Press("Close");
+                    Leave();
+                }
+            }
+            finally { Leave(); }
+        }
     }
 }
