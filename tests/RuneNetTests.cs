@@ -59,7 +59,7 @@ namespace Zaldarex.Tests
         void Until(Func<bool> done, float seconds = 10f)
         {
             for (float t = 0f; t < seconds && !done(); t += 0.05f) { host.Run(0.05f); Thread.Sleep(10); }
-            Assert.True(done(), string.Join("; ", Object.FindObjectsOfType<Container>().Select(c => c.transform.position + " " + c.GetInventory()?.NrOfItems())));
+            Assert.True(done());
         }
 
         /// <summary>Joins the server and waits until the client stands in its world with a character the server knows.</summary>
