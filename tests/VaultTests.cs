@@ -55,65 +55,152 @@ namespace Zaldarex.Tests
 
         static readonly System.Collections.Generic.List<string> ServerLines = new System.Collections.Generic.List<string>();
 
+        /// <summary>Starts the example host as a server process; its output is kept in ServerLines.</summary>
+        static Process Serve(string root, int port)
+        {
+            Process server = NetworkTests.Server(root, port);
+            lock (ServerLines) ServerLines.Clear();
+            new System.Threading.Thread(() => { string line; while ((line = server.StandardOutput.ReadLine()) != null) lock (ServerLines) ServerLines.Add(line); }) { IsBackground = true }.Start();
+            return server;
+        }
+
+        static Process server;
+        static string root;
+        static int port;
+
+        /// <summary>Joins the server as a client and waits for the session.</summary>
+        static void Join(GameHost host)
+        {
+            host.Join("127.0.0.1:" + port);
+            Assert.True(Until(host, () => ZNet.instance.GetServerPeer() != null && Me));
+            Stand(host, 12f, 12f);
+        }
+
+        /// <summary>Leaves the server, stops it, lets the body change its save files, and starts it again.</summary>
+        static void Restart(GameHost host, Action offline)
+        {
+            host.Leave();
+            NetworkTests.Stop(server);
+            offline();
+            server = Serve(root, port);
+            Join(host);
+        }
+
+        /// <summary>Places a Banker in front of the client; the server settles its placement payment before it serves anyone.</summary>
+        static GameObject PlaceBanker(GameHost host)
+        {
+            Give("Coins", 250);
+            GameObject banker = Place("Solrenia_DvergrQuartermaster");
+            Assert.NotNull(banker);
+            Assert.True(Until(host, () => !banker.GetComponent<ZNetView>().GetZDO().GetBool("solrenia.dvergr.placementPending")));
+            return banker;
+        }
+
         /// <summary>Starts a server process, joins it, and runs the body at a Banker the client placed.</summary>
-        static void AtServerBanker(Action<GameHost, string, GameObject> body)
+        static void AtServerBanker(Action<GameHost, GameObject> body)
         {
             GameHost host = Fixture.Start();
-            string root = Fixture.NewRoot();
-            int port = NetworkTests.FreePort();
-            Process server = NetworkTests.Server(root, port);
-            ServerLines.Clear();
-            new System.Threading.Thread(() => { string line; while ((line = server.StandardOutput.ReadLine()) != null) lock (ServerLines) ServerLines.Add(line); }) { IsBackground = true }.Start();
-            bool joined = false;
+            root = Fixture.NewRoot();
+            port = NetworkTests.FreePort();
+            server = Serve(root, port);
             try
             {
-                host.Join("127.0.0.1:" + port);
-                joined = true;
-                Assert.True(Until(host, () => ZNet.instance.GetServerPeer() != null && Me));
-                Stand(host, 12f, 12f);
-                Give("Coins", 250);
-                GameObject banker = Place("Solrenia_DvergrQuartermaster");
-                Assert.NotNull(banker);
-                // The server settles the placement payment before the Banker serves anyone.
-                Assert.True(Until(host, () => !banker.GetComponent<ZNetView>().GetZDO().GetBool("solrenia.dvergr.placementPending")));
-                body(host, root, banker);
+                Join(host);
+                body(host, PlaceBanker(host));
             }
             finally
             {
                 if (InventoryGui.instance) Gui.Hide();
                 while (UnifiedPopup.IsVisible()) UnifiedPopup.Pop();
-                if (joined) host.Leave();
+                if (ZNet.instance && !ZNet.instance.IsServer()) host.Leave();
                 NetworkTests.Stop(server);
             }
         }
 
-        static void Dump(GameHost host) => File.WriteAllLines("/tmp/vault-debug.txt", host.Output.Skip(Math.Max(0, host.Output.Count - 80)).Concat(new[]{"MSG " + string.Join(" | ", MessageHud.instance.m_shown.Select(m => m.Text)), "SERVER " + string.Join("\nSERVER ", ServerLines)}));
 
         static void Open(GameHost host, GameObject banker)
         {
             Me.Interact(banker, false, false);
-            bool ok = Until(host, () => Gui.IsContainerOpen() && Vault != null);
-            if (!ok) Dump(host);
-            Assert.True(ok, LastMessage);
+            Assert.True(Until(host, () => Gui.IsContainerOpen() && Vault != null), LastMessage);
+        }
+
+        [Fact]
+        public void TheServersVaultRefusesACloudCharacterAndAStaleView()
+        {
+            AtServerBanker((host, banker) =>
+            {
+                Open(host, banker);
+                PlayerProfile profile = Game.instance.GetPlayerProfile();
+                ItemDrop.ItemData wood = Give("Wood", 30);
+                profile.m_fileSource = FileHelpers.FileSource.Cloud;
+                try
+                {
+                    Gui.m_playerGrid.OnLeftClick(wood.m_gridPos, InventoryGrid.Modifier.Move);
+                    Assert.Equal("Use a local Valheim character for bank transfers and upgrades on this server.", LastMessage);
+                    Assert.Equal(30, Bag.CountItems("$item_wood"));
+                }
+                finally { profile.m_fileSource = FileHelpers.FileSource.Local; }
+                Gui.m_playerGrid.OnLeftClick(wood.m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.True(Until(host, () => Vault.CountItems("$item_wood") == 30), LastMessage);
+
+                // A withdrawal sent with the view of the page before the next deposit settled is refused.
+                Gui.m_playerGrid.OnLeftClick(Give("Stone", 20).m_gridPos, InventoryGrid.Modifier.Move);
+                string pending = Me.m_customData.Keys.First(k => k.EndsWith("/deposit") && k.StartsWith("solrenia.dvergrquartermaster.vault/"));
+                Assert.True(Until(host, () => !Me.m_customData.ContainsKey(pending)));
+                Gui.ContainerGrid.OnLeftClick(Vault.GetAllItems().First().m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.True(Until(host, () => LastMessage == "The vault changed. Try the transfer again."), LastMessage);
+                Assert.True(Until(host, () => Vault.CountItems("$item_stone") == 20 && Vault.CountItems("$item_wood") == 30));
+                Assert.Equal(0, Bag.CountItems("$item_wood"));
+            });
         }
 
         [Fact]
         public void AClientDepositsAndWithdrawsThroughTheServersVault()
         {
-            AtServerBanker((host, root, banker) =>
+            AtServerBanker((host, banker) =>
             {
                 Open(host, banker);
                 ItemDrop.ItemData wood = Give("Wood", 30);
                 Give("Stone", 20);
                 Gui.m_playerGrid.OnLeftClick(wood.m_gridPos, InventoryGrid.Modifier.Move);
-                bool ok = Until(host, () => Vault.CountItems("$item_wood") == 30);
-                File.WriteAllLines("/tmp/vault-debug.txt", host.Output.Skip(Math.Max(0, host.Output.Count - 80)).Concat(new[]{"MSG " + LastMessage, "SERVER " + string.Join("\nSERVER ", ServerLines), "BAG " + Bag.CountItems("$item_wood"), "DATA " + string.Join(";", Me.m_customData.Keys), "OPEN " + Gui.IsContainerOpen(), "SNAP " + (typeof(QuartermasterPlugin).Assembly.GetType("DvergrQuartermaster.SharedVaultLink").GetProperty("Snapshot", System.Reflection.BindingFlags.Static|System.Reflection.BindingFlags.NonPublic).GetValue(null) as Inventory)?.CountItems("$item_wood"), "GRID " + Vault?.CountItems("$item_wood") + " " + Vault?.GetHashCode() }));
-                Assert.True(ok);
+                Assert.True(Until(host, () => Vault.CountItems("$item_wood") == 30), LastMessage);
                 Assert.Equal(0, Bag.CountItems("$item_wood"));
                 ItemDrop.ItemData stored = Vault.GetAllItems().First(i => i.m_shared.m_name == "$item_wood");
                 Gui.ContainerGrid.OnLeftClick(stored.m_gridPos, InventoryGrid.Modifier.Move);
                 Assert.True(Until(host, () => Bag.CountItems("$item_wood") == 30), LastMessage);
                 Assert.True(Until(host, () => Vault.CountItems("$item_wood") == 0), LastMessage);
+            });
+        }
+    
+        static string SavePath(string folder, string file) => Path.Combine(root, "saves", folder, file);
+
+        [Fact]
+        public void ASavedVaultCarriesCheckpointsAndARolledBackVaultIsRefused()
+        {
+            AtServerBanker((host, banker) =>
+            {
+                long world = ZNet.instance.GetWorldUID();
+                Open(host, banker);
+                Gui.m_playerGrid.OnLeftClick(Give("Wood", 30).m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.True(Until(host, () => Vault.CountItems("$item_wood") == 30), LastMessage);
+                // The server's vault file, its SHA-256 checkpoint and hash-chained history; the client's character revision.
+                string[] files = { SavePath("DvergrQuartermaster", world + ".bin"), SavePath("DvergrQuartermaster.checkpoints", world + ".bin"), SavePath("DvergrQuartermaster.checkpoints", world + ".bin.history") };
+                Assert.All(files, f => Assert.True(File.Exists(f), f));
+                string character = Path.Combine(Utils.GetSaveDataPath(FileHelpers.FileSource.Local), "DvergrQuartermaster.characters", Me.GetPlayerID() + ".txt");
+                Assert.Equal(Me.m_customData["corvin.dvergrquartermaster.character-save"], File.ReadAllText(character));
+                byte[][] before = files.Select(File.ReadAllBytes).ToArray();
+
+                Gui.m_playerGrid.OnLeftClick(Give("Stone", 20).m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.True(Until(host, () => Vault.CountItems("$item_stone") == 20), LastMessage);
+                Gui.Hide();
+
+                // The server's vault files go back to before the stone: the world and the character have seen more.
+                Restart(host, () => { for (int i = 0; i < files.Length; i++) File.WriteAllBytes(files[i], before[i]); });
+                // (The stand-in makes no objects for the server's saved pieces on a client, so the client places a new Banker.)
+                GameObject again = PlaceBanker(host);
+                Me.Interact(again, false, false);
+                Assert.True(Until(host, () => LastMessage?.StartsWith("Bank save mismatch") == true), LastMessage);
+                Assert.False(Gui.IsContainerOpen());
             });
         }
     }
