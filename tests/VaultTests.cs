@@ -203,5 +203,124 @@ namespace Zaldarex.Tests
                 Assert.False(Gui.IsContainerOpen());
             });
         }
+
+        /// <summary>The example host as a process of its own, driven by console lines; its output is kept.</summary>
+        sealed class Typed : IDisposable
+        {
+            readonly Process process;
+            readonly System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
+            readonly Stopwatch sinceLook = Stopwatch.StartNew();
+
+            internal Typed(string root, params string[] args)
+            {
+                process = Fixture.Launch(root, args);
+                new System.Threading.Thread(() => { string line; while ((line = process.StandardOutput.ReadLine()) != null) lock (lines) lines.Add(line); }) { IsBackground = true }.Start();
+                Assert.True(Wait(() => Saw("[Message:   BepInEx] Chainloader startup complete")));
+            }
+
+            internal void Type(params string[] input) { foreach (string line in input) process.StandardInput.WriteLine(line); }
+            internal bool Saw(string line) { lock (lines) return lines.Contains(line); }
+            /// <summary>Types "look" at most twice a second; whether the line has been printed.</summary>
+            internal bool Shows(string line)
+            {
+                if (sinceLook.Elapsed.TotalSeconds > 0.5) { Type("look"); sinceLook.Restart(); }
+                return Saw(line);
+            }
+            internal static bool Wait(Func<bool> done, float seconds = 30f)
+            {
+                var clock = Stopwatch.StartNew();
+                while (!done()) { if (clock.Elapsed.TotalSeconds > seconds) return false; System.Threading.Thread.Sleep(20); }
+                return true;
+            }
+            internal void Kill() { process.Kill(true); process.WaitForExit(); }
+            public void Dispose() { if (!process.HasExited) { process.StandardInput.Close(); if (!process.WaitForExit(20000)) Kill(); } process.Dispose(); }
+            public override string ToString() { lock (lines) return string.Join("\n", lines.TakeLast(30)); }
+        }
+
+        [Fact]
+        public void ASecondClientIsRefusedWhileTheFirstHoldsTheVaultAndAdmittedWhenItsClaimLapses()
+        {
+            AtServerBanker((host, banker) =>
+            {
+                using var other = new Typed(Fixture.NewRoot(), "--connect", "127.0.0.1:" + port);
+                Open(host, banker);
+                Gui.m_playerGrid.OnLeftClick(Give("Wood", 30).m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.True(Until(host, () => Vault.CountItems("$item_wood") == 30), LastMessage);
+                // The first client's heartbeats keep its 12 s claim past 12 s.
+                var clock = Stopwatch.StartNew();
+                Until(host, () => clock.Elapsed.TotalSeconds > 13, 20f);
+                Assert.True(Gui.IsContainerOpen());
+                // The second client stands beside the Banker (not looking at the first) and uses it.
+                other.Type("goto 11 13.2", "key E");
+                Assert.True(Until(host, () => other.Shows("message: The bank is in use.")), other.ToString());
+                // The first client runs no frames, so it sends no heartbeat: its claim lapses and the second gets the vault.
+                System.Threading.Thread.Sleep(13000);
+                other.Type("key E");
+                Assert.True(Typed.Wait(() => other.Shows("container: Wood 30")), other.ToString());
+                // The server answers no more of the first client's heartbeats: its vault closes after its own 12 s, and the bank is the other's.
+                host.Run(13f);
+                Assert.False(Gui.IsContainerOpen());
+                Me.Interact(banker, false, false);
+                Assert.True(Until(host, () => LastMessage == "The bank is in use."), LastMessage);
+            });
+        }
+
+        [Fact]
+        public void ADepositWhoseReplyIsLostIsResentAndSettledOnce()
+        {
+            AtServerBanker((host, banker) =>
+            {
+                Open(host, banker);
+                string vault = SavePath("DvergrQuartermaster", ZNet.instance.GetWorldUID() + ".bin");
+                byte[] before = File.Exists(vault) ? File.ReadAllBytes(vault) : null;
+                Gui.m_playerGrid.OnLeftClick(Give("Wood", 30).m_gridPos, InventoryGrid.Modifier.Move);
+                string pending = Me.m_customData.Keys.Single(k => k.StartsWith("solrenia.dvergrquartermaster.vault/") && k.EndsWith("/deposit"));
+                // The server commits the deposit; the client leaves before it reads the reply.
+                Assert.True(Typed.Wait(() => File.Exists(vault) && (before == null || !File.ReadAllBytes(vault).SequenceEqual(before))));
+                host.Leave();
+                Assert.True(Me.m_customData.ContainsKey(pending));
+                Assert.Equal(0, Bag.CountItems("$item_wood"));
+
+                // Back on the server, opening the Banker resends the pending deposit: it settles once.
+                Join(host);
+                GameObject again = UnityEngine.Object.FindObjectsByType<QuartermasterPiece>(FindObjectsSortMode.None).Single().gameObject;
+                Open(host, again);
+                Assert.True(Until(host, () => !Me.m_customData.ContainsKey(pending)), LastMessage);
+                Assert.True(Until(host, () => Vault.CountItems("$item_wood") == 30), LastMessage);
+                host.Run(2f);
+                Assert.Equal(30, Vault.CountItems("$item_wood"));
+                Assert.Equal(0, Bag.CountItems("$item_wood"));
+            });
+        }
+
+        [Fact]
+        public void AHostsVaultEditWhoseSaveIsPendingIsRecoveredAtTheNextStart()
+        {
+            string root = Fixture.NewRoot();
+            string port = NetworkTests.FreePort().ToString();
+            string[] atBanker = { "build Solrenia_DvergrQuartermaster 12 14", "goto 12 12", "key E" };
+            string vault;
+            using (var host = new Typed(root, "--server", port))
+            {
+                host.Type(atBanker);
+                host.Type("give Wood 30", "store Wood");
+                Assert.True(Typed.Wait(() => host.Shows("container: Wood 30")), host.ToString());
+                vault = Directory.GetFiles(Path.Combine(root, "saves", "DvergrQuartermaster"), "*.bin").Single();
+                // The vault file can't be written now: the character save carries the stone out, the vault not yet in.
+                Directory.CreateDirectory(vault + ".tmp");
+                host.Type("give Stone 20", "store Stone");
+                Assert.True(Typed.Wait(() => host.Shows("message: Bank storage has not saved. The transfer is pending.")), host.ToString());
+                Assert.True(File.Exists(vault + ".host-transfer"));
+                host.Kill();
+            }
+            Directory.Delete(vault + ".tmp");
+            using (var host = new Typed(root, "--server", port))
+            {
+                host.Type(atBanker);
+                Assert.True(Typed.Wait(() => host.Shows("container: Wood 30, Stone 20")), host.ToString());
+                Assert.True(host.Saw("bag: "));
+                Assert.False(File.Exists(vault + ".host-transfer"));
+            }
+        }
     }
 }
