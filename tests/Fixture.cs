@@ -47,7 +47,11 @@ namespace Zaldarex.Tests
             }
             foreach (var entry in startConfig) if (!Equals(entry.Key.BoxedValue, entry.Value)) entry.Key.BoxedValue = entry.Value;
             foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
-                if (view.gameObject != Player.m_localPlayer?.gameObject && !startWorld.Contains(view.gameObject)) ZNetScene.instance.Destroy(view.gameObject);
+                if (view.gameObject != Player.m_localPlayer?.gameObject && !startWorld.Contains(view.gameObject))
+                {
+                    view.ClaimOwnership();
+                    ZNetScene.instance.Destroy(view.gameObject);
+                }
             foreach (string key in ZoneSystem.instance.GetGlobalKeys().Except(startKeys)) ZoneSystem.instance.RemoveGlobalKey(key);
             foreach (string key in startKeys.Except(ZoneSystem.instance.GetGlobalKeys())) ZoneSystem.instance.GlobalKeyAdd(key);
             RandEventSystem.instance.ResetRandomEvent();

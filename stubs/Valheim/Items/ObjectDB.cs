@@ -72,6 +72,26 @@ public partial class ZNetScene : MonoBehaviour
 
     void OnDestroy() { if (instance == this) instance = null; }
 
+    readonly HashSet<ZDOID> m_noObject = new HashSet<ZDOID>();
+
+    /// <summary>Each frame, as the game's scene does, creates the objects of ZDOs that have none here yet: those loaded
+    /// from the world file, sent by a peer, or made by code without an object. A ZDO whose prefab makes no view for it is left.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    void Update()
+    {
+        if (ZDOMan.instance == null) return;
+        foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.ToList())
+        {
+            if (!zdo.IsValid() || HaveInstance(zdo) || m_noObject.Contains(zdo.m_uid)) continue;
+            GameObject go = CreateObject(zdo);
+            if (!HaveInstance(zdo))
+            {
+                m_noObject.Add(zdo.m_uid);
+                if (go) Object.Destroy(go);
+            }
+        }
+    }
+
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab ? prefab : null;
     public List<string> GetPrefabNames() => m_namedPrefabs.Values.Where(p => p).Select(p => p.name).ToList();

@@ -387,7 +387,7 @@ static partial class VanillaPrefabs
         var go = new GameObject(name);
         go.transform.SetParent(root, false);
         go.layer = LayerMask.NameToLayer("item");
-        go.AddComponent<ZNetView>();
+        go.AddComponent<ZNetView>().m_persistent = true;
         Mesh(Child(go, "model"), name);
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
@@ -419,6 +419,7 @@ static partial class VanillaPrefabs
     static GameObject NewPiece(string name, string display, Piece.PieceCategory category, PieceTable table, params (string Item, int Amount)[] cost)
     {
         GameObject go = Net(name);
+        go.GetComponent<ZNetView>().m_persistent = true;
         go.layer = LayerMask.NameToLayer("piece");
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = display;
