@@ -6,6 +6,7 @@ static partial class VanillaPrefabs
     static partial void BuildMap()
     {
         GameObject portal = Net("portal_wood");
+        portal.GetComponent<ZNetView>().m_persistent = true;
         Mesh(Child(portal, "model"), "portal_wood");
         portal.AddComponent<TeleportWorld>();
     }

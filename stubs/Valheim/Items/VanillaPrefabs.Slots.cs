@@ -7,6 +7,7 @@ static partial class VanillaPrefabs
     static partial void BuildSlots()
     {
         GameObject grave = Net("Player_tombstone");
+        grave.GetComponent<ZNetView>().m_persistent = true;
         Container box = grave.AddComponent<Container>();
         box.m_name = "$piece_tombstone";
         box.m_width = 8;

@@ -293,6 +293,7 @@ static partial class VanillaPrefabs
         vagon.m_container.m_rootObjectOverride = cart.GetComponent<ZNetView>();
 
         GameObject crate = Net("CargoCrate");
+        crate.GetComponent<ZNetView>().m_persistent = true;
         Container crateBox = crate.AddComponent<Container>();
         crateBox.m_name = "$piece_cargocrate";
         crateBox.m_width = 4;
@@ -329,6 +330,7 @@ static partial class VanillaPrefabs
         foreach (string name in Creatures)
         {
             GameObject creature = Net(name);
+            creature.GetComponent<ZNetView>().m_persistent = true;
             creature.layer = LayerMask.NameToLayer("character");
             creature.AddComponent<Humanoid>();
             creature.AddComponent<MonsterAI>().m_idleSound = new EffectList();
@@ -442,6 +444,7 @@ static partial class VanillaPrefabs
     static void Pickable(string name, string item, float respawn)
     {
         Pickable pick = Net(name).AddComponent<Pickable>();
+        pick.GetComponent<ZNetView>().m_persistent = true;
         pick.m_itemPrefab = items[item];
         pick.m_respawnTimeMinutes = respawn;
     }
