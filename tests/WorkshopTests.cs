@@ -1,8 +1,13 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using StandIn.Host;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Zaldarex.Tests
 {
@@ -206,6 +211,98 @@ namespace Zaldarex.Tests
             {
                 Bag.RemoveAll();
                 Clean(merchant);
+            }
+        }
+
+        /// <summary>A server process of the example host; what it prints is read off as it comes.</summary>
+        static Process Serve(string root, int port)
+        {
+            Process server = Fixture.Launch(root, "--server", port.ToString());
+            var started = new ManualResetEventSlim();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = server.StandardOutput.ReadLine()) != null) if (line.Contains("Chainloader startup complete")) started.Set();
+                started.Set();
+            }) { IsBackground = true }.Start();
+            Assert.True(started.Wait(60000));
+            return server;
+        }
+
+        /// <summary>Runs the client's frames until the condition holds; the server runs in real time.</summary>
+        static void Until(GameHost host, Func<bool> done, float seconds = 40f)
+        {
+            for (float t = 0f; t < seconds && !done(); t += 0.05f) { host.Run(0.05f); Thread.Sleep(10); }
+            Assert.True(done());
+        }
+
+        static void Join(GameHost host, int port)
+        {
+            host.Join("127.0.0.1:" + port);
+            Until(host, () => ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connected && Me && Object.FindObjectsOfType<Player>().Length > 1);
+            Bag.RemoveAll();
+        }
+
+        static GameObject DvergrAt(float x, float z) => Object.FindObjectsByType<Piece>(FindObjectsSortMode.None)
+            .Where(p => p.name.StartsWith("Solrenia_Dvergr") && Utils.DistanceXZ(p.transform.position, new Vector3(x, 0f, z)) < 0.5f).Select(p => p.gameObject).SingleOrDefault();
+
+        // Q8 between processes: a client's Dvergr are paid and refunded through the server's ledger, which rebuilds
+        // a paid placement that a rolled-back world lost.
+        [Fact]
+        public void AClientsDvergrArePaidAndRefundedThroughTheServerWhichRebuildsThemAfterAWorldRollback()
+        {
+            GameHost host = Fixture.Start();
+            string root = Fixture.NewRoot();
+            string world = Path.Combine(root, "saves", "worlds_local", "world.db");
+            Process server = Serve(root, NetworkTests.FreePort());
+            try
+            {
+                // The world's save from before any Dvergr.
+                NetworkTests.Stop(server);
+                File.Copy(world, world + ".before");
+                int port = NetworkTests.FreePort();
+                server = Serve(root, port);
+                Join(host, port);
+                Give("Coins", 750);
+                Stand(host, 0f, 0f);
+                GameObject crafter = Place("Solrenia_DvergrCrafter");
+                Assert.NotNull(Pending);
+                Until(host, () => Pending == null);
+                Stand(host, 4f, 0f);
+                Place("Solrenia_DvergrSmith");
+                Until(host, () => Pending == null);
+                Assert.Equal(0, Coins);
+                Assert.True(File.Exists(Path.Combine(root, "saves", "DvergrQuartermaster", ZNet.instance.GetWorldUID() + ".workshop.bin")));
+
+                // The removal sent twice: the Crafter leaves the world and its 250 Coins come once.
+                Stand(host, 0f, 0f);
+                crafter.GetComponent<WearNTear>().Remove();
+                crafter.GetComponent<WearNTear>().Remove();
+                Assert.Equal("Your last Dvergr transaction is still pending.", LastMessage);
+                Until(host, () => Pending == null && !crafter);
+                host.Run(2.5f);
+                Assert.Equal((250, "Returned 250 Coins."), (Coins, LastMessage));
+
+                // The world goes back to its save from before the placements; the ledger file stays.
+                host.Leave();
+                Thread.Sleep(300);
+                NetworkTests.Stop(server);
+                File.Copy(world + ".before", world, true);
+                server = Serve(root, port = NetworkTests.FreePort());
+                Join(host, port);
+                // The server rebuilds the paid Smith with its Coins, not the removed Crafter; removing the Smith returns its 500.
+                Until(host, () => DvergrAt(4f, 2f));
+                Assert.Null(DvergrAt(0f, 2f));
+                Stand(host, 4f, 0f);
+                GameObject smith = DvergrAt(4f, 2f);
+                smith.GetComponent<WearNTear>().Remove();
+                Until(host, () => Pending == null && !smith);
+                Assert.Equal((500, "Returned 500 Coins."), (Coins, LastMessage));
+            }
+            finally
+            {
+                if (ZNet.instance && !ZNet.instance.IsServer()) host.Leave();
+                NetworkTests.Stop(server);
             }
         }
 
