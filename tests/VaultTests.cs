@@ -204,6 +204,99 @@ namespace Zaldarex.Tests
             });
         }
 
+        [Fact]
+        public void AClientTakesAllAndBuysATierThroughTheServersVault()
+        {
+            AtServerBanker((host, banker) =>
+            {
+                Open(host, banker);
+                foreach (string item in new[] { "Wood", "Stone" })
+                {
+                    Gui.m_playerGrid.OnLeftClick(Give(item, 20).m_gridPos, InventoryGrid.Modifier.Move);
+                    Assert.True(Until(host, () => Vault.CountItems("$item_" + item.ToLowerInvariant()) == 20 && !Me.m_customData.Keys.Any(k => k.EndsWith("/deposit"))), LastMessage);
+                }
+                Gui.m_takeAllButton.onClick.Invoke();
+                Assert.True(Until(host, () => LastMessage == "Collected stacks from the vault."), LastMessage);
+                Assert.Equal((20, 20), (Bag.CountItems("$item_wood"), Bag.CountItems("$item_stone")));
+                Assert.True(Until(host, () => Vault.NrOfItems() == 0), LastMessage);
+
+                // 250 Coins used on the Banker: the server quotes the next tier, takes the coins and adds 3 rows.
+                int rows = Vault.GetHeight();
+                Me.UseItem(Bag, Give("Coins", 250), false);
+                Assert.True(Until(host, () => UnifiedPopup.IsVisible()), LastMessage);
+                Assert.Contains("24 stack slots for 250 Coins", ((YesNoPopup)UnifiedPopup.Current).m_text);
+                UnifiedPopup.Answer(true);
+                Assert.True(Until(host, () => LastMessage == "Storage upgraded."), LastMessage);
+                Assert.True(Until(host, () => Vault.GetHeight() == rows + 3), LastMessage);
+                Assert.Equal(0, Bag.CountItems("$item_coins"));
+            });
+        }
+
+        [Fact]
+        public void AWithdrawalWhoseAcknowledgementIsLostIsRedeliveredOnceAndNotDoubled()
+        {
+            AtServerBanker((host, banker) =>
+            {
+                Open(host, banker);
+                Gui.m_playerGrid.OnLeftClick(Give("Wood", 30).m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.True(Until(host, () => Vault.CountItems("$item_wood") == 30 && !Me.m_customData.Keys.Any(k => k.EndsWith("/deposit"))), LastMessage);
+                string vault = SavePath("DvergrQuartermaster", ZNet.instance.GetWorldUID() + ".bin");
+                byte[] before = File.ReadAllBytes(vault);
+                // The server journals the withdrawal and sends it; it stops before the client's acknowledgement arrives.
+                Gui.ContainerGrid.OnLeftClick(Vault.GetAllItems().Single().m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.True(Typed.Wait(() => !File.ReadAllBytes(vault).SequenceEqual(before)));
+                System.Threading.Thread.Sleep(500);
+                server.Kill();
+                server.WaitForExit();
+                Assert.True(Until(host, () => Bag.CountItems("$item_wood") == 30), LastMessage);
+                byte[] pending = File.ReadAllBytes(vault);
+
+                // The restarted server redelivers the journaled withdrawal at the next open: the client acknowledges it without placing it again.
+                Restart(host, () => { });
+                Open(host, PlaceBanker(host));
+                // The server records the acknowledgement (its journal drops the withdrawal) and sends nothing more.
+                Assert.True(Until(host, () => !File.ReadAllBytes(vault).SequenceEqual(pending)), LastMessage);
+                pending = File.ReadAllBytes(vault);
+                host.Run(3f);
+                Assert.Equal(pending, File.ReadAllBytes(vault));
+                Assert.Equal(30, Bag.CountItems("$item_wood"));
+                Assert.Equal(0, Vault.CountItems("$item_wood"));
+            });
+        }
+
+        [Fact]
+        public void ATamperedCharacterSaveKeepsTheBankClosed()
+        {
+            const string Revision = "corvin.dvergrquartermaster.character-save";
+            AtServerBanker((host, banker) =>
+            {
+                Open(host, banker);
+                Gui.m_playerGrid.OnLeftClick(Give("Wood", 30).m_gridPos, InventoryGrid.Modifier.Move);
+                Assert.True(Until(host, () => Vault.CountItems("$item_wood") == 30 && !Me.m_customData.Keys.Any(k => k.EndsWith("/deposit"))), LastMessage);
+                Gui.Hide();
+                string saved = Me.m_customData[Revision];
+                try
+                {
+                    // One byte of the saved character changes (a bit of its bank revision flips); the game loads the character again.
+                    host.Leave();
+                    PlayerProfile profile = Game.instance.GetPlayerProfile();
+                    byte[] file = File.ReadAllBytes(profile.GetPath()), key = System.Text.Encoding.UTF8.GetBytes(Revision);
+                    file[Enumerable.Range(0, file.Length).First(i => file.AsSpan(i).StartsWith(key)) + key.Length + 1] ^= 0x10;
+                    File.WriteAllBytes(profile.GetPath(), file);
+                    Assert.True(profile.Load());
+                    profile.LoadPlayerData(Me);
+                    Join(host);
+                    Give("Stone", 20);
+                    Me.Interact(UnityEngine.Object.FindObjectsByType<QuartermasterPiece>(FindObjectsSortMode.None).Single().gameObject, false, false);
+                    Assert.True(Until(host, () => LastMessage == "Bank save mismatch. Restore the matching character save."), LastMessage);
+                    host.Run(2f);
+                    Assert.False(Gui.IsContainerOpen());
+                    Assert.Equal(20, Bag.CountItems("$item_stone"));
+                }
+                finally { Me.m_customData[Revision] = saved; }
+            });
+        }
+
         /// <summary>The example host as a process of its own, driven by console lines; its output is kept.</summary>
         sealed class Typed : IDisposable
         {
