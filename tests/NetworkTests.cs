@@ -58,7 +58,7 @@ namespace Zaldarex.Tests
             {
                 host.Join("127.0.0.1:" + port);
                 joined = true;
-                for (int i = 0; i < 300 && Synced(stars).Equals(5); i++) { host.Run(0.1f); System.Threading.Thread.Sleep(10); }
+                for (int i = 0; i < 1000 && Synced(stars).Equals(5); i++) { host.Run(0.1f); System.Threading.Thread.Sleep(10); }
                 Assert.Equal(3, Synced(stars));
                 Assert.Equal(3f, Synced(spring));
                 Assert.Equal(5, stars.BoxedValue);

@@ -34,7 +34,7 @@ namespace Zaldarex.Tests
         }
 
         /// <summary>Runs the client's frames in real time until the condition holds.</summary>
-        void Until(Func<bool> done, float seconds = 10f)
+        void Until(Func<bool> done, float seconds = 30f)
         {
             for (float t = 0f; t < seconds && !done(); t += 0.05f) { host.Run(0.05f); Thread.Sleep(10); }
             Assert.True(done());

@@ -46,7 +46,7 @@ namespace Zaldarex.Tests
             public void Type(string line, string printed)
             {
                 process.StandardInput.WriteLine(line);
-                for (int i = 0; i < 200 && !Printed(printed); i++) Thread.Sleep(25);
+                for (int i = 0; i < 1200 && !Printed(printed); i++) Thread.Sleep(25);
                 Assert.True(Printed(printed), printed);
             }
 

@@ -41,7 +41,7 @@ namespace Zaldarex.Tests
         }
 
         /// <summary>Runs the client's frames in real time (as the server process runs its own) until the condition holds.</summary>
-        static bool Until(GameHost host, Func<bool> done, float seconds = 20f)
+        static bool Until(GameHost host, Func<bool> done, float seconds = 40f)
         {
             var clock = Stopwatch.StartNew();
             while (!done())

@@ -21,11 +21,15 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 var lines = new BlockingCollection<string>();
 new Thread(() => { string line; while ((line = System.Console.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
 GameHost host = GameHost.Start(root, server, connect, line => { lock (args) System.Console.WriteLine(line); });
+// Game time follows the wall clock, as the game's frames do.
+var clock = System.Diagnostics.Stopwatch.StartNew();
+double ran = 0;
 while (!lines.IsCompleted)
 {
     while (lines.TryTake(out string line)) host.Command(line);
-    host.Run(0.02f);
-    Thread.Sleep(20);
+    double now = clock.Elapsed.TotalSeconds;
+    if (now - ran >= 0.02) { host.Run((float)(now - ran)); ran = now; }
+    Thread.Sleep(10);
 }
 host.Quit();
 return 0;
