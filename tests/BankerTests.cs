@@ -14,15 +14,6 @@ namespace Zaldarex.Tests
         static Inventory Bag => Me.GetInventory();
         static InventoryGui Gui => InventoryGui.instance;
 
-        /// <summary>Puts the player on the ground at (x, z), facing +z (a teleport: no fall).</summary>
-        static void Stand(GameHost host, float x, float z)
-        {
-            Me.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
-            Me.transform.rotation = Quaternion.identity;
-            Me.Jump(true);
-            host.Run(1f);
-        }
-
         /// <summary>Places a hammer piece in front of the player, as the attack button does.</summary>
         static GameObject Place(string prefab)
         {
@@ -52,7 +43,7 @@ namespace Zaldarex.Tests
         public void BankerVaultTakesItemsInAndOutAndSellsTiers()
         {
             GameHost host = Fixture.Start();
-            Stand(host, 300f, 300f);
+            Fixture.Stand(host, 300f, 300f);
             Give("Coins", 300);
             GameObject banker = Place("Solrenia_DvergrQuartermaster");
             Assert.Equal(50, Bag.CountItems("$item_coins"));
@@ -129,7 +120,7 @@ namespace Zaldarex.Tests
         public void BankPanelSearchFiltersByNameAndCategoryAcrossPages()
         {
             GameHost host = Fixture.Start();
-            Stand(host, 320f, 300f);
+            Fixture.Stand(host, 320f, 300f);
             Give("Coins", 250);
             GameObject banker = Place("Solrenia_DvergrQuartermaster");
             host.Run(0.5f);
@@ -226,7 +217,7 @@ namespace Zaldarex.Tests
         public void TrophyMerchantBuysTrophiesAndTreasureAndSellsNothing()
         {
             GameHost host = Fixture.Start();
-            Stand(host, 340f, 300f);
+            Fixture.Stand(host, 340f, 300f);
             Give("Coins", 250);
             GameObject merchant = Place("Solrenia_DvergrTrophyMerchant");
             host.Run(0.5f);
@@ -258,7 +249,7 @@ namespace Zaldarex.Tests
         public void CropMerchantBuysCropsAndSellsKnownSeeds()
         {
             GameHost host = Fixture.Start();
-            Stand(host, 360f, 300f);
+            Fixture.Stand(host, 360f, 300f);
             Give("Coins", 250);
             GameObject merchant = Place("Solrenia_DvergrCropMerchant");
             host.Run(0.5f);
@@ -294,7 +285,7 @@ namespace Zaldarex.Tests
         public void GoodsMerchantSellsOffersOnceTheirBossIsDefeatedAndBuysNothing()
         {
             GameHost host = Fixture.Start();
-            Stand(host, 380f, 300f);
+            Fixture.Stand(host, 380f, 300f);
             Give("Coins", 250);
             GameObject merchant = Place("Solrenia_DvergrGoodsMerchant");
             host.Run(0.5f);
@@ -328,7 +319,7 @@ namespace Zaldarex.Tests
         public void DvergrCrafterUpgradesForCoinsAndRefundsOnRemoval()
         {
             GameHost host = Fixture.Start();
-            Stand(host, 400f, 300f);
+            Fixture.Stand(host, 400f, 300f);
             Give("Coins", 250);
             GameObject crafter = Place("Solrenia_DvergrCrafter");
             try

@@ -89,6 +89,16 @@ namespace Zaldarex.Tests
             return host;
         }
 
+        /// <summary>Puts the local player on the ground at (x, z), facing +z: a teleport, so no fall.</summary>
+        internal static void Stand(GameHost host, float x, float z)
+        {
+            Player me = Player.m_localPlayer;
+            me.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
+            me.transform.rotation = Quaternion.identity;
+            me.Jump(true);
+            host.Run(1f);
+        }
+
         internal static string NewRoot() => Path.Combine(Path.GetTempPath(), "zaldarex-tests", Guid.NewGuid().ToString("N"));
 
         /// <summary>Writes a plug-in's config file before a start: (section, key, value) lines.</summary>

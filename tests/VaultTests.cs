@@ -18,14 +18,6 @@ namespace Zaldarex.Tests
         static string LastMessage => MessageHud.instance.m_shown.LastOrDefault().Text;
         static ItemDrop.ItemData Give(string item, int amount) => Bag.AddItem(item, amount, 1, 0, 0, "");
 
-        static void Stand(GameHost host, float x, float z)
-        {
-            Me.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
-            Me.transform.rotation = Quaternion.identity;
-            Me.Jump(true);
-            host.Run(1f);
-        }
-
         static GameObject Place(string prefab)
         {
             ItemDrop.ItemData hammer = Bag.GetItem("$item_hammer") ?? Bag.AddItem("Hammer", 1, 1, 0, 0, "");
@@ -73,7 +65,7 @@ namespace Zaldarex.Tests
         {
             host.Join("127.0.0.1:" + port);
             Assert.True(Until(host, () => ZNet.instance.GetServerPeer() != null && Me));
-            Stand(host, 12f, 12f);
+            Fixture.Stand(host, 12f, 12f);
         }
 
         /// <summary>Leaves the server, stops it, lets the body change its save files, and starts it again.</summary>

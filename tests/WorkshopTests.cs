@@ -21,15 +21,6 @@ namespace Zaldarex.Tests
         static ItemDrop.ItemData Give(string item, int amount) => Bag.AddItem(item, amount, 1, 0, 0, "");
         static string Pending => Me.m_customData.Keys.FirstOrDefault(k => k.StartsWith("solrenia.dvergrquartermaster.workshop/") && k.EndsWith("/pending"));
 
-        /// <summary>Puts the player on the ground at (x, z), facing +z.</summary>
-        static void Stand(GameHost host, float x, float z)
-        {
-            Me.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, z)), z);
-            Me.transform.rotation = Quaternion.identity;
-            Me.Jump(true);
-            host.Run(1f);
-        }
-
         /// <summary>Places a hammer piece 2 m in front of the player, as the attack button does.</summary>
         static GameObject Place(string prefab)
         {
@@ -90,7 +81,7 @@ namespace Zaldarex.Tests
                 Assert.Same(ZNetScene.instance.GetPrefab(source).GetComponent<Piece>().m_icon, prefab.GetComponent<Piece>().m_icon);
             }
             // The Crop Merchant greets the player in the Dverger's voice.
-            Stand(host, 700f, 300f);
+            Fixture.Stand(host, 700f, 300f);
             Give("Coins", 250);
             GameObject merchant = Place("Solrenia_DvergrCropMerchant");
             host.Run(0.5f);
@@ -113,12 +104,12 @@ namespace Zaldarex.Tests
             {
                 // In the open, a workbench wants a roof and a forge a fire; their Dvergr do not.
                 Give("Wood", 20);
-                Stand(host, 600f, 300f);
+                Fixture.Stand(host, 600f, 300f);
                 placed.Add(Place("piece_workbench"));
                 Me.transform.position += Vector3.forward;
                 Me.Interact(placed[0], false, false);
                 Assert.Equal("$msg_stationneedroof", LastMessage);
-                Stand(host, 606f, 300f);
+                Fixture.Stand(host, 606f, 300f);
                 CraftingStation forge = Place("forge").GetComponent<CraftingStation>();
                 placed.Add(forge.gameObject);
                 Me.transform.position += Vector3.forward;
@@ -126,16 +117,16 @@ namespace Zaldarex.Tests
                 Assert.Equal("$msg_needfire", LastMessage);
                 Assert.Null(Me.GetCurrentCraftingStation());
                 Give("Coins", 750);
-                Stand(host, 612f, 300f);
+                Fixture.Stand(host, 612f, 300f);
                 CraftingStation smith = Place("Solrenia_DvergrSmith").GetComponent<CraftingStation>();
-                Stand(host, 620f, 300f);
+                Fixture.Stand(host, 620f, 300f);
                 CraftingStation crafter = Place("Solrenia_DvergrCrafter").GetComponent<CraftingStation>();
                 placed.AddRange(new[] { smith.gameObject, crafter.gameObject });
                 host.Run(0.5f);
                 Me.Interact(crafter.gameObject, false, false);
                 Assert.Same(crafter, Me.GetCurrentCraftingStation());
                 InventoryGui.instance.Hide();
-                Stand(host, 612f, 300f);
+                Fixture.Stand(host, 612f, 300f);
                 Me.Interact(smith.gameObject, false, false);
                 Assert.Same(smith, Me.GetCurrentCraftingStation());
                 InventoryGui.instance.Hide();
@@ -146,7 +137,7 @@ namespace Zaldarex.Tests
                 Assert.Equal((2, 2), (forge.GetLevel(), smith.GetLevel()));
 
                 // The Crafter (a workbench's four extensions: level 5 at most) with a Dvergr upgrade nearby buys three levels.
-                Stand(host, 620f, 300f);
+                Fixture.Stand(host, 620f, 300f);
                 placed.Add(Load("Solrenia_DvergrUpgrade_piece_workbench_ext1", 622f, 303f));
                 Assert.Equal(2, crafter.GetLevel());
                 for (int level = 3; level <= 5; level++)
@@ -174,7 +165,7 @@ namespace Zaldarex.Tests
         public void ARemovedDvergrLeavesTheWorldAndItsCoinsComeOnceFromTheSavedCharacter()
         {
             GameHost host = Fixture.Start();
-            Stand(host, 640f, 300f);
+            Fixture.Stand(host, 640f, 300f);
             Give("Coins", 250);
             GameObject merchant = Place("Solrenia_DvergrTrophyMerchant");
             ZDO site = merchant.GetComponent<ZNetView>().GetZDO();
@@ -264,18 +255,18 @@ namespace Zaldarex.Tests
                 server = Serve(root, port);
                 Join(host, port);
                 Give("Coins", 750);
-                Stand(host, 0f, 0f);
+                Fixture.Stand(host, 0f, 0f);
                 GameObject crafter = Place("Solrenia_DvergrCrafter");
                 Assert.NotNull(Pending);
                 Until(host, () => Pending == null);
-                Stand(host, 4f, 0f);
+                Fixture.Stand(host, 4f, 0f);
                 Place("Solrenia_DvergrSmith");
                 Until(host, () => Pending == null);
                 Assert.Equal(0, Coins);
                 Assert.True(File.Exists(Path.Combine(root, "saves", "DvergrQuartermaster", ZNet.instance.GetWorldUID() + ".workshop.bin")));
 
                 // The removal sent twice: the Crafter leaves the world and its 250 Coins come once.
-                Stand(host, 0f, 0f);
+                Fixture.Stand(host, 0f, 0f);
                 crafter.GetComponent<WearNTear>().Remove();
                 crafter.GetComponent<WearNTear>().Remove();
                 Assert.Equal("Your last Dvergr transaction is still pending.", LastMessage);
@@ -293,7 +284,7 @@ namespace Zaldarex.Tests
                 // The server rebuilds the paid Smith with its Coins, not the removed Crafter; removing the Smith returns its 500.
                 Until(host, () => DvergrAt(4f, 2f));
                 Assert.Null(DvergrAt(0f, 2f));
-                Stand(host, 4f, 0f);
+                Fixture.Stand(host, 4f, 0f);
                 GameObject smith = DvergrAt(4f, 2f);
                 smith.GetComponent<WearNTear>().Remove();
                 Until(host, () => Pending == null && !smith);
@@ -311,7 +302,7 @@ namespace Zaldarex.Tests
         public void HaldorPaysForASaleOnlyWhenItsCoinsFit()
         {
             GameHost host = Fixture.Start();
-            Stand(host, 660f, 300f);
+            Fixture.Stand(host, 660f, 300f);
             GameObject haldor = Load("Haldor", 660f, 301.5f);
             try
             {
