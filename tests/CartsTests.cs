@@ -213,9 +213,17 @@ namespace Zaldarex.Tests
             GameObject cart = site.Build("cauldron_cart");
             var label = cart.GetComponentInChildren<Sign>();
             Assert.Equal("Cart cargo label", label.name);
-            label.SetText("Turnips");
+            site.Player.Interact(label.gameObject, false, false);
+            site.Host.Command("Turnips");
             Assert.Equal("Turnips", cart.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_text));
             Assert.Equal("Turnips", label.m_textWidget.text);
+            // Inside another player's ward the sign asks for no text.
+            GameObject ward = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("guard_stone"), cart.transform.position + Vector3.right * 3f, Quaternion.identity);
+            site.Made.Add(ward);
+            ward.GetComponent<Piece>().SetCreator(4242L);
+            ward.GetComponent<PrivateArea>().SetEnabled(true);
+            site.Player.Interact(label.gameObject, false, false);
+            Assert.False(TextInput.IsVisible());
         }
 
         // ---- O14 gyrocopter ----

@@ -144,11 +144,12 @@ namespace StandIn.Host
         /// <summary>Runs frames of 20 ms for the given game time.</summary>
         public void Run(float seconds) => Scheduler.Run(seconds);
 
-        /// <summary>Types a line into the game's console and runs a frame.</summary>
+        /// <summary>Types a line into the open text input, else into the game's console, and runs a frame.</summary>
         public void Command(string line)
         {
             Print("> " + line);
-            global::Console.instance.TryRunCommand(line);
+            if (TextInput.IsVisible()) TextInput.instance.OnEnter(line);
+            else global::Console.instance.TryRunCommand(line);
             Scheduler.Frame();
         }
 

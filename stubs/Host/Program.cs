@@ -21,14 +21,14 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 var lines = new BlockingCollection<string>();
 new Thread(() => { string line; while ((line = System.Console.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
 GameHost host = GameHost.Start(root, server, connect, line => { lock (args) System.Console.WriteLine(line); });
-// Game time follows the wall clock, as the game's frames do.
+// Game time follows the wall clock, as the game's frames do: each pass runs the whole frames that have passed.
 var clock = System.Diagnostics.Stopwatch.StartNew();
 double ran = 0;
 while (!lines.IsCompleted)
 {
-    while (lines.TryTake(out string line)) host.Command(line);
+    while (lines.TryTake(out string line)) { host.Command(line); ran += 0.02; }
     double now = clock.Elapsed.TotalSeconds;
-    if (now - ran >= 0.02) { host.Run((float)(now - ran)); ran = now; }
+    for (; now - ran >= 0.02; ran += 0.02) host.Run(0.02f);
     Thread.Sleep(10);
 }
 host.Quit();

@@ -360,7 +360,12 @@ public partial class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
 
     public string GetHoverName() => "";
     public string GetHoverText() => "\"" + GetText() + "\"\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use";
-    public bool Interact(Humanoid character, bool hold, bool alt) => !hold && PrivateArea.CheckAccess(transform.position);
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || !PrivateArea.CheckAccess(transform.position)) return false;
+        TextInput.instance.RequestText(this, "$piece_sign_input", m_characterLimit);
+        return true;
+    }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
