@@ -10,21 +10,18 @@ namespace Zaldarex.Tests
     [Collection("host")]
     public class CartsTests
     {
-        /// <summary>A flat terrain box whose top is at the player's height, the player on it facing +z; undone on Dispose.</summary>
+        /// <summary>The player on the ground at (x, 0), facing +z; undone on Dispose.</summary>
         sealed class Site : IDisposable
         {
             internal readonly StandIn.Host.GameHost Host = Fixture.Start();
             internal readonly Player Player = Player.m_localPlayer;
-            readonly GameObject ground = new GameObject("test terrain") { layer = LayerMask.NameToLayer("terrain") };
             readonly Vector3 home;
             internal readonly List<GameObject> Made = new List<GameObject>();
 
             internal Site(float x)
             {
                 home = Player.transform.position;
-                ground.transform.position = new Vector3(x, 30.5f, 0f);
-                ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
-                Player.transform.position = new Vector3(x, 31f, 0f);
+                Player.transform.position = new Vector3(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0f, 0f)), 0f);
                 Player.transform.rotation = Quaternion.identity;
                 Player.GetInventory().RemoveAll();
             }
@@ -65,7 +62,6 @@ namespace Zaldarex.Tests
                 foreach (GameObject go in Made)
                     if (go && go.GetComponent<ZNetView>() is { } view && view.IsValid()) view.Destroy();
                     else if (go) UnityEngine.Object.Destroy(go);
-                UnityEngine.Object.Destroy(ground);
                 InventoryGui.instance.Hide();
                 ZInput.SetButton("Jump", false);
                 Scheduler.Frame();
@@ -171,7 +167,7 @@ namespace Zaldarex.Tests
             site.Player.SetNoPlacementCost(true);
             GameObject cart = site.Build("stone_cart");
             site.Player.SetNoPlacementCost(false);
-            // An older cart saved 24 stacks on a wider grid: some off this 6x3 grid, two on one cell.
+            // An older cart saved 24 stacks on a wider grid: some off this 6x3 grid, two Wood stacks on one cell.
             var old = new Inventory("old", null, 8, 4);
             string[] kinds = { "Wood", "Stone", "Flint", "Resin", "Coal", "Copper" };
             for (int n = 0; n < 24; n++)
@@ -181,7 +177,7 @@ namespace Zaldarex.Tests
                 item.m_gridPos = new Vector2i(n % 8, n / 8);
                 old.GetAllItems().Add(item);
             }
-            old.GetAllItems()[1].m_gridPos = new Vector2i(0, 0);
+            old.GetAllItems()[6].m_gridPos = new Vector2i(0, 0);
             var package = new ZPackage();
             old.Save(package);
             ZDO zdo = cart.GetComponent<ZNetView>().GetZDO();
@@ -291,8 +287,11 @@ namespace Zaldarex.Tests
             ZInput.SetButton("Forward", false);
             Assert.True(craft.transform.position.z > z + 15f);
             Assert.True(site.Player.transform.position.z > z + 15f);
+            ZInput.SetButton("Right", true);
+            site.Host.Run(1.5f);
+            ZInput.SetButton("Right", false);
 
-            // Down again, landed, the pilot gets out and the seat is free.
+            // Turned and down again, landed, the pilot gets out and the seat is free.
             ZInput.SetButton("Crouch", true);
             site.Host.Run(17f);
             ZInput.SetButton("Crouch", false);

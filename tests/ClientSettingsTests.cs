@@ -65,18 +65,12 @@ namespace Zaldarex.Tests
             Setting(ValreFen, "WildDifficulty", "MaximumStars").BoxedValue = 1;
             Joined(_ =>
             {
-                GameObject zone = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("_ZoneCtrl"), Player.m_localPlayer.transform.position, Quaternion.identity);
                 var rule = new SpawnSystem.SpawnData
                 {
                     m_name = "Greydwarf", m_prefab = ZNetScene.instance.GetPrefab("Greydwarf"), m_biome = Heightmap.Biome.Meadows,
                     m_maxSpawned = 2, m_groupSizeMin = 1, m_groupSizeMax = 1, m_spawnInterval = 10f, m_spawnChance = 100f,
                 };
-                var before = new HashSet<Character>(Character.GetAllCharacters());
-                var list = new List<SpawnSystem.SpawnData> { rule };
-                DateTime now = ZNet.instance.GetTime();
-                zone.GetComponent<SpawnSystem>().UpdateSpawnList(list, now, false);
-                zone.GetComponent<SpawnSystem>().UpdateSpawnList(list, now.AddSeconds(10), false);
-                List<Character> made = Character.GetAllCharacters().Where(c => c && !before.Contains(c)).ToList();
+                List<Character> made = SpawningTests.SpawnPass(SpawningTests.Zone(), rule);
                 Assert.NotEmpty(made);
                 // The client's own cap is one star; the server allows five and rolls five every time.
                 Assert.All(made, c => Assert.Equal(6, c.GetLevel()));

@@ -32,7 +32,7 @@ namespace Zaldarex.Tests
 
         /// <summary>
         /// Puts the shared host back as it was started: its config, a world holding only what the start
-        /// placed and the local player, its global keys, no raid, and the player alive, rested, with an
+        /// placed, the zones' controls and the local player, its global keys, no raid, and the player alive, rested, with an
         /// empty bag and nothing known, standing at the world's centre.
         /// </summary>
         internal static GameHost Reset()
@@ -47,7 +47,7 @@ namespace Zaldarex.Tests
             }
             foreach (var entry in startConfig) if (!Equals(entry.Key.BoxedValue, entry.Value)) entry.Key.BoxedValue = entry.Value;
             foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>())
-                if (view.gameObject != Player.m_localPlayer?.gameObject && !startWorld.Contains(view.gameObject))
+                if (view.gameObject != Player.m_localPlayer?.gameObject && !startWorld.Contains(view.gameObject) && !view.GetComponent<SpawnSystem>())
                 {
                     view.ClaimOwnership();
                     ZNetScene.instance.Destroy(view.gameObject);

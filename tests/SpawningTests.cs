@@ -51,28 +51,21 @@ namespace Zaldarex.Tests
             m_groupSizeMin = group, m_groupSizeMax = group, m_spawnInterval = 10f, m_spawnChance = 100f,
         };
 
+        /// <summary>The SpawnSystem that the world placed in the player's zone as the player came there.</summary>
+        internal static SpawnSystem Zone() => Object.FindObjectsOfType<SpawnSystem>()
+            .First(s => s.GetComponent<ZNetView>().IsOwner() && ZoneSystem.GetZone(s.transform.position) == ZoneSystem.GetZone(Player.m_localPlayer.transform.position));
+
         /// <summary>Runs one spawn pass of the rule as the zone's SpawnSystem does once its interval has passed; returns what came out.</summary>
-        static List<Character> SpawnPass(SpawnSystem zone, SpawnSystem.SpawnData rule)
+        internal static List<Character> SpawnPass(SpawnSystem zone, SpawnSystem.SpawnData rule)
         {
             var before = new HashSet<Character>(Character.GetAllCharacters());
             var list = new List<SpawnSystem.SpawnData> { rule };
             DateTime now = ZNet.instance.GetTime();
+            // The rule's timer, kept in the zone's ZDO under the game's key, starts now.
+            zone.GetComponent<ZNetView>().GetZDO().Set(("b_" + rule.m_prefab.name + 1).GetStableHashCode(), 0L);
             zone.UpdateSpawnList(list, now, false);
             zone.UpdateSpawnList(list, now.AddSeconds(rule.m_spawnInterval), false);
             return Character.GetAllCharacters().Where(c => c && !before.Contains(c)).ToList();
-        }
-
-        /// <summary>Flat ground around the point, but none right under it (a player standing there keeps its fall state).</summary>
-        static GameObject Ground(Vector3 feet)
-        {
-            var go = new GameObject("TestGround") { layer = LayerMask.NameToLayer("terrain") };
-            go.transform.position = feet + Vector3.down * 0.5f;
-            foreach (var (x, z, w, d) in new[] { (107.5f, 0f, 195f, 400f), (-107.5f, 0f, 195f, 400f), (0f, 107.5f, 20f, 195f), (0f, -107.5f, 20f, 195f) })
-            {
-                BoxCollider box = go.AddComponent<BoxCollider>();
-                (box.center, box.size) = (new Vector3(x, 0f, z), new Vector3(w, 1f, d));
-            }
-            return go;
         }
 
         /// <summary>Brings the player back from a cave: a drop into water ends its fall, then it stands at home.</summary>
@@ -101,9 +94,8 @@ namespace Zaldarex.Tests
         {
             Player me = Me();
             me.transform.position = Home;
-            GameObject zone = Make("_ZoneCtrl", Home);
             using var stars = Wild(max: 5, five: 100, minGroup: 2f, maxGroup: 2f);
-            List<Character> pack = SpawnPass(zone.GetComponent<SpawnSystem>(), Rule("Greydwarf", 3, 2));
+            List<Character> pack = SpawnPass(Zone(), Rule("Greydwarf", 3, 2));
             try
             {
                 Assert.Equal(4, pack.Count);
@@ -114,7 +106,7 @@ namespace Zaldarex.Tests
                 Transform row = EnemyHud.instance.GetComponentsInChildren<Transform>(true).First(t => t.name == "ValreFen_Stars" && t.gameObject.activeSelf);
                 Assert.Equal(5, Enumerable.Range(0, row.childCount).Count(i => row.GetChild(i).gameObject.activeSelf));
             }
-            finally { Remove(pack); Remove(zone); }
+            finally { Remove(pack); }
         }
 
         [Fact]
@@ -122,7 +114,7 @@ namespace Zaldarex.Tests
         {
             Player me = Me();
             me.transform.position = Home;
-            SpawnSystem zone = Make("_ZoneCtrl", Home).GetComponent<SpawnSystem>();
+            SpawnSystem zone = Zone();
             var made = new List<GameObject>();
             Vector3 at = Home + new Vector3(50f, 0f, 0f);
             int Spawned(string prefab)
@@ -184,7 +176,6 @@ namespace Zaldarex.Tests
             {
                 ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
                 Remove(made.ToArray());
-                Remove(zone.gameObject);
             }
         }
 
@@ -223,7 +214,7 @@ namespace Zaldarex.Tests
         public void AWakingMeadowsSpawnSystemAddsThePatrolWhichGrowsAfterEikthyr()
         {
             Me().transform.position = Home;
-            GameObject zone = Make("_ZoneCtrl", Home);
+            GameObject zone = Zone().gameObject;
             try
             {
                 List<SpawnSystem.SpawnData> rules = zone.GetComponent<SpawnSystem>().m_spawnLists.First(l => l.name == "_SpawnList_base").m_spawners;
@@ -256,7 +247,7 @@ namespace Zaldarex.Tests
                 Assert.True(zone.GetComponent<SpawnSystem>().IsSpawnPointGood(lair, ref edge));
                 Assert.False(zone.GetComponent<SpawnSystem>().IsSpawnPointGood(lair, ref inland));
             }
-            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); Remove(zone); }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); }
         }
 
         [Fact]
@@ -369,14 +360,13 @@ namespace Zaldarex.Tests
 
         // ---- O11 BossWaves + BossRetreat ----
 
-        static (GameObject Ground, Character Boss) Fight(Vector3 arena)
+        static Character Fight(Vector3 arena)
         {
             Player me = Me();
             me.transform.position = arena;
-            GameObject ground = Ground(arena);
             Character boss = Make("Eikthyr", arena + new Vector3(20f, 0f, 0f)).GetComponent<Character>();
             boss.Damage(new HitData { m_damage = { m_damage = 50f } });
-            return (ground, boss);
+            return boss;
         }
 
         static List<Character> Reinforcements(Character boss) => Character.GetAllCharacters().Where(c => c && !c.IsDead() && c.GetComponent<ZNetView>()?.GetZDO() is ZDO z &&
@@ -387,7 +377,7 @@ namespace Zaldarex.Tests
         {
             var host = Fixture.Start();
             using var timing = new Settings((ObdeRo, "Bosses", "WaveIntervalSeconds", 12), (ObdeRo, "Bosses", "WaveWarningSeconds", 5));
-            var (ground, boss) = Fight(Home);
+            Character boss = Fight(Home);
             try
             {
                 Assert.NotNull(boss.gameObject.GetComponent("BossWaves"));
@@ -410,8 +400,7 @@ namespace Zaldarex.Tests
             finally
             {
                 Remove(Object.FindObjectsOfType<ItemDrop>().Where(d => Utils.GetPrefabName(d.gameObject) is "TrophyEikthyr" or "Resin" or "NeckTail" or "RawMeat"));
-                Remove(boss ? boss.gameObject : null, ground);
-                Object.Destroy(ground);
+                Remove(boss ? boss.gameObject : null);
             }
         }
 
@@ -421,7 +410,7 @@ namespace Zaldarex.Tests
             var host = Fixture.Start();
             Player me = Me();
             using var settings = new Settings((ObdeRo, "Bosses", "RetreatResetDistance", 100), (ObdeRo, "Bosses", "Reinforcements", false));
-            var (ground, boss) = Fight(Home);
+            Character boss = Fight(Home);
             try
             {
                 host.Run(12f);
@@ -433,7 +422,7 @@ namespace Zaldarex.Tests
                 Assert.Equal(boss.GetMaxHealth(), boss.GetHealth());
                 Assert.Equal((0L, 1), (state.GetLong("gunnr.boss.next_wave"), state.GetInt("gunnr.boss.retreat_generation")));
             }
-            finally { me.transform.position = Home; Remove(boss.gameObject); Object.Destroy(ground); }
+            finally { me.transform.position = Home; Remove(boss.gameObject); }
         }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUILayout): it draws nothing. A button or toggle
-// answers true in the frame after a caller asked to press the control with that label.
+// answers true in the frame after a caller asked to press the control with that label; a press on no drawn control is dropped.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +32,6 @@ namespace UnityEngine
             pressed.Clear();
             Drawn.Clear();
             foreach (MonoBehaviour b in behaviours) if (b.isActiveAndEnabled) b.StandInSend("OnGUI");
-            foreach (string left in pressing) pressed.Add(left);
         }
     }
 

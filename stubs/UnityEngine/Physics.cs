@@ -94,7 +94,7 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Cast(ray.origin, ray.direction, maxDistance, out hitInfo);
 
         // Slab test in the collider's space; a ray that starts inside does not hit.
-        internal bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
+        internal virtual bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
         {
             hit = default;
             Bounds box = LocalBox;
@@ -117,7 +117,7 @@ namespace UnityEngine
             return true;
         }
 
-        internal bool Overlaps(Vector3 center, float radius)
+        internal virtual bool Overlaps(Vector3 center, float radius)
         {
             Bounds box = LocalBox;
             Vector3 closest = transform.TransformPoint(box.ClosestPoint(transform.InverseTransformPoint(center)));

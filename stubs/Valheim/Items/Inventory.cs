@@ -369,8 +369,8 @@ public partial class Inventory
         {
             (int hash, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(pkg, version);
             if (!item.m_dropPrefab) { Debug.LogWarning("Skipping unknown item " + hash); continue; }
-            // Saved cells are kept, even outside the grid: the owner's validation (Humanoid.DropInvalidItems) judges those.
-            if (item.m_gridPos.x >= 0 && item.m_gridPos.y >= 0 && GetItemAt(item.m_gridPos.x, item.m_gridPos.y) == null) m_inventory.Add(item);
+            // Saved cells are kept, even outside the grid or taken: the owner's validation (Humanoid.DropInvalidItems) judges those.
+            if (item.m_gridPos.x >= 0 && item.m_gridPos.y >= 0) m_inventory.Add(item);
             else AddItem(item);
         }
         Changed();

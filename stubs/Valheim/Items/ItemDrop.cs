@@ -182,7 +182,6 @@ public partial class ItemDrop : MonoBehaviour
         }
 
         /// <summary>Reads an item written by Save: the prefab's name hash and the item; shared data comes from the prefab.</summary>
-        public static (int, ItemData) Load(ZPackage pkg) => Load(pkg, Version.m_itemDataVersion);
         public static (int, ItemData) Load(ZPackage pkg, Version.Item version)
         {
             int hash = pkg.ReadInt();

@@ -60,12 +60,14 @@ public partial class ZoneSystem : MonoBehaviour
     List<(string name, Vector3 position, bool placed)> m_tempLocationsSaveClone = new List<(string, Vector3, bool)>();
     bool keysChanged;
     int sentPeers = -1;
+    readonly HashSet<Vector2i> m_generatedZones = new HashSet<Vector2i>();
 
     public bool LocationsGenerated { get; private set; }
 
     void Awake()
     {
         instance = this;
+        new GameObject("_Terrain") { layer = LayerMask.NameToLayer("terrain") }.AddComponent<TerrainGround>().transform.SetParent(transform);
         if (m_locations.Count == 0) m_locations.AddRange(VanillaPrefabs.Locations);
         if (ZRoutedRpc.instance != null)
         {
@@ -95,6 +97,13 @@ public partial class ZoneSystem : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Update()
     {
+        // The zone the local player enters is generated once: it gets its control object, with the zone's SpawnSystem.
+        Player player = Player.m_localPlayer;
+        if (player && ZNetScene.instance && m_generatedZones.Add(GetZone(player.transform.position)))
+        {
+            Vector3 center = GetZonePos(GetZone(player.transform.position));
+            Instantiate(ZNetScene.instance.GetPrefab("_ZoneCtrl"), center + Vector3.up * GetGroundHeight(center), Quaternion.identity);
+        }
         ZNet net = ZNet.instance;
         if (!net || !net.IsServer() || ZRoutedRpc.instance == null) return;
         int peers = net.GetConnectedPeers().Count;

@@ -30,7 +30,7 @@ public partial class Character
     protected SEMan m_seman;
     protected int m_level = 1;
     protected bool m_groundContact = true;
-    protected float m_maxAirAltitude = -10000f;
+    protected internal float m_maxAirAltitude = -10000f;
     protected float m_lastGroundTouch;
     protected float m_currentSpeed;
     protected Vector3 m_moveDir;

@@ -20,9 +20,10 @@ public partial class Minimap
     {
         if (s_consoleReady) return;
         s_consoleReady = true;
-        new Terminal.ConsoleCommand("goto", "goto x z: moves the player there", args =>
+        new Terminal.ConsoleCommand("goto", "goto x z: teleports the player there", args =>
         {
-            if (Player.m_localPlayer) Player.m_localPlayer.transform.position = Ground(args, 1);
+            Player me = Player.m_localPlayer;
+            if (me) { me.transform.position = Ground(args, 1); me.m_maxAirAltitude = me.transform.position.y; }
         });
         new Terminal.ConsoleCommand("pos", "pos: prints the player's position", args =>
         {

@@ -300,7 +300,7 @@ public partial class Player
             if (b == this || b.transform.IsChildOf(transform)) continue;
             Vector3 offset = b.transform.position - eye;
             float d = offset.magnitude;
-            if (d >= best || Vector3.Dot(offset, transform.forward) < 0f) continue;
+            if (d >= best || Vector3.Dot(offset, transform.forward) < -0.01f) continue;
             best = d;
             hover = b.gameObject;
             hoverCreature = b as Character;

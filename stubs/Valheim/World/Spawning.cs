@@ -12,7 +12,7 @@ public partial class SpawnSystemList : MonoBehaviour
     public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
 }
 
-/// <summary>Spawns the world's creatures around the local player: each rule gets a chance per interval
+/// <summary>Spawns the world's creatures around the local player in its zone: each rule gets a chance per interval
 /// passed, in its biome, time of day and altitude, up to its cap of living instances.</summary>
 public partial class SpawnSystem
 {
@@ -65,7 +65,8 @@ public partial class SpawnSystem
 
     void UpdateSpawning()
     {
-        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || !Player.m_localPlayer || !ZNet.instance) return;
+        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || !Player.m_localPlayer || !ZNet.instance ||
+            ZoneSystem.GetZone(Player.m_localPlayer.transform.position) != ZoneSystem.GetZone(transform.position)) return;
         DateTime time = ZNet.instance.GetTime();
         foreach (SpawnSystemList list in m_spawnLists) if (list) UpdateSpawnList(list.m_spawners, time, false);
         List<SpawnData> events = RandEventSystem.instance ? RandEventSystem.instance.GetCurrentSpawners() : null;

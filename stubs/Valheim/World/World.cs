@@ -44,6 +44,33 @@ public partial class Heightmap
         : Utils.DistanceXZ(point, c.center) <= c.radius);
 }
 
+/// <summary>The ground's collider on the terrain layer: solid below WorldGenerator's height everywhere.</summary>
+public sealed class TerrainGround : Collider
+{
+    static float Height(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
+
+    /// <summary>A ray from above hits the ground's top, or the side of a rise it runs into; steps of 1 m across the ground.</summary>
+    internal override bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
+    {
+        hit = default;
+        if (origin.y < Height(origin)) return false;
+        Vector3 across = new Vector3(direction.x, 0f, direction.z);
+        float step = across.magnitude > 1e-4f ? 1f / across.magnitude : float.PositiveInfinity;
+        for (float t = 0f; t < Mathf.Min(maxDistance, 20000f); t += step)
+        {
+            Vector3 at = origin + direction * t;
+            float ground = Height(at), down = direction.y < 0f ? (ground - origin.y) / direction.y : -1f;
+            if (at.y < ground) hit = new RaycastHit { point = at, normal = -across.normalized, distance = t, collider = this };
+            else if (down >= t && down <= Mathf.Min(t + step, maxDistance))
+                hit = new RaycastHit { point = origin + direction * down, normal = Vector3.up, distance = down, collider = this };
+            if (hit.collider) return true;
+        }
+        return false;
+    }
+
+    internal override bool Overlaps(Vector3 center, float radius) => center.y - radius < Height(center);
+}
+
 /// <summary>The world's biomes lie in rings around the centre: Meadows within 1 km, then Black Forest, Swamp,
 /// Mountain, Plains and Mistlands a kilometre each, Ocean to 7 km, then Ash Lands in the south and the Deep North.</summary>
 public partial class WorldGenerator
