@@ -377,6 +377,7 @@ namespace Zaldarex.Tests
         {
             var host = Fixture.Start();
             using var timing = new Settings((ObdeRo, "Bosses", "WaveIntervalSeconds", 12), (ObdeRo, "Bosses", "WaveWarningSeconds", 5));
+            ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoMap);                // the map setting leaves waves on
             Character boss = Fight(Home);
             try
             {
@@ -401,6 +402,7 @@ namespace Zaldarex.Tests
             {
                 Remove(Object.FindObjectsOfType<ItemDrop>().Where(d => Utils.GetPrefabName(d.gameObject) is "TrophyEikthyr" or "Resin" or "NeckTail" or "RawMeat"));
                 Remove(boss ? boss.gameObject : null);
+                ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoMap);
             }
         }
 

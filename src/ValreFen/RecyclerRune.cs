@@ -174,11 +174,14 @@ namespace ValreFen
             {
                 if (material.m_stack <= 0) break;
                 int amount = Math.Min(material.m_stack, existing.m_shared.m_maxStackSize - existing.m_stack);
-                if (amount > 0 && existing.m_gridPos.y < rows && ItemStacks.CanMerge(existing, material)) AddToSlot(inventory, material, amount, existing.m_gridPos.x, existing.m_gridPos.y, false);
+                if (amount > 0 && existing.m_gridPos.y < rows && ItemStacks.CanMerge(existing, material) && AddToSlot(inventory, material, amount, existing.m_gridPos.x, existing.m_gridPos.y, false)) material.m_stack -= amount;
             }
             for (int y = rows - 1; y >= 0 && material.m_stack > 0; y--)
                 for (int x = 0; x < inventory.GetWidth() && material.m_stack > 0; x++)
-                    if (inventory.GetItemAt(x, y) == null) AddToSlot(inventory, material, Math.Min(material.m_stack, material.m_shared.m_maxStackSize), x, y, false);
+                {
+                    int amount = Math.Min(material.m_stack, material.m_shared.m_maxStackSize);
+                    if (inventory.GetItemAt(x, y) == null && AddToSlot(inventory, material, amount, x, y, false)) material.m_stack -= amount;
+                }
         }
 
         internal sealed class Refund

@@ -81,6 +81,8 @@ namespace ValreFen
                     refund = RecyclerRune.Preview(item, out status);
                     materialsScroll = Vector2.zero;
                     if (refund != null) status = "Confirm to dismantle the selected gear.";
+                    // The new selection adds labels that this event's layout pass did not count.
+                    GUIUtility.ExitGUI();
                 }
             }
             GUI.enabled = true;

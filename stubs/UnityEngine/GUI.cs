@@ -50,9 +50,17 @@ namespace UnityEngine
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
             GUIStandIn.Show(text);
-            func(id);
+            try { func(id); } catch (ExitGUIException) { }
             return clientRect;
         }
+    }
+
+    public sealed class ExitGUIException : Exception { }
+
+    public static class GUIUtility
+    {
+        /// <summary>Ends the current GUI pass: the rest of the window is skipped until the next frame.</summary>
+        public static void ExitGUI() => throw new ExitGUIException();
     }
 
     public static class GUILayout

@@ -135,7 +135,7 @@ internal sealed class BossWaves : MonoBehaviour
         var state = view.GetZDO();
         long now = Now;
         // Only the owner schedules and spawns waves; every client near the boss shows the warning.
-        bool leadsEncounter = !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap) && LeadsEncounter();
+        bool leadsEncounter = LeadsEncounter();
         if (view.IsOwner())
         {
             if (leadsEncounter && wavesEnabled.Value) UpdateWaves(state, now);

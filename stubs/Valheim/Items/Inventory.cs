@@ -157,7 +157,7 @@ public partial class Inventory
         return left == 0;
     }
 
-    /// <summary>Places <paramref name="amount"/> of the item at a cell, merging with a matching stack there; the item's stack shrinks by what was placed.</summary>
+    /// <summary>Places <paramref name="amount"/> of the item at a cell, merging with a matching stack there; the item itself is left as it is.</summary>
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool skipValidPositionCheck = false)
     {
         amount = Math.Min(amount, item.m_stack);
@@ -169,7 +169,6 @@ public partial class Inventory
             if (there.m_shared.m_name != item.m_shared.m_name || there.m_quality != item.m_quality || there.m_worldLevel != item.m_worldLevel) return false;
             int moved = Math.Min(there.m_shared.m_maxStackSize - there.m_stack, amount);
             there.m_stack += moved;
-            item.m_stack -= moved;
             added = moved == amount;
         }
         else
@@ -178,7 +177,6 @@ public partial class Inventory
             copy.m_stack = amount;
             copy.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(copy);
-            item.m_stack -= amount;
             added = true;
         }
         Changed();
@@ -298,9 +296,10 @@ public partial class Inventory
         if (!fromInventory.ContainsItem(item) || amount <= 0 || amount > item.m_stack) return false;
         ItemDrop.ItemData copy = item.Clone();
         copy.m_equipped = false;
-        int before = copy.m_stack = amount;
+        copy.m_stack = amount;
+        int held = GetItemAt(x, y)?.m_stack ?? 0;
         bool all = AddItem(copy, amount, x, y);
-        fromInventory.RemoveItem(item, before - copy.m_stack);
+        fromInventory.RemoveItem(item, (GetItemAt(x, y)?.m_stack ?? 0) - held);
         return all;
     }
 
