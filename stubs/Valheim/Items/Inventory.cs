@@ -296,7 +296,6 @@ public partial class Inventory
         if (!fromInventory.ContainsItem(item) || amount <= 0 || amount > item.m_stack) return false;
         ItemDrop.ItemData copy = item.Clone();
         copy.m_equipped = false;
-        copy.m_stack = amount;
         int held = GetItemAt(x, y)?.m_stack ?? 0;
         bool all = AddItem(copy, amount, x, y);
         fromInventory.RemoveItem(item, (GetItemAt(x, y)?.m_stack ?? 0) - held);
