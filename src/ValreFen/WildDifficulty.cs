@@ -543,7 +543,7 @@ namespace ValreFen
 			static readonly AccessTools.FieldRef<CreatureSpawner, ZNetView> LocationView = AccessTools.FieldRefAccess<CreatureSpawner, ZNetView>("m_nview");
 			static void Postfix(CreatureSpawner.Group __instance, ref int spawnedNow)
 			{
-				foreach (var spawner in (HashSet<CreatureSpawner>)__instance)
+				foreach (var spawner in __instance)
 				{
 					// Only spawners whose connected creature is gone are considered; a living
 					// companion then still counts as one spawn.
@@ -621,7 +621,7 @@ namespace ValreFen
 					var row = baseline.parent.Find(RowName) as RectTransform;
 					// The extra row shows only for levels 4 to 6 that carry a matching Leveled
 					// marker; lower levels keep the native badge.
-					bool active = level > 3 && level <= (int)MaxLevel && View(creature)?.GetZDO()?.GetInt(Leveled) == level;
+					bool active = level > 3 && level <= MaxLevel && View(creature)?.GetZDO()?.GetInt(Leveled) == level;
 					if (active)
 					{
 						if (!row) row = CreateRow(baseline);
@@ -665,8 +665,7 @@ namespace ValreFen
 				// A marked level beyond the available setups uses the highest setup. For example,
 				// with two setups level 5 is shown as level 3.
 				if (level <= __instance.m_levelSetups.Count + 1 || __instance.m_levelSetups.Count <= 0) return;
-				int stars = level;
-				if (stars > 3 && stars <= (int)MaxLevel && View(___m_character)?.GetZDO()?.GetInt(Leveled) == level)
+				if (level > 3 && level <= MaxLevel && View(___m_character)?.GetZDO()?.GetInt(Leveled) == level)
 					level = __instance.m_levelSetups.Count + 1;
 			}
 		}
