@@ -414,12 +414,12 @@ namespace ValreFen
 				var min = AccessTools.DeclaredMethod(typeof(Mathf), nameof(Mathf.Min), new[] { typeof(int), typeof(int) });
 				var caps = code.Where(instruction => instruction.LoadsField(cap)).ToArray();
 				int minLoad = code.FindIndex(instruction => instruction.LoadsField(groupMin));
-				int min0 = minLoad < 1 ? -1 : code.FindIndex(minLoad + 1, instruction => instruction.Calls(min));
+				int minCall = minLoad < 1 ? -1 : code.FindIndex(minLoad + 1, instruction => instruction.Calls(min));
 				// The native method is expected to read SpawnData.m_maxSpawned exactly six times
 				// and to call Mathf.Min(int, int) within 30 instructions after reading
 				// m_groupSizeMin; any other shape throws so the patch fails at load instead of
 				// binding to the wrong expression.
-				if (caps.Length != 6 || min0 < 0 || min0 - minLoad > 30) throw new InvalidOperationException("Valheim's spawn group calculation could not be found.");
+				if (caps.Length != 6 || minCall < 0 || minCall - minLoad > 30) throw new InvalidOperationException("Valheim's spawn group calculation could not be found.");
 				int existing = code.IndexOf(caps[3]);
 				// The fourth cap read must sit two instructions after an Add; the value loaded
 				// three instructions before it is reused as the count already spawned this pass.
@@ -431,11 +431,11 @@ namespace ValreFen
 				// The Mathf.Min call is turned into a reload of whatever was loaded just before
 				// m_groupSizeMin, then the spawned-this-pass value and a WorldGroupCount call are
 				// inserted, so the stack becomes (original, available, rule, spawnedThisPass).
-				code[min0].opcode = load.opcode;
-				code[min0].operand = load.operand;
+				code[minCall].opcode = load.opcode;
+				code[minCall].operand = load.operand;
 				var spawned = code[existing - 3];
-				code.Insert(min0 + 1, new CodeInstruction(spawned.opcode, spawned.operand));
-				code.Insert(min0 + 2, new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(typeof(WildDifficulty), nameof(WorldGroupCount))));
+				code.Insert(minCall + 1, new CodeInstruction(spawned.opcode, spawned.operand));
+				code.Insert(minCall + 2, new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(typeof(WildDifficulty), nameof(WorldGroupCount))));
 				return code;
 			}
 		}
