@@ -416,15 +416,15 @@ internal static class StorageRune
             return;
         }
 
-        long patroller = playerZdo.GetLong(ZDOVars.s_playerID);
+        long requesterId = playerZdo.GetLong(ZDOVars.s_playerID);
         ZNetView instance = ZNetScene.instance.FindInstance(chestZdo);
         // When the chest is not instantiated here, the prefab's Container supplies its static
         // settings, and the in-use check applies only to a live instance.
         Container chest = instance ? instance.GetComponent<Container>() :
             ZNetScene.instance.GetPrefab(chestZdo.GetPrefab())?.GetComponent<Container>();
-        if (patroller == 0 || !Eligible(chest, chestZdo, runeZdo.GetPosition(), patroller) ||
-            instance && chest.IsInUse() || !WardAccess(runeZdo.GetPosition(), patroller) ||
-            chest.m_checkGuardStone && !WardAccess(chestZdo.GetPosition(), patroller))
+        if (requesterId == 0 || !Eligible(chest, chestZdo, runeZdo.GetPosition(), requesterId) ||
+            instance && chest.IsInUse() || !WardAccess(runeZdo.GetPosition(), requesterId) ||
+            chest.m_checkGuardStone && !WardAccess(chestZdo.GetPosition(), requesterId))
         {
             return;
         }
