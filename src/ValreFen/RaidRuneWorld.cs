@@ -216,7 +216,7 @@ namespace ValreFen
                 Vector3 origin = peer == null ? Player.m_localPlayer.transform.position : character?.GetPosition() ?? Vector3.positiveInfinity;
                 // The rune must be a placed one (its creator is set), within 6 m of the player,
                 // and not in an interior.
-                if (rune == null || rune.GetPrefab() != RuneHash || rune.GetLong(ZDOVars.s_creator, 0L) == 0L || Vector3.Distance(rune.GetPosition(), origin) > 6f || Character.InInterior(rune.GetPosition())) { Respond(peer, id, false, "Stand next to a placed Raid Rune outdoors."); return; }
+                if (rune == null || rune.GetPrefab() != RuneHash || rune.GetLong(ZDOVars.s_creator, 0L) == 0L || Vector3.Distance(rune.GetPosition(), origin) > RaidRune.UseDistance || Character.InInterior(rune.GetPosition())) { Respond(peer, id, false, "Stand next to a placed Raid Rune outdoors."); return; }
                 RandEventSystem events = RandEventSystem.instance;
                 switch (action)
                 {

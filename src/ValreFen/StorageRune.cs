@@ -411,7 +411,7 @@ internal static class StorageRune
             (ZNet.instance.GetPeer(sender)?.m_characterID != playerId) ||
             runeZdo == null || runeZdo.GetPrefab() != PrefabId.GetStableHashCode() ||
             runeZdo.GetLong(ZDOVars.s_creator) == 0 ||
-            (playerZdo.GetPosition() - runeZdo.GetPosition()).sqrMagnitude > 36f)
+            (playerZdo.GetPosition() - runeZdo.GetPosition()).sqrMagnitude > RunePiece.UseDistance * RunePiece.UseDistance)
         {
             return;
         }
