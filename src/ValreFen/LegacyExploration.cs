@@ -49,7 +49,7 @@ namespace ValreFen {
                     var pin = new SharedMapData.MapPin(Guid.NewGuid(), UnownedPin, name, position, type, icon);
                     // Skipped pins are still fully read, so the stream stays aligned for the next
                     // one.
-                    if (!pin.IsValid || data.Pins.Count >= 2048) { skipped++; continue; }
+                    if (!pin.IsValid || data.Pins.Count >= SharedMapData.MaxPins) { skipped++; continue; }
                     data.Pins.Add(pin.Id, pin);
                 }
                 // Trailing bytes reject the whole file, not just the last pin.

@@ -455,7 +455,7 @@ namespace ValreFen
                 if (!importLegacy.Value || board?.LegacyImported == true) return;
                 // The legacy file sits beside the world database, so "Dawn.db" gives
                 // "Dawn.mod.serversidemap.explored".
-                string path = Path.ChangeExtension(Net.GetWorld().GetDBPath(), null) + ".mod.serversidemap.explored";
+                string path = Path.ChangeExtension(Net.GetWorld().GetDBPath(), null) + LegacyExploration.Extension;
                 if (!string.IsNullOrWhiteSpace(legacyFile.Value))
                 {
                     string candidate = legacyFile.Value.Trim();
