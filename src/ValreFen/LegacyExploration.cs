@@ -44,9 +44,9 @@ namespace ValreFen {
                     var name = SharedMapData.MapPin.CleanName(reader.ReadString());
                     Vector3 position = new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
                     var type = (Minimap.PinType)reader.ReadInt32();
-                    var icon = reader.ReadBoolean();
+                    var isChecked = reader.ReadBoolean();
                     // Ids are newly generated on every load.
-                    var pin = new SharedMapData.MapPin(Guid.NewGuid(), UnownedPin, name, position, type, icon);
+                    var pin = new SharedMapData.MapPin(Guid.NewGuid(), UnownedPin, name, position, type, isChecked);
                     // Skipped pins are still fully read, so the stream stays aligned for the next
                     // one.
                     if (!pin.IsValid || data.Pins.Count >= SharedMapData.MaxPins) { skipped++; continue; }
