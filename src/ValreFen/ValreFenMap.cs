@@ -89,8 +89,8 @@ internal sealed class SharedMapData
     public const int MaxPinsPerOwner = 256;
     private const int MaxPinName = 80;
     private const float WorldMeterLimit = 20000f;
-    private const int FileMagic = unchecked((int)0x314D5046);
-    private const int ImportedFileMagic = unchecked((int)0x324D5046);
+    private const int FileMagic = 0x314D5046;
+    private const int ImportedFileMagic = 0x324D5046;
     /// <summary>
     /// The largest pixel buffer, at width 4096, is 2 MiB, which leaves room for the header and
     /// pins.
