@@ -66,7 +66,7 @@ namespace ValreFen
         internal static Refund Preview(ItemDrop.ItemData item, out string reason)
         {
             reason = "This gear has no crafting recipe with materials to refund.";
-            if (!IsGear(item) || !(bool)item.m_dropPrefab || !ObjectDB.instance || item.m_quality < 1 || item.m_quality > 255) return null;
+            if (!IsGear(item) || !item.m_dropPrefab || !ObjectDB.instance || item.m_quality < 1 || item.m_quality > 255) return null;
             Refund refund = null;
             foreach (Recipe recipe in ObjectDB.instance.m_recipes)
             {
