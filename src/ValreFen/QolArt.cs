@@ -48,18 +48,18 @@ internal static class QolArt
             }
         }
 
-        if (objects.GetItemPrefab("ValreFen_LodestoneMagnet") is not { } durable)
+        if (objects.GetItemPrefab("ValreFen_LodestoneMagnet") is not { } magnet)
         {
             return;
         }
 
-        var shared = durable.GetComponent<ItemDrop>().m_itemData.m_shared;
+        var shared = magnet.GetComponent<ItemDrop>().m_itemData.m_shared;
         // When the item has no icons, null is passed as the fallback.
         var fallback = shared.m_icons is { Length: > 0 } ? shared.m_icons[0] : null;
-        shared.m_icons = [Files.PrefabIcon(host, durable.name, fallback)];
+        shared.m_icons = [Files.PrefabIcon(host, magnet.name, fallback)];
         // The existing attach point is reused when present; otherwise one is created at the item
         // origin.
-        var anchor = durable.transform.Find("attach") ?? WagonModel.Child(durable.transform, "attach", Vector3.zero);
+        var anchor = magnet.transform.Find("attach") ?? WagonModel.Child(magnet.transform, "attach", Vector3.zero);
         if (anchor.Find("Lodestone pendant") is null)
         {
             BuildMagnet(objects, anchor);
