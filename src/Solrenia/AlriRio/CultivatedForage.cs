@@ -73,7 +73,7 @@ namespace Solrenia.AlriRio
             }
         }
 
-        private static readonly int FrmrWildPatch =
+        private static readonly int WildCropPatch =
             "gunnr_wild_crop_patch".GetStableHashCode();
 
         private static void MarkCultivated(Pickable __instance, ZNetView ___m_nview)
@@ -81,7 +81,7 @@ namespace Solrenia.AlriRio
             // Only the owner writes the flag to the ZDO.
             if (___m_nview && ___m_nview.IsValid() && ___m_nview.IsOwner() &&
                 IsCultivated(__instance))
-                ___m_nview.GetZDO().Set(FrmrWildPatch, true);
+                ___m_nview.GetZDO().Set(WildCropPatch, true);
         }
 
         internal static bool IsCultivated(Pickable crop)
