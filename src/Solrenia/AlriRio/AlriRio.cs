@@ -40,8 +40,8 @@ namespace Solrenia.AlriRio
                 return false;
             }
             Transform root = WagonModel.Child(parent, "Compact Surtling furnace", center);
-            Transform mirrorled = WagonModel.Child(root, "Vanilla furnace body", Vector3.zero);
-            if (!CopyNativeExterior(smelter, mirrorled, height))
+            Transform nativeBody = WagonModel.Child(root, "Vanilla furnace body", Vector3.zero);
+            if (!CopyNativeExterior(smelter, nativeBody, height))
             {
                 // The partly built root is removed so a failed fit leaves nothing behind.
                 UnityEngine.Object.Destroy(root.gameObject);
