@@ -53,9 +53,9 @@ namespace Solrenia.AlriRio
             GameObject table = prefabs.GetPrefab("piece_stonecutter");
             ItemDrop copper = prefabs.GetPrefab("Copper")?.GetComponent<ItemDrop>();
             // If either prefab is absent, the stonecutter keeps its original cost.
-            if (!(bool)table || !(bool)copper) { return; }
+            if (!table || !copper) { return; }
             foreach (Piece.Requirement requirement in table.GetComponent<Piece>().m_resources)
-                if ((bool)requirement.m_resItem && requirement.m_resItem.name == "Iron")
+                if (requirement.m_resItem && requirement.m_resItem.name == "Iron")
                     requirement.m_resItem = copper;
         }
     }
@@ -204,7 +204,7 @@ namespace Solrenia.AlriRio
             Rigidbody rear = wagon.m_wheels[1];
             Vector3 axle = (front.transform.localPosition + rear.transform.localPosition) * 0.5f;
             MeshCollider wheel = front.GetComponentInChildren<MeshCollider>(true);
-            if (!(bool)wheel || !(bool)wheel.sharedMesh) return;
+            if (!wheel || !wheel.sharedMesh) return;
             float radius = WheelRadius(wheel, wagon.transform.up);
             Vector3 offset = wagon.m_attachOffset;
             // Puts the attach height one wheel radius above the axle relative to the attach point.
