@@ -221,7 +221,7 @@ namespace Solrenia.AlriRio
             CropSeasonDate date = CropSeasonDate.Current();
             double planted = date.Now - __result;
             double growth = 0;
-            for (int season = 0; season <= date.Season && season < 3; season++)
+            for (int season = 0; season <= date.Season && season < Winter; season++)
             {
                 // In the first year, LastWinterEnd is 0, so time before the first morning counts
                 // as spring growth.
@@ -248,7 +248,7 @@ namespace Solrenia.AlriRio
             if (remainingGrowth <= 0 || !StandaloneActive || !Controls(plant)) return remainingGrowth;
             CropSeasonDate date = CropSeasonDate.Current();
             double time = date.Now;
-            for (int season = date.Season; season < 3; season++)
+            for (int season = date.Season; season < Winter; season++)
             {
                 double rate = ReplacementSync.Value(rates[season]);
                 double seasonEnd = date.YearStart + (season + 1) * date.SeasonLength;
