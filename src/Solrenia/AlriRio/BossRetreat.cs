@@ -95,9 +95,9 @@ internal sealed class BossRetreat : MonoBehaviour
     private bool CollectLivingPlayers()
     {
         livingPlayers.Clear();
-        Player dedicatedServerPlayer = Player.m_localPlayer;
-        if (dedicatedServerPlayer != null && !dedicatedServerPlayer.IsDead())
-            livingPlayers.Add(dedicatedServerPlayer.transform.position);
+        Player localPlayer = Player.m_localPlayer;
+        if (localPlayer != null && !localPlayer.IsDead())
+            livingPlayers.Add(localPlayer.transform.position);
         foreach (ZNetPeer peer in ZNet.instance.GetPeers())
         {
             // A missing player ZDO skips the whole sweep, so an unknown position never triggers a reset.
