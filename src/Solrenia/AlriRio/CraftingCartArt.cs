@@ -162,36 +162,36 @@ namespace Solrenia.AlriRio
       // Only textured Custom/Piece materials are replaced. Others are shared unchanged.
       if (!source || source.shader.name != "Custom/Piece" || !source.mainTexture)
         return source;
-      if (DrySurfaces.TryGetValue(source, out var mount))
-        return mount;
+      if (DrySurfaces.TryGetValue(source, out var dry))
+        return dry;
       // Without a Standard shader, the source is copied and its rain is switched off instead.
-      mount = dryShader ? new Material(dryShader) : new Material(source);
-      mount.name = source.name + " dry cart surface";
-      mount.mainTexture = source.mainTexture;
-      mount.mainTextureScale = source.mainTextureScale;
-      mount.mainTextureOffset = source.mainTextureOffset;
-      mount.color = source.color * new Color(0.76f, 0.7f, 0.62f, 1);
+      dry = dryShader ? new Material(dryShader) : new Material(source);
+      dry.name = source.name + " dry cart surface";
+      dry.mainTexture = source.mainTexture;
+      dry.mainTextureScale = source.mainTextureScale;
+      dry.mainTextureOffset = source.mainTextureOffset;
+      dry.color = source.color * new Color(0.76f, 0.7f, 0.62f, 1);
       if (dryShader)
       {
-        mount.SetFloat("_Metallic", source.GetFloat("_Metallic"));
+        dry.SetFloat("_Metallic", source.GetFloat("_Metallic"));
         // Gloss is capped at 0.3 so the surface reads as dry.
-        mount.SetFloat("_Glossiness", Mathf.Min(0.3f, source.GetFloat("_Glossiness")));
+        dry.SetFloat("_Glossiness", Mathf.Min(0.3f, source.GetFloat("_Glossiness")));
         var normal = source.GetTexture("_BumpMap");
         if (normal != null)
         {
-          mount.SetTexture("_BumpMap", normal);
-          mount.SetFloat("_BumpScale", source.GetFloat("_BumpScale"));
-          mount.EnableKeyword("_NORMALMAP");
+          dry.SetTexture("_BumpMap", normal);
+          dry.SetFloat("_BumpScale", source.GetFloat("_BumpScale"));
+          dry.EnableKeyword("_NORMALMAP");
         }
       }
       else
       {
-        mount.DisableKeyword("_ADDRAIN_ON");
-        mount.SetFloat("_AddRain", 0);
-        mount.SetFloat("_ValueNoise", 0.08f);
+        dry.DisableKeyword("_ADDRAIN_ON");
+        dry.SetFloat("_AddRain", 0);
+        dry.SetFloat("_ValueNoise", 0.08f);
       }
-      DrySurfaces.Add(source, mount);
-      return mount;
+      DrySurfaces.Add(source, dry);
+      return dry;
     }
 
     private static bool Hidden(Transform node, Transform root)
