@@ -40,15 +40,15 @@ internal static class CraftingCartCargo
     /// </summary>
     private static bool Normalize(Container __instance, ZNetView ___m_nview)
     {
-        var cargo = ___m_nview;
-        var wagon = FindCraftingWagon(__instance, cargo);
+        var view = ___m_nview;
+        var wagon = FindCraftingWagon(__instance, view);
         if (wagon == null)
             return true;
-        var zdo = cargo.GetZDO();
+        var zdo = view.GetZDO();
         if (zdo.GetBool(StockCargoLayout))
             return true;
         // Only the owner may rewrite the ZDO. Other peers are blocked until the flag is set.
-        if (!cargo.IsOwner())
+        if (!view.IsOwner())
             return false;
 
         byte[] bytes = zdo.GetByteArray(ZDOVars.s_items);
