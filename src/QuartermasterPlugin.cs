@@ -134,7 +134,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
     {
         int inventoryRows = inventory.GetHeight();
         var player = Player.m_localPlayer;
-        if (!player || ((Humanoid)player).GetInventory() != inventory)
+        if (!player || player.GetInventory() != inventory)
             return inventoryRows;
 
         int equipment = GetVisibleEquipmentRows.Value?.Invoke() ?? inventoryRows;
@@ -397,14 +397,14 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
             if (!ZNet.instance.IsServer() &&
                 SharedVaultLink.Request(piece, quoteUpgrade))
                 return true;
-            ((Character)user).Message(MessageHud.MessageType.Center,
+            user.Message(MessageHud.MessageType.Center,
                 "Shared vault data is unavailable.");
             return true;
         }
 
         if (SharedVaultLink.HasRemoteBankUser())
         {
-            ((Character)user).Message(MessageHud.MessageType.Center, "The bank is in use.");
+            user.Message(MessageHud.MessageType.Center, "The bank is in use.");
             return true;
         }
 
@@ -430,7 +430,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
         catch (Exception exception)
         {
             instance.Logger.LogError(exception);
-            ((Character)user).Message(MessageHud.MessageType.Center,
+            user.Message(MessageHud.MessageType.Center,
                 "The Banker could not load storage.");
         }
         return true;
@@ -1145,7 +1145,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
     {
         if (tier == int.MaxValue)
         {
-            ((Character)player).Message(MessageHud.MessageType.Center,
+            player.Message(MessageHud.MessageType.Center,
                 vaultFull ? "The vault is full and fully upgraded." : "Storage is fully upgraded.");
             return;
         }
@@ -1181,7 +1181,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
         if (tier == int.MaxValue || quotedCost != UpgradeCost || !Flush()) return;
         if (inventory.CountItems("$item_coins") < quotedCost)
         {
-            ((Character)user).Message(MessageHud.MessageType.Center,
+            user.Message(MessageHud.MessageType.Center,
                 $"You need {quotedCost} coins to upgrade.");
             return;
         }
@@ -1192,7 +1192,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
         // A payment operation is already authoritative and safe to retry.
         dirty = true;
         vaultEditor = user as Player;
-        if (Flush()) ((Character)user).Message(MessageHud.MessageType.Center, "Storage upgraded.");
+        if (Flush()) user.Message(MessageHud.MessageType.Center, "Storage upgraded.");
     }
 
     private static bool IsQuartermaster(Container container)
