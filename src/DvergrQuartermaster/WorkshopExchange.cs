@@ -65,7 +65,7 @@ internal static class WorkshopExchange
 
     private static bool CanTouch(Player player, ZNetView view)
     {
-        if (!Usable() || !(bool)view || !view.IsValid() || !player ||
+        if (!Usable() || !view || !view.IsValid() || !player ||
             player != Player.m_localPlayer || player.IsDead() || player.IsTeleporting() ||
             !PrivateArea.CheckAccess(view.transform.position, 0, true, false))
             return false;
