@@ -500,7 +500,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
         // The digest is the displayed page. The slot is current authority, not
         // command chrome, so a same-page rearrangement cannot make this withdrawal lie.
         var expected = SharedVaultReceipt.Digest(instance.EncodeBankPage(page));
-        if (instance.pendingWithdrawals.ContainsKey(owner) || instance.pendingWithdrawals.Count >= 1024 ||
+        if (instance.pendingWithdrawals.ContainsKey(owner) || instance.pendingWithdrawals.Count >= SharedVaultReceipt.MaxPending ||
             !expected.SequenceEqual(expectedDigest)) return null;
         var inventory = instance.GetBankPage(page);
         var items = inventory.GetAllItems();
@@ -515,7 +515,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
         var package = new ZPackage();
         transferred.Save(package);
         byte[] bytes = package.GetArray();
-        if (bytes.Length > 16 * 1024) return null;
+        if (bytes.Length > SharedVaultReceipt.MaxItemBytes) return null;
         var receipt = new SharedVaultReceipt(Guid.NewGuid(), bytes);
         int index = items.IndexOf(item);
         if (whole) items.RemoveAt(index);
@@ -538,7 +538,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
     {
         instance.EnsureVault();
         var expected = SharedVaultReceipt.Digest(instance.EncodeBankPage(page));
-        if (instance.pendingWithdrawals.ContainsKey(owner) || instance.pendingWithdrawals.Count >= 1024 ||
+        if (instance.pendingWithdrawals.ContainsKey(owner) || instance.pendingWithdrawals.Count >= SharedVaultReceipt.MaxPending ||
             !expected.SequenceEqual(expectedDigest)) return null;
         var inventory = instance.GetBankPage(page);
         var items = inventory.GetAllItems();
@@ -551,7 +551,7 @@ public sealed class QuartermasterPlugin : BaseUnityPlugin
             if (!seenSlots.Add(selected.Slot) || !VaultBatch.IsTransferable(item) ||
                 selected.Amount <= 0 || selected.Amount > item.m_stack) return null;
             byte[] bytes = VaultBatch.SerializeStack(item, selected.Amount);
-            if (bytes.Length > 16 * 1024 || payload.Size() + 4 + bytes.Length > 480 * 1024) return null;
+            if (bytes.Length > SharedVaultReceipt.MaxItemBytes || payload.Size() + 4 + bytes.Length > VaultBatch.MaxPayloadBytes) return null;
             payload.Write(bytes);
             extraction.Add((item, item.m_stack, selected.Amount));
         }
