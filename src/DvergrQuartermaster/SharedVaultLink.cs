@@ -268,8 +268,8 @@ namespace DvergrQuartermaster
                 // stack over 16384 bytes is skipped, and so is one that would push the total past
                 // 491520; smaller stacks later in the list may still fit.
                 int itemSize = VaultBatch.SerializeStack(item, item.m_stack).Length;
-                if (itemSize > 16384 ||
-                    requestBytes + sizeof(int) + itemSize > 491520)
+                if (itemSize > SharedVaultReceipt.MaxItemBytes ||
+                    requestBytes + sizeof(int) + itemSize > VaultBatch.MaxPayloadBytes)
                     continue;
                 // Staging adds up across the loop, so each stack is measured against the room the
                 // earlier ones left. A partial fit asks for only that part.
@@ -309,7 +309,7 @@ namespace DvergrQuartermaster
                 !peer.IsReady() || request == null ||
                 request.Size() < BulkHeaderBytes + BulkSlotBytes ||
                 request.Size() > BulkHeaderBytes +
-                    600 * BulkSlotBytes ||
+                    VaultBatch.MaxEntries * BulkSlotBytes ||
                 !TryGetOwner(peer, out string? owner, out ZDO? character) ||
                 !NearQuartermaster(request.ReadZDOID(), character!))
                 return;
@@ -318,7 +318,7 @@ namespace DvergrQuartermaster
             int requestCount = request.ReadInt();
             // The bytes left must be exactly count × 12. For example, a count of 3 needs 36
             // remaining bytes, and a count that disagrees with the body is dropped.
-            if (requestCount < 1 || requestCount > 600 ||
+            if (requestCount < 1 || requestCount > VaultBatch.MaxEntries ||
                 request.Size() - request.GetPos() !=
                     requestCount * BulkSlotBytes)
                 return;
@@ -376,13 +376,13 @@ namespace DvergrQuartermaster
             int hostStorageCeiling = QuartermasterPlugin.TransferRows(inventory);
             foreach (ItemDrop.ItemData item in InSlotOrder(inventory))
             {
-                if (requests.Count == 600) break;
+                if (requests.Count == VaultBatch.MaxEntries) break;
                 if (item.m_gridPos.y >= hostStorageCeiling ||
                     !stone.Contains(item.m_dropPrefab)) continue;
                 int itemSize = VaultBatch.SerializeStack(item, item.m_stack).Length;
-                if (itemSize > 16384 ||
+                if (itemSize > SharedVaultReceipt.MaxItemBytes ||
                     batchBytes + sizeof(int) + itemSize >
-                        491520) continue;
+                        VaultBatch.MaxPayloadBytes) continue;
                 int amount = vault.Stage(item, item.m_stack);
                 if (amount == 0) continue;
                 byte[] payload = VaultBatch.SerializeStack(item, amount);
@@ -528,7 +528,7 @@ namespace DvergrQuartermaster
             byte[] itemBytes = itemPackage.GetArray();
             // Oversized payloads are refused before the marker is written or the inventory
             // changes.
-            if (itemBytes.Length > 16384)
+            if (itemBytes.Length > SharedVaultReceipt.MaxItemBytes)
                 return false;
             // Marker first, then the inventory change; ResendDeposit saves both before sending.
             RecordPendingDeposit(player, itemBytes);
@@ -850,7 +850,7 @@ namespace DvergrQuartermaster
                 if (prefab && prefab.TryGetComponent(out ItemDrop drop) &&
                     matches(drop.m_itemData))
                     matchingItems.Add(prefab.name.GetStableHashCode());
-                if (matchingItems.Count > 16384)
+                if (matchingItems.Count > BankPageSearch.MaxPrefabs)
                 {
                     TellDeposit(Player.m_localPlayer,
                         "Narrow the filter to search other bank pages.");
