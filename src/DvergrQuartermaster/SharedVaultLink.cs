@@ -789,7 +789,7 @@ namespace DvergrQuartermaster
             // A batch is never an upgrade payment.
             if (batch) return !upgrade;
             // A single payload of exactly 5 bytes counts as an upgrade even without the marker.
-            upgrade |= bytes!.Length == 5;
+            upgrade |= bytes!.Length == BankUpgradePayment.LegacySize;
             return true;
         }
 
@@ -1638,7 +1638,7 @@ namespace DvergrQuartermaster
             long world = sharedWorld.Value;
             // The confirm callback captures the world and tier. RequestUpgrade rejects it if the
             // world has changed and quotes again if the tier has changed.
-            QuartermasterPlugin.ShowUpgradeQuote(piece, player, 250,
+            QuartermasterPlugin.ShowUpgradeQuote(piece, player, BankCapacity.UpgradeCost,
                 () => RequestUpgrade(piece, player, world, tier), vaultFull);
         }
 
@@ -1668,7 +1668,7 @@ namespace DvergrQuartermaster
             Inventory inventory = player.GetInventory();
             // The Coins leave the inventory now. The payment is recorded as a pending deposit with
             // the upgrade marker, and a Returned result gives them back.
-            if (!TradeCoins.Debit(inventory, 250, Game.m_worldLevel,
+            if (!TradeCoins.Debit(inventory, BankCapacity.UpgradeCost, Game.m_worldLevel,
                     out var payment))
             {
                 TellDeposit(player, "You need 250 Coins to upgrade.");
