@@ -367,18 +367,18 @@ namespace DvergrQuartermaster
 
             Inventory inventory = player.GetInventory();
             // Only item kinds already on the current page, matched by drop prefab, are placed.
-            HashSet<GameObject> stone = Snapshot!.GetAllItems()
+            HashSet<GameObject> pagePrefabs = Snapshot!.GetAllItems()
                 .Select(item => item.m_dropPrefab).ToHashSet();
             VaultInventoryPlan vault = new(Snapshot!);
             List<(ItemDrop.ItemData Item, int Amount, byte[] Bytes)> requests = [];
             int batchBytes = sizeof(int);
             // Rows from TransferRows onward stay in the inventory.
-            int hostStorageCeiling = QuartermasterPlugin.TransferRows(inventory);
+            int transferRows = QuartermasterPlugin.TransferRows(inventory);
             foreach (ItemDrop.ItemData item in InSlotOrder(inventory))
             {
                 if (requests.Count == VaultBatch.MaxEntries) break;
-                if (item.m_gridPos.y >= hostStorageCeiling ||
-                    !stone.Contains(item.m_dropPrefab)) continue;
+                if (item.m_gridPos.y >= transferRows ||
+                    !pagePrefabs.Contains(item.m_dropPrefab)) continue;
                 int itemSize = VaultBatch.SerializeStack(item, item.m_stack).Length;
                 if (itemSize > SharedVaultReceipt.MaxItemBytes ||
                     batchBytes + sizeof(int) + itemSize >
@@ -1469,8 +1469,8 @@ namespace DvergrQuartermaster
         {
             // The id goes out as 16 raw bytes with no length prefix. This matches ReadId and fixed
             // message sizes such as 16 and 17 bytes.
-            foreach (byte day in id.ToByteArray())
-                package.Write(day);
+            foreach (byte value in id.ToByteArray())
+                package.Write(value);
         }
 
         private static IEnumerator Refresh(QuartermasterPiece piece)
