@@ -1046,9 +1046,9 @@ namespace DvergrQuartermaster
                 }
                 if (search != null)
                     page = QuartermasterPlugin.FindSharedBankPage(page, search);
-                byte[] digest = QuartermasterPlugin.CreateBankPageSnapshot(
-                    page, out bool digestOnly);
-                if (digest.Length > MaxSnapshotBytes)
+                byte[] snapshot = QuartermasterPlugin.CreateBankPageSnapshot(
+                    page, out bool bankFull);
+                if (snapshot.Length > MaxSnapshotBytes)
                     throw new InvalidOperationException(
                         "Vault snapshot exceeds the transfer limit.");
 
@@ -1059,14 +1059,14 @@ namespace DvergrQuartermaster
                 // The token is bound to the digest of the exact page sent and to the page index
                 // after any search, and it stays valid for 90 s. Withdrawals and rearrangements
                 // made with it pass this digest and page to the server, not the client's snapshot.
-                Views[peer] = (token, SharedVaultReceipt.Digest(digest),
+                Views[peer] = (token, SharedVaultReceipt.Digest(snapshot),
                     now + 90f, page);
                 response.Write(true);
                 WriteId(response, token);
                 response.Write(ZNet.instance.GetWorldUID());
                 response.Write(QuartermasterPlugin.LastDepositSequence(owner!));
-                response.Write(digestOnly);
-                response.Write(digest);
+                response.Write(bankFull);
+                response.Write(snapshot);
                 peer.m_rpc.Invoke(Reply, response);
 
                 // Only a full open redelivers a pending withdrawal. Page turns and refreshes are
@@ -1161,7 +1161,7 @@ namespace DvergrQuartermaster
                 Guid token = ReadId(response);
                 long world = response.ReadLong();
                 long expected = response.ReadLong();
-                bool digestOnly = response.ReadBool();
+                bool bankFull = response.ReadBool();
                 int size = response.ReadInt();
                 // The size must be between 1 and MaxSnapshotBytes and must match the remaining
                 // bytes exactly.
@@ -1173,7 +1173,7 @@ namespace DvergrQuartermaster
                     response.ReadByteArray(size), out tier, out responsePage);
                 SnapshotTier = tier;
                 SnapshotPage = responsePage;
-                SnapshotBankFull = digestOnly;
+                SnapshotBankFull = bankFull;
                 snapshotToken = token;
                 // A fresh snapshot renews the client access deadline, just as a presence reply
                 // does.
@@ -1181,9 +1181,9 @@ namespace DvergrQuartermaster
                 sharedWorld = world;
                 lastDepositSequence = expected;
                 // An upgrade offer follows when one was asked for, or on first opening when
-                // digestOnly is set (the same flag kept as SnapshotBankFull).
+                // bankFull is set (the same flag kept as SnapshotBankFull).
                 bool quote = waitingUpgradeQuote ||
-                    (!QuartermasterPlugin.RemoteVaultOpen && digestOnly);
+                    (!QuartermasterPlugin.RemoteVaultOpen && bankFull);
                 waitingUpgradeQuote = false;
                 QuartermasterPlugin.OpenSharedVault(
                     waitingQuartermaster);
@@ -1196,7 +1196,7 @@ namespace DvergrQuartermaster
                 // needs the same DepositMarker slot.
                 if (quote && !player.m_customData.ContainsKey(DepositMarker))
                     OfferRemoteUpgrade(waitingQuartermaster, player, tier,
-                        digestOnly);
+                        bankFull);
                 // Only full opens resend a pending deposit.
                 if (!waitingViewOnly)
                     ResendDeposit(player);
