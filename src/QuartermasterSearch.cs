@@ -85,7 +85,7 @@ internal sealed class QuartermasterSearch : MonoBehaviour
     /// The first and last active rows, plus the kept controller row. That row is -1 when the
     /// gamepad is not exclusive.
     /// </summary>
-    private (int FirstHidden, int LastHidden, int Selected) visibleRows;
+    private (int FirstActive, int LastActive, int Selected) visibleRows;
 
     private static readonly FieldInfo BuildSearch = AccessTools.Field(typeof(BuildUi), "m_searchField");
     private static readonly MethodInfo SetInventoryGroup = AccessTools.Method(typeof(InventoryGui), "SetActiveGroup", new[] { typeof(UIGroupHandler), typeof(bool) });
